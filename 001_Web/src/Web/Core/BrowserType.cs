@@ -1,0 +1,11 @@
+namespace Web.Core {
+    /// <summary>
+    /// Browsers the element picker can be started for; a narrower set than the Selenium list.
+    /// </summary>
+    public enum BrowserType {
+        Chrome,
+        Firefox,
+        InternetExplorer,
+        Yandex
+    }
+}

@@ -1,0 +1,106 @@
+using System;
+using System.IO;
+using System.IO.Packaging;
+using System.Linq;
+using System.Runtime.Loader;
+using BR;
+using BR.Core;
+using BR.Engine;
+using BR.Extensions;
+using BR.Logic;
+using CodeContractor.FeatureManagement;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using PIX.FeatureFlags;
+using PIX.FeatureFlags.Extensions;
+using Robot.SerializationTypes;
+
+namespace Robot.Helpers;
+
+internal static class ExecutionManagerHelper
+{
+	internal static void PreparePlatformCore()
+	{
+		if (!UriParser.IsKnownScheme("pack"))
+			PackUriHelper.UriSchemePack.Equals("pack");
+
+		ActivityManager.Reload(false);
+		AssemblyLoadContext.Default.AllowResolvingFromAssemblyDirectory(typeof(Program).Assembly);
+
+		// Loading activities again with true happens only when the feature flag is on, and it runs
+		// after the loader has been allowed to resolve from this assembly's directory.
+		if (((IFeatureManager<Features>)RpaFeatureManager.Default).IsEnabled(Features.UseTypesFromProjectReferences))
+		{
+			ActivityManager.Reload(true);
+		}
+	}
+
+	/// <summary>
+	/// Matches top-level JSON properties to script parameters by exact, case-sensitive name.
+	/// Parameters with no matching property keep their current values. An empty JSON object changes
+	/// nothing, and JSON that is not valid throws.
+	/// </summary>
+	internal static void FillScriptParams(Script script, string scriptParamsJson)
+	{
+		var parameters = JObject.Parse(scriptParamsJson).Children().Values();
+
+		if (!parameters.Any())
+			return;
+
+		var schemas = script.Params;
+
+		foreach (var s in schemas)
+		{
+			foreach (var p in parameters)
+			{
+				if (p.Path == s.Name)
+				{
+					if (s.Type == typeof(System.Collections.Generic.List<object>))
+					{
+						// List values are read as the property's array items. For List of int,
+						// every item must parse as an int, or int.Parse throws.
+						s.Value = p.Values().ToArray().Values().Select(c => (object)c).ToList();
+						break;
+					}
+					if (s.Type == typeof(System.Collections.Generic.List<int>))
+					{
+						s.Value = p.Values().ToArray().Values().Select(c => int.Parse(c.ToString())).ToList();
+						break;
+					}
+					if (s.Type == typeof(System.Collections.Generic.List<string>))
+					{
+						s.Value = p.Values().ToArray().Values().Select(c => c.ToString()).ToList();
+						break;
+					}
+					else if (s.Type == typeof(int))
+					{
+						s.Value = p.Value<int>(); break;
+					}
+					else if (s.Type == typeof(string))
+					{
+						s.Value = p.Value<string>(); break;
+					}
+					else if (s.Type == typeof(bool))
+					{
+						s.Value = p.Value<bool>(); break;
+					}
+					// Any other parameter type gets the raw JSON text of the value.
+					s.Value = p.ToString(); break;
+				}
+			}
+		}
+	}
+
+	/// <summary>
+	/// Only variables at Level 0 are included. A null Value is written as the text "null", and a
+	/// null Type is written as "object".
+	/// </summary>
+	internal static string CreateSentParameters(Context? managerContext)
+	{
+
+		FinishedScriptParameters ret = new FinishedScriptParameters();
+		var list = (from p in managerContext where p.Level == 0 select new ComplexTaskParameters() { Name = p?.Name, Value = p?.Value?.ToString() ?? "null", DataType = p?.Type?.ToString() ?? "object" }).ToList();
+		ret.ScriptParameters = list;
+		return JsonConvert.SerializeObject(ret);
+	}
+}
