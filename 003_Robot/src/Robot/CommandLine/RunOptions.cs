@@ -27,10 +27,10 @@ internal sealed class RunOptions
 	[Option(CommandOptionType.SingleOrNoValue, Template = "--detailLog")]
 	internal bool IsDetailLog { get; set; }
 	
-	[Option(CommandOptionType.SingleOrNoValue, Template = "--logFolder")]
+	[Option(CommandOptionType.SingleValue, Template = "--logFolder")]
 	internal string LogFolderPath { get; set; }
 
-	[Option(CommandOptionType.SingleOrNoValue, Template = "-p|--parameters")]
+	[Option(CommandOptionType.SingleValue, Template = "-p|--parameters")]
 	internal string ScriptParams { get; set; }
 
 	/// <summary>

@@ -1,0 +1,24 @@
+using System.Reflection;
+using System.Threading;
+using BR.Core.Attributes;
+
+namespace BR.Core;
+
+/// <summary>
+/// The base of every activity that a script step runs.
+/// </summary>
+public abstract class Activity
+{
+    public CancellationToken CancellationToken { get; set; }
+
+    public abstract void Execute(int? optionID);
+
+    /// <summary>
+    /// The text that a detailed log shows for the step: the LocalizableRepresentation text, else
+    /// the type name.
+    /// </summary>
+    public virtual string GetRepresentation(int? optionID)
+    {
+        return GetType().GetCustomAttribute<LocalizableRepresentationAttribute>()?.Text ?? GetType().Name;
+    }
+}

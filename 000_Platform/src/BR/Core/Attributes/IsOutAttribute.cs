@@ -1,0 +1,10 @@
+using System;
+
+namespace BR.Core.Attributes;
+
+public sealed class IsOutAttribute : Attribute
+{
+    public IsOutAttribute(bool isOut, bool isIn)
+    {
+    }
+}

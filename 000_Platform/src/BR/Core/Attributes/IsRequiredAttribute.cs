@@ -1,0 +1,10 @@
+using System;
+
+namespace BR.Core.Attributes;
+
+public sealed class IsRequiredAttribute : Attribute
+{
+    public IsRequiredAttribute(bool isRequired)
+    {
+    }
+}

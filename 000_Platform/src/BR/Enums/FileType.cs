@@ -1,0 +1,6 @@
+namespace BR.Enums;
+
+public enum FileType
+{
+    All,
+}

@@ -1,0 +1,7 @@
+namespace BR.Enums;
+
+public enum PlatformCompatibilityTypes
+{
+    Desktop,
+    Attended,
+}

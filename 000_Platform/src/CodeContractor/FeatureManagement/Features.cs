@@ -1,0 +1,8 @@
+namespace CodeContractor.FeatureManagement;
+
+public enum Features
+{
+    SupportAutomaticImportOfUsingsForCSharpScripts,
+    UseTypesFromProjectReferences,
+    HttpResponseWithFileUseDefaultNetworkCredentials,
+}

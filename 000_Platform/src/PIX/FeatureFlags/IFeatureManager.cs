@@ -1,0 +1,6 @@
+namespace PIX.FeatureFlags;
+
+public interface IFeatureManager<in T>
+{
+    bool IsEnabled(T feature);
+}

@@ -1,0 +1,5 @@
+namespace Activities.Interactive;
+
+public class InputBox
+{
+}

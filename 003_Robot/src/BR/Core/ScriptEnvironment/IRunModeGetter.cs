@@ -1,0 +1,5 @@
+namespace BR.Core.ScriptEnvironment;
+
+public interface IRunModeGetter
+{
+}

@@ -1,0 +1,10 @@
+namespace BR.Engine;
+
+public enum Status
+{
+	NotStarted,
+	Running,
+	Finished,
+	StoppedWithException,
+	StoppedWithScriptException,
+}

@@ -1,0 +1,11 @@
+using Activities.Interactive;
+
+namespace Interactive.WPF;
+
+/// <summary>
+/// The WPF window for Activities.Interactive.InputBox. WPF does not run here, and nothing in the Robot
+/// asks for the window, so it has no members.
+/// </summary>
+public class InputBox : IMessage<Activities.Interactive.InputBox>
+{
+}

@@ -1,0 +1,7 @@
+namespace BR.Core.Interface
+{
+    public interface IStringData : IData
+    {
+        void AddEncode(string encode);
+    }
+}
