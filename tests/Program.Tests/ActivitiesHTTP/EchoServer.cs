@@ -18,7 +18,8 @@ namespace Program.Tests.ActivitiesHTTP;
 
 /// <summary>
 /// An HTTP and a self-signed HTTPS server on 127.0.0.1 that answer each request with JSON that
-/// describes it: Method, Headers, and Body or, for form data, Files.
+/// describes it: Method, Headers, and Body or, for form data, Data (the fields named data) and
+/// Files.
 /// </summary>
 public sealed class EchoServer : IAsyncLifetime
 {
@@ -57,6 +58,7 @@ public sealed class EchoServer : IAsyncLifetime
         if (request.HasFormContentType)
         {
             var form = await request.ReadFormAsync();
+            echo["Data"] = new JArray(form["data"].ToArray());
             echo["Files"] = new JArray(form.Files.Select(file =>
                 new JObject { ["Name"] = file.FileName, ["Content"] = new StreamReader(file.OpenReadStream()).ReadToEnd() }));
         }

@@ -59,7 +59,7 @@ public class HTTPResponsesWithFileTests : IClassFixture<EchoServer>
     }
 
     [Fact]
-    public async Task SendsFilesAsMultipartUnderTheirNames()
+    public async Task SendsTextAndFilesAsMultipartWithTheFileNames()
     {
         var folder = Directory.CreateTempSubdirectory().FullName;
         File.WriteAllText(Path.Combine(folder, "a.txt"), "first file");
@@ -70,12 +70,13 @@ public class HTTPResponsesWithFileTests : IClassFixture<EchoServer>
             {
                 Url = Literal(_server.Http),
                 Method = Method + "Post",
-                PostData = "new Activities.HTTP.Core.AbstractClasses.CollectionDataBase { Data = { new Activities.HTTP.Core.FileData(\"a.txt\"), new Activities.HTTP.Core.FileData(\"b.txt\") } }"
+                PostData = "new Activities.HTTP.Core.AbstractClasses.CollectionDataBase { Data = { new Activities.HTTP.Core.StringData(\"note\"), new Activities.HTTP.Core.FileData(\"a.txt\"), new Activities.HTTP.Core.FileData(\"b.txt\") } }"
                     .Replace("a.txt", Path.Combine(folder, "a.txt")).Replace("b.txt", Path.Combine(folder, "b.txt")),
                 FileNames = "new Activities.HTTP.Core.FileNamesToSend { FilesNames = { \"one.txt\", \"two.txt\" } }",
             }, new { ContentResult = "echo" }) }, folder);
 
         Assert.Equal(0, (await StartAsync("-f", script)).ExitCode);
+        Assert.Equal("note", (string)Echo("echo")["Data"]!.Single()!);
         Assert.Equal(
             new[] { "one.txt: first file", "two.txt: second file" },
             Echo("echo")["Files"]!.Select(file => $"{file["Name"]}: {file["Content"]}"));

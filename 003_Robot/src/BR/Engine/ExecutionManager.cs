@@ -1,5 +1,4 @@
 using System;
-using System.Threading;
 using System.Threading.Tasks;
 using BR.Core;
 using BR.Logic;
@@ -15,7 +14,6 @@ namespace BR.Engine;
 public class ExecutionManager
 {
 	private static readonly Logger _logger = LogManager.GetCurrentClassLogger();
-	private readonly CancellationTokenSource _cancellation = new();
 
 	public event Action<ExecutionManager>? OnStart;
 	public event Action<ExecutionManager>? OnFinish;
@@ -88,7 +86,6 @@ public class ExecutionManager
 				throw new TypeLoadException($"The activity '{step.Activity}' is unknown.");
 
 			var activity = (Activity)Activator.CreateInstance(activityType)!;
-			activity.CancellationToken = _cancellation.Token;
 			foreach (var input in step.In)
 			{
 				var property = activityType.GetProperty(input.Key) ?? throw new MissingMemberException(step.Activity, input.Key);
