@@ -14,6 +14,14 @@ public abstract class Activity
     public abstract void Execute(int? optionID);
 
     /// <summary>
+    /// Throws when the run has been cancelled; activities call it while they wait.
+    /// </summary>
+    protected void CheckPauseOrCancel()
+    {
+        CancellationToken.ThrowIfCancellationRequested();
+    }
+
+    /// <summary>
     /// The text that a detailed log shows for the step: the LocalizableRepresentation text, else
     /// the type name.
     /// </summary>

@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 using BR.Core;
 using BR.Logic;
+using BR.Remote;
 using NLog;
 
 namespace BR.Engine;
@@ -97,7 +98,10 @@ public class ExecutionManager
 
 			try
 			{
-				activity.Execute(step.Option);
+				if (activity is IRemoteActivity remoteActivity && remoteActivity.GetRemoteRuntimer(step.Option) is { } runtimer)
+					runtimer.Execute(activity, step.Option);
+				else
+					activity.Execute(step.Option);
 			}
 			catch (Exception ex)
 			{

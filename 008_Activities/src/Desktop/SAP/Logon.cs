@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using Activities.Desktop.Core;
 using Activities.Desktop.Core.Helpers;
 using Activities.Desktop.Enums;
+using Activities.Desktop.SAP;
 using Activities.SAP;
 using Activities.SAP.Properties;
 using BR.Core;

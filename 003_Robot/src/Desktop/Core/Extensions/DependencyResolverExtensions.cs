@@ -1,10 +1,12 @@
+using Desktop.Core.Keyboard;
+using Desktop.Core.Mouse;
 using Splat;
 
 namespace Desktop.Core.Extensions;
 
 /// <summary>
-/// The desktop services: nothing in the Robot resolves them yet, so each returns the resolver
-/// unchanged.
+/// The desktop services: the desktop activities resolve the keyboard and the mouse; nothing
+/// resolves the others yet, so each of those returns the resolver unchanged.
 /// </summary>
 public static class DependencyResolverExtensions
 {
@@ -20,11 +22,13 @@ public static class DependencyResolverExtensions
 
 	public static IMutableDependencyResolver RegisterKeyboardEmulator(this IMutableDependencyResolver resolver)
 	{
+		resolver.RegisterLazySingleton<IKeyboardEmulator>(() => new KeyboardEmulator());
 		return resolver;
 	}
 
 	public static IMutableDependencyResolver RegisterMouseEmulator(this IMutableDependencyResolver resolver)
 	{
+		resolver.RegisterLazySingleton<IMouseEmulator>(() => new MouseEmulator());
 		return resolver;
 	}
 

@@ -1,0 +1,8 @@
+namespace BR.Remote;
+
+/// <summary>
+/// An activity that can run through the Citrix runtimer.
+/// </summary>
+public interface ICitrixRuntimerActivity
+{
+}

@@ -1,0 +1,7 @@
+namespace BR.Remote;
+
+public enum RuntimerKind
+{
+    Local,
+    CitrixRuntimer,
+}

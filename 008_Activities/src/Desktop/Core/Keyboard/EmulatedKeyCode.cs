@@ -1,0 +1,6 @@
+namespace Desktop.Core.Keyboard;
+
+public enum EmulatedKeyCode
+{
+    ENTER,
+}

@@ -1,0 +1,6 @@
+namespace Activities.Desktop.Enums;
+
+public enum MouseClickType
+{
+    LeftClick,
+}
