@@ -5,4 +5,6 @@ public enum Features
     SupportAutomaticImportOfUsingsForCSharpScripts,
     UseTypesFromProjectReferences,
     HttpResponseWithFileUseDefaultNetworkCredentials,
+    InteropExcelFormulaActivity,
+    CancelLongRunningActivityInteropExcel,
 }
