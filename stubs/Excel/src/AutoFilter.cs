@@ -13,11 +13,10 @@ public class AutoFilter
     }
 
     /// <summary>
-    /// Takes the criteria away and shows every row; the filter stays on.
+    /// Shows every row of the filter; its criteria stay for ApplyFilter.
     /// </summary>
     public void ShowAllData()
     {
-        _filter.Clear();
         _filter.Range.Worksheet.Rows(_filter.Range.FirstRow().RowNumber(), _filter.Range.LastRow().RowNumber()).Unhide();
     }
 
