@@ -1437,7 +1437,7 @@ namespace Activities.Office.InteropExcel.Helpers
             }
 
             // New sheets are added before the first sheet, so they become index 1.
-            var sheet = (Excel.Worksheet)sheets.Add(Type.Missing, sheets[1], Type.Missing, Type.Missing);
+            var sheet = (Excel.Worksheet)sheets.Add(sheets[1], Type.Missing, Type.Missing, Type.Missing);
             sheet.Name = sheetName;
             sheet.Activate();
         }
@@ -1693,7 +1693,7 @@ namespace Activities.Office.InteropExcel.Helpers
                 if (withCreate)
                 {
                     var sheets = book.Sheets;
-                    var newWorksheet = (Excel.Worksheet)sheets.Add(Type.Missing, sheets[1], Type.Missing, Type.Missing);
+                    var newWorksheet = (Excel.Worksheet)sheets.Add(sheets[1], Type.Missing, Type.Missing, Type.Missing);
                     newWorksheet.Name = sheetName;
                     newWorksheet.Activate();
                     return newWorksheet;

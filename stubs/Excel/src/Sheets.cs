@@ -47,5 +47,5 @@ public class Sheets : IEnumerable
     }
 
     public IEnumerator GetEnumerator() =>
-        _workbook.XL.Worksheets.Select(s => new Worksheet(_workbook, s)).GetEnumerator();
+        _workbook.XL.Worksheets.OrderBy(s => s.Position).Select(s => new Worksheet(_workbook, s)).GetEnumerator();
 }

@@ -161,6 +161,33 @@ public class ExcelHelperTests : IDisposable
     }
 
     [Fact]
+    public void WritesReachRowsThatAFilterHidesAndTheFilterIsAppliedAgain()
+    {
+        var path = Path.Combine(_folder, "filtered.xlsx");
+        using (var book = new XLWorkbook())
+        {
+            var sheet = book.AddWorksheet("Data");
+            sheet.Cell("A1").InsertData(new object[][] { ["City"], ["Oslo"], ["Rome"], ["Oslo"] });
+            sheet.Range("A1:A4").SetAutoFilter().Column(1).AddFilter("Oslo");
+            book.SaveAs(path);
+        }
+        var excel = new SerializableApplication(ExcelHelper.Creating(false, new FileInfo(path), false, null));
+        var table = new DataTable();
+        table.Columns.Add("Mark");
+        table.Rows.Add("a");
+        table.Rows.Add("b");
+        ExcelHelper.WriteRange(excel, table, false, "B2", "Data");
+        ExcelHelper.InsertColumn(excel, "Data", "A", 1);
+
+        using var saved = SaveAndReload(excel, "filtered.xlsx");
+        var data = saved.Worksheet("Data");
+        Assert.Equal(["Rome", "b"], new[] { "B3", "C3" }.Select(a => data.Cell(a).GetString()));
+        Assert.True(data.Row(3).IsHidden);
+        Assert.False(data.Row(2).IsHidden);
+        Assert.Equal("B1:B4", data.AutoFilter.Range.RangeAddress.ToString());
+    }
+
+    [Fact]
     public void SheetsAreAddedOrderedCopiedRenamedProtectedAndRemoved()
     {
         var excel = Open();
@@ -180,7 +207,7 @@ public class ExcelHelperTests : IDisposable
         ExcelHelper.RemoveSheet(app, "Renamed");
         Assert.Throws<Exception>(() => ExcelHelper.GetSheet(app.ActiveWorkbook, "Made", false));
         Assert.Equal("Made", ExcelHelper.GetSheet(app.ActiveWorkbook, "Made", true).Name);
-        Assert.Equal(["Data", "Made", "Copy"], ExcelHelper.GetSheetsInWorbook(excel));
+        Assert.Equal(["Made", "Data", "Copy"], ExcelHelper.GetSheetsInWorbook(excel));
 
         ExcelHelper.ProtectSheet(app, "Data", SheetProtectionOptionsEnum.AllowSorting, "secret");
         Assert.Throws<COMException>(() => ExcelHelper.WriteCell(excel, "x", "A2", "Data"));
