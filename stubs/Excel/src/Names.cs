@@ -1,4 +1,5 @@
-// Stand-in for Excel's interop API: the defined names of a workbook, 1-based.
+// Stand-in for Excel's interop API: the defined names of a workbook and of its sheets, 1-based.
+using System.Collections.Generic;
 using System.Linq;
 using ClosedXML.Excel;
 
@@ -13,9 +14,11 @@ public class Names
         _workbook = workbook;
     }
 
-    public int Count => _workbook.XL.DefinedNames.Count();
+    private IEnumerable<IXLDefinedName> All => _workbook.XL.DefinedNames.Concat(_workbook.XL.Worksheets.SelectMany(s => s.DefinedNames));
 
-    public Name Item(object Index) => new DefinedName(_workbook, _workbook.XL.DefinedNames.ElementAt((int)Index - 1));
+    public int Count => All.Count();
+
+    public Name Item(object Index) => new DefinedName(_workbook, All.ElementAt((int)Index - 1));
 
     private sealed class DefinedName : Name
     {
