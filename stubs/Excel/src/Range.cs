@@ -173,7 +173,7 @@ public class Range : IEnumerable
         {
             throw new COMException("The cell is on a protected sheet.");
         }
-        var text = cell.Style.NumberFormat.Format == "@";
+        var text = cell.Style.NumberFormat.Format == "@" || cell.Style.NumberFormat.NumberFormatId == 49;
         if (value is string formula && formula.StartsWith('=') && !text)
         {
             cell.FormulaA1 = formula;
