@@ -10,11 +10,10 @@ using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using EVVIVIO.FeatureFlags;
+using NLog.Extensions.Logging;
+using PIX.FeatureFlags;
 using EVVIVIO.RPA.Contracts.SignalR.Constant;
-using EVVIVIO.RPA.Contracts.SignalR.Hubs;
 using EVVIVIO.RPA.Contracts.SignalR.Model;
-using EvvivioRpa.Nuget;
 using Robot.Core.EventArgs;
 using Robot.Core.SerializationTypes;
 using Splat;
@@ -41,7 +40,6 @@ using MasterApiVersions;
 using static MasterApiVersions.ApiVersions;
 using static CodeContractor.FeatureManagement.Features;
 using Microsoft.AspNetCore.SignalR;
-using EVVIVIO.RPA.Contracts.SignalR.Hubs.Agent;
 
 namespace Agent.Core
 {
@@ -54,7 +52,6 @@ namespace Agent.Core
     using BR.Master.Queues;
     using BR.Master.Tasks;
     using BR.IO.Compression;
-    using BR.IO.Compression.Abstractions;
     using global::Core.Master.Projects;
     using Activities.Queues.Enums;
 
@@ -378,6 +375,7 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
                        return null;
                    };
                })
+               .WithAutomaticReconnect()
                .ConfigureLogging(builder =>
                {
                    builder.AddProvider(new NLogLoggerProvider());

@@ -5,4 +5,7 @@ public enum Features
     SupportAutomaticImportOfUsingsForCSharpScripts,
     UseTypesFromProjectReferences,
     HttpResponseWithFileUseDefaultNetworkCredentials,
+    ProjectHubAgentController,
+    TaskSoftStop,
+    AgentLogBatch,
 }

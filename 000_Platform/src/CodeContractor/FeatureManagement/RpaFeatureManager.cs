@@ -3,9 +3,9 @@ using PIX.FeatureFlags.Extensions;
 
 namespace CodeContractor.FeatureManagement;
 
-public sealed class RpaFeatureManager : IFeatureManager<Features>
+public sealed class RpaFeatureManager : IRpaFeatureManager
 {
-    public static IFeatureManager<Features> Default { get; } = new RpaFeatureManager();
+    public static IRpaFeatureManager Default { get; } = new RpaFeatureManager();
 
     public static bool IsEnabled(Features feature)
     {

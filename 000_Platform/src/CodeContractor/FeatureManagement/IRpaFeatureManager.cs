@@ -1,0 +1,7 @@
+using PIX.FeatureFlags;
+
+namespace CodeContractor.FeatureManagement;
+
+public interface IRpaFeatureManager : IFeatureManager<Features>
+{
+}

@@ -1,0 +1,8 @@
+namespace Activities.Queues.Enums
+{
+    public enum QueueItemErrorType
+    {
+        Business,
+        Application
+    }
+}

@@ -1,0 +1,11 @@
+namespace BR.Master.Data
+{
+    public enum DataType
+    {
+        String,
+        Number,
+        Boolean,
+        Date,
+        Credential
+    }
+}

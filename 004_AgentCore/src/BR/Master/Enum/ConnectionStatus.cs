@@ -1,0 +1,9 @@
+namespace BR.Master.Enum
+{
+    public enum ConnectionStatus
+    {
+        Disconnected,
+        WaitingForConnection,
+        Connected
+    }
+}

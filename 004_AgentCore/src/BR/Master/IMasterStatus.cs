@@ -1,0 +1,9 @@
+using BR.Master.Enum;
+
+namespace BR.Master
+{
+    public interface IMasterStatus
+    {
+        ConnectionStatus Status { get; }
+    }
+}

@@ -1,0 +1,13 @@
+namespace BR.Master.Queues
+{
+    public enum QueueItemStatus
+    {
+        New,
+        InProgress,
+        Success,
+        Failed,
+        Postponed,
+        Canceled,
+        Draft
+    }
+}

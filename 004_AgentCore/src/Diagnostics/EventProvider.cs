@@ -1,0 +1,8 @@
+namespace Agent.Core.Diagnostics
+{
+    public enum EventProvider
+    {
+        System,
+        Application
+    }
+}

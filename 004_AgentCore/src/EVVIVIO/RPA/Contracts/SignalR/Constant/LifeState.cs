@@ -1,0 +1,8 @@
+namespace EVVIVIO.RPA.Contracts.SignalR.Constant
+{
+    public enum LifeState
+    {
+        Idle,
+        Working
+    }
+}
