@@ -10,7 +10,7 @@ using Microsoft.AspNetCore.SignalR;
 
 namespace Master;
 
-public class AgentHub : Hub
+public partial class AgentHub : Hub
 {
     private readonly MasterStore _store;
 

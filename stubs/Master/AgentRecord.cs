@@ -29,4 +29,9 @@ public class AgentRecord
     public int LicenseRequests { get; set; }
 
     public bool IsProjectHubConnected { get; set; }
+
+    /// <summary>
+    /// Whether the running task is asked to stop at its next safe point.
+    /// </summary>
+    public bool SoftStop { get; set; }
 }

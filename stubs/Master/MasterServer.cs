@@ -65,6 +65,17 @@ public static class MasterServer
         app.MapGet("/api/Projects/DownloadProjectVersion", (string fileId, MasterStore store) =>
             store.Projects.TryGetValue(fileId, out ProjectVersionFile project) ? Results.Json(project) : Results.NotFound());
 
+        app.MapPost("/api/Idp/Files/{process}", async (string process, HttpRequest request, MasterStore store) =>
+            await store.Idp.ReadAsync(process, request) is { } result ? Results.Json(store.Idp.Keep(result)) : store.Idp.Unknown("process", process));
+
+        app.MapGet("/api/Idp/ResultById/{id}", (string id, MasterStore store) =>
+            store.Idp.Results.TryGetValue(id, out string result) ? Results.Text(result, "application/json") : Results.NotFound($"Unknown IDP result '{id}'"));
+
+        app.MapPost("/api/Idp/Recognize/{template}", async (string template, HttpRequest request, MasterStore store) =>
+            await store.Idp.ReadAsync(template, request) is { } result ? Results.Text(result, "application/json") : store.Idp.Unknown("template", template));
+
+        app.MapPost("/agents/{key}/soft-stop", (string key, MasterStore store) => store.Agent(key).SoftStop = true);
+
         app.MapGet("/agents/{key}", (string key, MasterStore store) =>
             store.Agents.TryGetValue(key, out var agent) ? Results.Json(agent) : Results.NotFound());
 
