@@ -4,6 +4,9 @@ using System.IO.Abstractions;
 using System.Threading.Tasks;
 using Agent.Core.Diagnostics;
 using Agent.Logging;
+using NLog;
+using NLog.Config;
+using NLog.Targets;
 using Robot.Core.EventArgs;
 using Splat;
 
@@ -16,6 +19,13 @@ namespace Agent.Core
     internal sealed class AgentHost
     {
         private const string EndParamsPrefix = "------End_params ";
+
+        private const string MasterLogTarget = "Master";
+
+        /// <summary>
+        /// The start of the warning that a log line could not be sent, which is not forwarded.
+        /// </summary>
+        private const string UnsentLogWarning = "Connection: unable to send log";
 
         private readonly string _robotPath;
 
@@ -35,6 +45,8 @@ namespace Agent.Core
             Connection.OnStartRobotRequest += async (sender, args) => await StartRobotAsync(args);
             Connection.OnStopRobotRequest += (sender, args) => StopRobot();
             Connection.OnDisconnectRequest += (sender, args) => _ = Task.Run(DisconnectAsync);
+
+            ForwardLogToMaster();
         }
 
         internal AgentConnection Connection { get; }
@@ -130,6 +142,21 @@ namespace Agent.Core
             {
                 Connection.IsRobotRunning = false;
             }
+        }
+
+        /// <summary>
+        /// Sends the Agent's own log, from Info up, to the Master as well.
+        /// </summary>
+        private void ForwardLogToMaster()
+        {
+            var configuration = LogManager.Configuration ?? new LoggingConfiguration();
+            configuration.RemoveTarget(MasterLogTarget);
+            configuration.AddRule(NLog.LogLevel.Info, NLog.LogLevel.Fatal, new MethodCallTarget(MasterLogTarget, (log, parameters) =>
+            {
+                if (!log.FormattedMessage.StartsWith(UnsentLogWarning))
+                    Connection.SendLog(log.TimeStamp, log.Level.Name, log.FormattedMessage);
+            }), "Agent");
+            LogManager.Configuration = configuration;
         }
 
         private void StopRobot()

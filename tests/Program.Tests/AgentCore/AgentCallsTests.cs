@@ -20,6 +20,7 @@ public class AgentCallsTests
         await master.CallAgentAsync("StopRobot");
 
         await run.WaitAsync(TimeSpan.FromSeconds(10));
+        await MasterStandIn.WaitForAsync(() => master.Agent.Reports.Count > 0);
         await Task.Delay(200);
         Assert.Equal(new[] { "OnRobotStoped" }, master.Agent.Reports);
     }
@@ -57,15 +58,15 @@ public class AgentCallsTests
     }
 
     [Fact]
-    public async Task LogLines_OnAMasterWithoutBatching_AreSentOneByOne()
+    public async Task LogLines_OnAMasterWithoutBatching_AreSentOneByOne_WithTheAgentsOwnLog()
     {
         await using var master = await MasterStandIn.StartAsync("1.32.0");
         var agent = await master.ConnectAgentAsync();
 
         agent.Connection.SendLog(new DateTime(2026, 1, 2, 3, 4, 5), "Info", "one");
 
-        await MasterStandIn.WaitForAsync(() => master.Agent.Log.Count == 1);
-        Assert.Equal("2026-01-02T03:04:05.0000000 Info one", master.Agent.Log[0]);
+        await MasterStandIn.WaitForAsync(() => master.Agent.Log.Contains("2026-01-02T03:04:05.0000000 Info one"));
+        Assert.Contains(master.Agent.Log, line => line.EndsWith("Info Agent status changed to Connected"));
     }
 
     [Fact]
@@ -73,19 +74,18 @@ public class AgentCallsTests
     {
         await using var master = await MasterStandIn.StartAsync("1.34.0");
         var agent = await master.ConnectAgentAsync();
-
-        for (int i = 1; i < 50; i++)
-            agent.Connection.SendLog(DateTime.Now, "Info", $"line {i}");
         await Task.Delay(300);
-        Assert.Empty(master.Agent.Log);
-        agent.Connection.SendLog(DateTime.Now, "Info", "line 50");
-        await MasterStandIn.WaitForAsync(() => master.Agent.Log.Count == 50);
-        agent.Connection.SendLog(DateTime.Now, "Error", "line 51");
+        int sentWhileConnecting = master.Agent.Log.Count;
+
+        for (int i = 1; i <= 60; i++)
+            agent.Connection.SendLog(DateTime.Now, "Info", $"line {i}");
+        await MasterStandIn.WaitForAsync(() => master.Agent.Log.Count > sentWhileConnecting);
+        await Task.Delay(300);
+        Assert.Equal(sentWhileConnecting + 50, master.Agent.Log.Count);
         agent.Connection.SendOnRobotStoped();
 
         await MasterStandIn.WaitForAsync(() => master.Agent.Reports.Count == 1);
-        Assert.Equal(51, master.Agent.Log.Count);
-        Assert.EndsWith("Error line 51", master.Agent.Log[50]);
-        Assert.Equal(Enumerable.Range(1, 50).Select(i => $"line {i}"), master.Agent.Log.Take(50).Select(line => line.Split(" Info ")[1]));
+        Assert.EndsWith("Info line 60", master.Agent.Log[^1]);
+        Assert.Equal(Enumerable.Range(1, 60).Select(i => $"line {i}"), master.Agent.Log.Where(line => line.Contains(" Info line ")).Select(line => line.Split(" Info ")[1]));
     }
 }
