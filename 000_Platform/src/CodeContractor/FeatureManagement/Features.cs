@@ -7,4 +7,7 @@ public enum Features
     HttpResponseWithFileUseDefaultNetworkCredentials,
     InteropExcelFormulaActivity,
     CancelLongRunningActivityInteropExcel,
+    ProjectHubAgentController,
+    TaskSoftStop,
+    AgentLogBatch,
 }
