@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.Threading.Tasks;
 using Activities.Interactive;
+using Activities.Web.Core.Extensions;
 using BR.Core;
 using BR.Core.ScriptEnvironment;
 using BR.Extensions;
@@ -37,6 +38,7 @@ internal class Program
 			.RegisterVirtualScreen()
 			.RegisterImageMatcher()
 			.BuildsDesktopSplatRegistrations()
+			.RegisterWebHostMessageServices()
 			.RegisterLazySingletonAnd<IRunModeGetter>(() => scriptVariantEnvironment)
 			.RegisterLazySingletonAnd<IRunModeSetter>(() => scriptVariantEnvironment)
 			.RegisterLazySingletonAnd<IMessage<MessageBox>>(() => new Interactive.WPF.MessageBox())

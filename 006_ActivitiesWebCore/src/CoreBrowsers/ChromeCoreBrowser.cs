@@ -10,8 +10,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using BR.Engine.Helper;
 using CodeContractor.JsonServices;
-using CodeContractor.Threading.Contract;
-using Core.Behavior;
 using Core.Exceptions;
 using Web.Core;
 using Activities.Web.Core.HostExchangeData;

@@ -9,9 +9,7 @@ using Activities.Web.Core.CoreBrowsers;
 using Activities.Web.Core.HostExchangeData;
 using BR.Extensions;
 using CodeContractor.JsonServices;
-using Core.Extensions;
-using Helpers;
-using ObsaNex.Helpers.Pipes.Services;
+using EvvivioRpa.Helpers.Pipes.Services;
 
 namespace Activities.Web.Core.CoreBrowsers
 {
@@ -263,10 +261,9 @@ namespace Activities.Web.Core.CoreBrowsers
         {
             List<global::Web.Core.WebElement> result = new List<global::Web.Core.WebElement>();
             using var defaultCancel = CreateDefaultCancellationTokenSource();
-            // This sends the select-option message type, not a child-list one. The reply is read
-            // as an array of element ids.
+            // The reply is read as an array of element ids.
             var message =
-                new ElementSelectOptionFunction(_instanceId, _tabId, 15000)
+                new ElementGetChildElementsFunction(_instanceId, _tabId, 15000)
                 {
                     ElementId = _elementId,
                     FrameId = _frameId

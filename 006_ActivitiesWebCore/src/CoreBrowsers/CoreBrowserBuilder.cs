@@ -3,7 +3,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Web.Core.Browsers.Chromium;
 using Web.Core;
-using Web.Core.Browsers.Chromium.YandexBrowser;
 
 namespace Activities.Web.Core.CoreBrowsers
 {

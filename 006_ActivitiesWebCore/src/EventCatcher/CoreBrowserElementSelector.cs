@@ -1,5 +1,5 @@
 using CodeContractor;
-using ObsaNex.Helpers.Pipes.Services;
+using EvvivioRpa.Helpers.Pipes.Services;
 using System.Buffers;
 using System.IO.Pipes;
 using System.Text.Json;

@@ -5,4 +5,5 @@ public enum Features
     SupportAutomaticImportOfUsingsForCSharpScripts,
     UseTypesFromProjectReferences,
     HttpResponseWithFileUseDefaultNetworkCredentials,
+    Feat39956_BrowserBindSync,
 }

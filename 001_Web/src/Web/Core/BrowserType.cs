@@ -6,6 +6,8 @@ namespace Web.Core {
         Chrome,
         Firefox,
         InternetExplorer,
-        Yandex
+        Yandex,
+        FireFox = Firefox,
+        YandexBrowser = Yandex
     }
 }
