@@ -10,4 +10,5 @@ public enum Features
     ProjectHubAgentController,
     TaskSoftStop,
     AgentLogBatch,
+    Feat39956_BrowserBindSync,
 }
