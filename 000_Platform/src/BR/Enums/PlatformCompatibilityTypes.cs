@@ -4,4 +4,6 @@ public enum PlatformCompatibilityTypes
 {
     Desktop,
     Attended,
+    Windows,
+    Linux,
 }

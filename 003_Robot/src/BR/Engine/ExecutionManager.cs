@@ -1,8 +1,10 @@
 using System;
 using System.Threading.Tasks;
 using BR.Core;
+using BR.Core.ScriptEnvironment;
 using BR.Logic;
 using NLog;
+using Splat;
 
 namespace BR.Engine;
 
@@ -86,6 +88,7 @@ public class ExecutionManager
 				throw new TypeLoadException($"The activity '{step.Activity}' is unknown.");
 
 			var activity = (Activity)Activator.CreateInstance(activityType)!;
+			activity.RunModeGetter = Locator.Current.GetService<IRunModeGetter>();
 			foreach (var input in step.In)
 			{
 				var property = activityType.GetProperty(input.Key) ?? throw new MissingMemberException(step.Activity, input.Key);

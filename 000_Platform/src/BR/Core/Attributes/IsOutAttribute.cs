@@ -4,6 +4,10 @@ namespace BR.Core.Attributes;
 
 public sealed class IsOutAttribute : Attribute
 {
+    public IsOutAttribute()
+    {
+    }
+
     public IsOutAttribute(bool isOut, bool isIn)
     {
     }

@@ -1,0 +1,7 @@
+namespace BR.Engine;
+
+public enum RunMode
+{
+    Run,
+    Debug
+}
