@@ -1,6 +1,7 @@
 using System.Reflection;
 using System.Threading;
 using BR.Core.Attributes;
+using BR.Core.ScriptEnvironment;
 
 namespace BR.Core;
 
@@ -10,6 +11,13 @@ namespace BR.Core;
 public abstract class Activity
 {
     public CancellationToken CancellationToken { get; set; }
+
+    /// <summary>
+    /// The run mode of the script that runs the activity; the engine hands it on.
+    /// </summary>
+    public IRunModeGetter RunModeGetter { get; set; }
+
+    public DebugHighliteInfo DebugHighliteInfo { get; set; }
 
     public abstract void Execute(int? optionID);
 
