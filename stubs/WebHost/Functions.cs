@@ -26,7 +26,29 @@ public sealed class Functions
             return found;
         } })";
 
+    /// <summary>
+    /// The element picker: each click, each typing (once it pauses) and each new document is sent
+    /// to the web host, which keeps it until checkForEvent asks.
+    /// </summary>
+    private const string Catcher = @"(() => { if (window.__webHostCatcher) return; window.__webHostCatcher = true;
+        const path = (e, relative) => { let p = '';
+            for (; e && e.nodeType === 1; e = e.parentElement) {
+                if (relative && e.id) return `//*[@id='${e.id}']` + p;
+                let i = 1; for (let s = e.previousElementSibling; s; s = s.previousElementSibling) if (s.nodeName === e.nodeName) i++;
+                p = '/' + e.nodeName.toLowerCase() + '[' + i + ']' + p; }
+            return p; };
+        const send = (eventType, e, keys) => window.__webHostEvent({ eventType, url: location.href, elementId: e.id, elementClass: e.getAttribute('class'),
+            elementName: e.getAttribute('name'), fullHtml: document.documentElement.outerHTML, xPathToElement: path(e, true), absoluteXPathToElement: path(e, false), keys });
+        let typing;
+        document.addEventListener('click', ev => send('ClickElement', ev.target), true);
+        document.addEventListener('input', ev => { clearTimeout(typing); typing = setTimeout(() => send('TypeInto', ev.target, ev.target.value), 100); }, true);
+        if (document.readyState === 'loading') window.__webHostEvent({ eventType: 'Navigation', url: location.href });
+    })()";
+
     private readonly Task<Tabs> _tabs;
+    private readonly Queue<JsonNode> _events = new();
+    private readonly HashSet<IPage> _pagesCaught = new();
+    private bool _catching;
 
     internal Functions(Task<Tabs> tabs)
     {
@@ -54,7 +76,7 @@ public sealed class Functions
         return reply.ToJsonString();
     }
 
-    private static async Task<JsonObject> RunAsync(Tabs tabs, string name, JsonObject function, int timeout, CancellationToken ct)
+    private async Task<JsonObject> RunAsync(Tabs tabs, string name, JsonObject function, int timeout, CancellationToken ct)
     {
         var tabId = (int?)function["tabId"] ?? 0;
         var frameId = (long?)function["frameId"] ?? 0;
@@ -145,9 +167,10 @@ public sealed class Functions
                 return Message(list.ToJsonString());
             case "element_click":
                 var clicked = await HandleAsync(tabs, tabId, frameId, elementId);
+                await tabs.ActivateAsync(tabId);
                 try
                 {
-                    await clicked.ClickAsync();
+                    await clicked.ClickAsync().WaitAsync(ct);
                 }
                 catch (PuppeteerException)
                 {
@@ -167,6 +190,7 @@ public sealed class Functions
                     "(e, name) => { const v = e[name] === undefined ? e.getAttribute(name) : e[name]; return v === null || v === undefined ? null : String(v); }", (string)function["propertyName"]!) });
             case "element_sendKeys":
                 var input = await HandleAsync(tabs, tabId, frameId, elementId);
+                await tabs.ActivateAsync(tabId);
                 await input.FocusAsync();
                 await tabs.Get(tabId).Keyboard.TypeAsync((string?)function["text"] ?? string.Empty);
                 return InFrame(frameId, "complete");
@@ -197,8 +221,47 @@ public sealed class Functions
                 {
                     return InFrame(frameId, new JsonObject { ["error"] = ex.Message });
                 }
+            case "startEventCatcher":
+                _catching = true;
+                foreach (var (_, page) in tabs.All.Where(tab => _pagesCaught.Add(tab.page)))
+                {
+                    await page.ExposeFunctionAsync<JsonElement, bool>("__webHostEvent", Catch);
+                    await page.EvaluateExpressionOnNewDocumentAsync(Catcher);
+                    foreach (var frame in page.Frames)
+                    {
+                        await frame.EvaluateExpressionAsync(Catcher);
+                    }
+                }
+
+                return Message("complete");
+            case "checkForEvent":
+                lock (_events)
+                {
+                    return Message(_events.Count > 0 ? _events.Dequeue() : new JsonObject());
+                }
+            case "stopEventCatcher":
+                lock (_events)
+                {
+                    _catching = false;
+                    _events.Clear();
+                }
+
+                return Message("complete");
             default:
                 return Message($"The function '{name}' is unknown.");
+        }
+    }
+
+    private bool Catch(JsonElement e)
+    {
+        lock (_events)
+        {
+            if (_catching)
+            {
+                _events.Enqueue(JsonNode.Parse(e.GetRawText())!);
+            }
+
+            return true;
         }
     }
 

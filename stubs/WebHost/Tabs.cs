@@ -68,6 +68,7 @@ internal sealed class Tabs
 
     public async Task ActivateAsync(int tabId)
     {
+        tabId = tabId == 0 ? ActiveId : tabId;
         await Get(tabId).BringToFrontAsync();
         ActiveId = tabId;
     }

@@ -26,7 +26,8 @@ public sealed class WebHostCollection : ICollectionFixture<WebHostFixture>
 /// <summary>
 /// Serves the test pages from 127.0.0.1, puts the web host stand-in's launchers first on PATH,
 /// registers the pipe services as the Robot's start does, and launches one Chrome that holds the
-/// user's default pipe. The stand-ins that the tests launched are ended at the close.
+/// user's default pipe. The pipes live in a temporary folder of their own, apart from any browser
+/// that runs beside the tests. The stand-ins that the tests launched are ended at the close.
 /// </summary>
 public sealed class WebHostFixture : IAsyncLifetime
 {
@@ -40,9 +41,18 @@ public sealed class WebHostFixture : IAsyncLifetime
             """,
         ["/second"] = "<title>Second</title><p id=\"here\">Second page</p>",
         ["/frame"] = "<title>Frame</title><button id=\"inner\" name=\"inner\" class=\"item\">In frame</button>",
+        ["/table"] = """
+            <title>Table</title><table id="t"><tr><th rowspan="2">Name</th><th colspan="2">Price</th></tr><tr><th>Net</th><th>Gross</th></tr>
+            <tr><td>A</td><td>1</td><td>2</td></tr><tr><td>B</td><td rowspan="2">3</td><td>4</td></tr><tr><td>C</td><td>5</td></tr></table>
+            <a id="more" href="/table2">Next</a><p id="p">Not a table</p>
+            """,
+        ["/table2"] = "<title>Table 2</title><table id=\"t\"><tr><th>Name</th><th>Net</th><th>Gross</th></tr><tr><td>D</td><td>7</td><td>8</td></tr><tr><td>E</td><td>9</td><td>10</td><td>more</td></tr></table>",
+        ["/plain"] = "<table id=\"t\"><tr><td>x</td><td><table><tr><td>in</td></tr></table></td></tr><tr><td>y</td><td>z</td></tr></table>",
     };
 
     private WebApplication? _app;
+    private string _pipes = "";
+    private string? _temp;
 
     public string Url { get; private set; } = "";
 
@@ -63,6 +73,9 @@ public sealed class WebHostFixture : IAsyncLifetime
         });
         await _app.StartAsync();
         Url = _app.Urls.Single() + "/";
+        _temp = Environment.GetEnvironmentVariable("TMPDIR");
+        _pipes = Directory.CreateTempSubdirectory("webhost-tests-").FullName;
+        Environment.SetEnvironmentVariable("TMPDIR", _pipes);
         Environment.SetEnvironmentVariable("PATH", Launchers + ":" + Environment.GetEnvironmentVariable("PATH"));
         Locator.CurrentMutable.RegisterWebHostMessageServices();
         Browser = (ChromeCoreBrowser)await CoreBrowserBuilder.Instance.UseChrome().SetUrl(Url).BuildAsync();
@@ -75,11 +88,15 @@ public sealed class WebHostFixture : IAsyncLifetime
             var fields = TryRead(stat).Split(") ").Last().Split(' ');
             if (fields.Length > 1 && fields[1] == Environment.ProcessId.ToString() && TryRead(Path.GetDirectoryName(stat) + "/cmdline").Contains("WebHost.dll"))
             {
-                Process.GetProcessById(int.Parse(Path.GetFileName(Path.GetDirectoryName(stat))!)).Kill(true);
+                using var webHost = Process.GetProcessById(int.Parse(Path.GetFileName(Path.GetDirectoryName(stat))!));
+                webHost.Kill(true);
+                webHost.WaitForExit();
             }
         }
 
         await _app!.DisposeAsync();
+        Environment.SetEnvironmentVariable("TMPDIR", _temp);
+        Directory.Delete(_pipes, true);
     }
 
     /// <summary>

@@ -221,7 +221,7 @@ namespace Web.Core
                                             rowSpanControl[n] = parsedrowspan;
                                             // A colspan copies the header text into each extra
                                             // column it covers.
-                                            rowValues[n] = rowValues[n] + " " + value;
+                                            rowValues[n] = (rowValues[n] + " " + value).TrimStart();
                                             n++;
                                         }
                                     }
@@ -239,7 +239,7 @@ namespace Web.Core
                                             }
 
                                             rowSpanControl[n] = 0;
-                                            rowValues[n] = rowValues[n] + " " + value;
+                                            rowValues[n] = (rowValues[n] + " " + value).TrimStart();
                                             n++;
                                         }
                                     }
@@ -258,7 +258,7 @@ namespace Web.Core
                                         }
 
                                         rowSpanControl[n] = 0;
-                                        rowValues[n] = rowValues[n] + " " + value;
+                                        rowValues[n] = (rowValues[n] + " " + value).TrimStart();
                                         n++;
                                     }
                                 }

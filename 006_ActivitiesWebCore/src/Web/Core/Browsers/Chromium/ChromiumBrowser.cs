@@ -20,6 +20,7 @@ namespace Web.Core.Browsers.Chromium
     public abstract class ChromiumBrowser : WebBrowser
     {
         private const int DefaultTimeout = 15000;
+        private const int PostBrowserStartDelay = 4000;
 
         public static string UserName { get; } = Environment.UserName;
 
@@ -47,7 +48,9 @@ namespace Web.Core.Browsers.Chromium
             CurrentPipeName = pipeName;
             var command = JsonSerializer.Serialize(new { url = launchArguments, webHostId = pipeName });
             var spinner = $"{MessageService.DefaultSpinner}#{Convert.ToBase64String(Encoding.UTF8.GetBytes(command))}";
-            ProcessHelper.Start(GetProcessName(), $"{spinner} {launchArguments} {incognitoArg}");
+            // A browser that already runs takes the window over and the launched process ends; a new
+            // one is given time to start its web host.
+            ProcessHelper.Start(GetProcessName(), $"{spinner} {launchArguments} {incognitoArg}")?.WaitForExit(PostBrowserStartDelay);
 
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             timeout.CancelAfter(DefaultTimeout * 2);
