@@ -25,11 +25,16 @@ public class BrowserTests
     {
         var chrome = (CoreBrowser)await CoreBrowserBuilder.Instance.UseChrome().SetUrl(_web.Url + "second").SetLaunchArguments("--lang=en").BuildAsync();
         var firefox = (CoreBrowser)await CoreBrowserBuilder.Instance.UseFirefox().UseIncognito().SetTimeout(20000).SetUrl(_web.Url).BuildAsync();
-        var yandex = (CoreBrowser)await CoreBrowserBuilder.Instance.UseYandex().SetUrl(_web.Url).BuildAsync();
+        _web.Browser.Navigate(_web.Url, 10000);
+        Environment.SetEnvironmentVariable("FEATURE_Feat39956_BrowserBindSync", "false");
+        var yandex = (CoreBrowser)await CoreBrowserBuilder.Instance.UseYandex().SetUrl(_web.Url + "table2").BuildAsync();
+        Environment.SetEnvironmentVariable("FEATURE_Feat39956_BrowserBindSync", null);
 
         Assert.True(_web.Browser.IsBrowserReady);
         Assert.Equal(_web.Url + "second", chrome.URL);
         Assert.Equal(_web.Url, firefox.URL);
+        Assert.Equal(_web.Url + "table2", yandex.URL);
+        Assert.Equal(_web.Url, _web.Browser.URL);
         Assert.Equal("Second", chrome.GetOpenedTabs().Single());
         Assert.Equal(new[] { "firefox", "yandex-browser-stable" }, new[] { firefox.GetProcessName(), yandex.GetProcessName() });
         foreach (var browser in new[] { chrome, firefox, yandex })
