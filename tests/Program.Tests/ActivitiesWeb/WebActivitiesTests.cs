@@ -32,12 +32,12 @@ public class WebActivitiesTests
             <p id="chosen"></p><p id="stays">Stays</p><p id="gone">Going</p>
             <script>setTimeout(() => { gone.remove(); document.body.insertAdjacentHTML('beforeend', '<p id="late">Late</p>'); }, 1500);</script>
             """;
-        WebHostFixture.Pages["/table1"] = """
-            <title>Table</title><a id="next" href="/table2">Next</a>
+        WebHostFixture.Pages["/rows1"] = """
+            <title>Rows</title><a id="next" href="/rows2">Next</a>
             <table id="t"><tr><td>Name</td><td>Name</td><td>Age</td></tr><tr><td>Ann</td><td>A</td><td>30</td></tr><tr><td>Bob</td><td>B</td><td>40</td></tr></table>
             """;
-        WebHostFixture.Pages["/table2"] = """
-            <title>Table 2</title>
+        WebHostFixture.Pages["/rows2"] = """
+            <title>Rows 2</title>
             <table id="t"><tr><td>Name</td><td>Name</td><td>Age</td></tr><tr><td>Cid</td><td>C</td><td>50</td></tr><tr><td>Dan</td><td>D</td><td>60</td></tr></table>
             """;
     }
@@ -137,12 +137,12 @@ public class WebActivitiesTests
             new { Browser = "browser", XPath = Literal(xpath), NextPageXpath = Literal("//a[@id='next']"), NextPageTimeout = "1", MaxRows = maxRows.ToString(), FirstRowIsHeaders = "true" }, new { Result = "table" });
         var table = Variable("table", "System.Data.DataTable");
 
-        var all = await RunOnPageAsync("table1", "Table", new[] { scrape("//table[@id='t']", 0) }, table);
+        var all = await RunOnPageAsync("rows1", "Rows", new[] { scrape("//table[@id='t']", 0) }, table);
         var rows = ((DataTable)Value("table")!).Rows.Cast<DataRow>().Select(row => string.Join(",", row.ItemArray));
         var columns = ((DataTable)Value("table")!).Columns.Cast<DataColumn>().Select(column => column.ColumnName);
-        var limited = await RunOnPageAsync("table1", "Table", new[] { scrape("//table[@id='t']", 2) }, table);
+        var limited = await RunOnPageAsync("rows1", "Rows", new[] { scrape("//table[@id='t']", 2) }, table);
         var limitedRows = ((DataTable)Value("table")!).Rows.Count;
-        var notTable = await RunOnPageAsync("table1", "Table", new[] { scrape("//a[@id='next']", 0) }, table);
+        var notTable = await RunOnPageAsync("rows1", "Rows", new[] { scrape("//a[@id='next']", 0) }, table);
 
         Assert.Equal(0, all.ExitCode);
         Assert.Equal(new[] { "Name", "Name1", "Age" }, columns);
@@ -155,7 +155,7 @@ public class WebActivitiesTests
     public async Task ScrapingDataReadsTheColumnsThatXmlNames()
     {
         var xml = "<pointpath><columns><column name=\"Name\" attrname=\"innertext\" xpath=\"//tr/td[1]\"/><column name=\"Age\" attrname=\"innertext\" xpath=\"//tr/td[3]\"/></columns></pointpath>";
-        var run = await RunOnPageAsync("table1", "Table",
+        var run = await RunOnPageAsync("rows1", "Rows",
             new[] { Step("Activities.Web.ScrapingData", 1, new { Browser = "browser", XmlString = Literal(xml), NextPageXpath = Literal("//a[@id='next']"), NextPageTimeout = "1" }, new { Result = "table" }) },
             Variable("table", "System.Data.DataTable"));
 
