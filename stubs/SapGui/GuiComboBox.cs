@@ -26,9 +26,5 @@ public class GuiComboBox : GuiComponent
     /// <summary>
     /// The text of the selected entry.
     /// </summary>
-    public override string Text
-    {
-        get => Element(Session(State.Read()), Settings.Load()).Entries.GetValueOrDefault(Key) ?? string.Empty;
-        set { }
-    }
+    public override string Text => Element(Session(State.Read()), Settings.Load()).Entries.GetValueOrDefault(Key) ?? string.Empty;
 }

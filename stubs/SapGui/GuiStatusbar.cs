@@ -9,11 +9,7 @@ public class GuiStatusbar : GuiComponent
     {
     }
 
-    public override string Text
-    {
-        get => Message.Text;
-        set { }
-    }
+    public override string Text => Message.Text;
 
     public string MessageType => Message.Type;
 

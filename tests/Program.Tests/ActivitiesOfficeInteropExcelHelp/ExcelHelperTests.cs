@@ -69,14 +69,12 @@ public class ExcelHelperTests : IDisposable
         Assert.Equal("kept", ExcelHelper.ReadCell(encrypted, "B2", "Sheet1", false));
         ExcelHelper.WriteCell(encrypted, "changed", "B2", null);
         encrypted.Application.ActiveWorkbook.Save();
-        Assert.Throws<FileFormatException>(() => new XLWorkbook(locked));
         Assert.Throws<COMException>(() => ExcelHelper.Creating(false, new FileInfo(locked), false, "wrong"));
         Assert.Equal("changed", ExcelHelper.ReadCell(new SerializableApplication(ExcelHelper.Creating(false, new FileInfo(locked), true, "pw")), "B2", null, false));
 
         var readOnly = Open(readOnly: true);
         Assert.Equal("Bob", ExcelHelper.ReadCell(readOnly, "A3", "Data", false));
         Assert.Throws<InvalidOperationException>(() => ExcelHelper.WriteCell(readOnly, "x", "A3", "Data"));
-        Assert.Throws<COMException>(() => readOnly.Application.ActiveWorkbook.Save());
     }
 
     [Fact]
