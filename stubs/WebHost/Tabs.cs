@@ -41,7 +41,16 @@ internal sealed class Tabs
         return tabs;
     }
 
-    public IEnumerable<(int id, IPage page)> All => _pages.Select(pair => (pair.Key, pair.Value)).ToList();
+    public IEnumerable<(int id, IPage page)> All
+    {
+        get
+        {
+            lock (_pages)
+            {
+                return _pages.Select(pair => (pair.Key, pair.Value)).ToList();
+            }
+        }
+    }
 
     /// <summary>
     /// Tab 0 is the active tab.

@@ -30,7 +30,7 @@ public class WebActivitiesTests
             <input id="secret" type="password" oninput="copy.textContent = this.value"><p id="copy"></p>
             <select id="color" onchange="chosen.textContent = this.value"><option id="red" value="r">Red</option><option id="blue" value="b">Blue</option></select>
             <p id="chosen"></p><p id="stays">Stays</p><p id="gone">Going</p>
-            <script>setTimeout(() => { gone.remove(); document.body.insertAdjacentHTML('beforeend', '<p id="late">Late</p>'); }, 1500);</script>
+            <script>setTimeout(() => { gone.remove(); document.body.insertAdjacentHTML('beforeend', '<p id="late">Late</p>'); }, 5000);</script>
             """;
         WebHostFixture.Pages["/rows1"] = """
             <title>Rows</title><a id="next" href="/rows2">Next</a>
@@ -88,11 +88,9 @@ public class WebActivitiesTests
     public async Task SelectOptionSelectsASearchedOrAHeldOptionAndFailsOnAMissingOne()
     {
         var element = Variable("element", "Web.Core.WebElement", "browser.FindElement(\"red\", Web.Core.ElementSearchBy.Id, 5000, () => { })");
-        var searched = await RunOnPageAsync("form", "Form", new[] { Find("SelectOption", 0, Id, "blue"), Appears("//p[@id='chosen' and .='b']") });
-        var held = await RunOnPageAsync("form", "Form", new[] { Find("SelectOption", 0, Id, "blue"), Step("Activities.Web.SelectOption", 1, new { Element = "element" }), Appears("//p[@id='chosen' and .='r']") }, element);
+        var held = await RunOnPageAsync("form", "Form", new[] { Find("SelectOption", 0, Id, "blue"), Appears("//p[@id='chosen' and .='b']"), Step("Activities.Web.SelectOption", 1, new { Element = "element" }), Appears("//p[@id='chosen' and .='r']") }, element);
         var missing = await RunOnPageAsync("form", "Form", new[] { Find("SelectOption", 0, Id, "green", new { Timeout = "1" }) });
 
-        Assert.Equal(0, searched.ExitCode);
         Assert.Equal(0, held.ExitCode);
         Assert.Equal(6, missing.ExitCode);
         Assert.StartsWith("The element was not found.", missing.Error);

@@ -27,8 +27,15 @@ public class BrowserTests
         var firefox = (CoreBrowser)await CoreBrowserBuilder.Instance.UseFirefox().UseIncognito().SetTimeout(20000).SetUrl(_web.Url).BuildAsync();
         _web.Browser.Navigate(_web.Url, 10000);
         Environment.SetEnvironmentVariable("FEATURE_Feat39956_BrowserBindSync", "false");
-        var yandex = (CoreBrowser)await CoreBrowserBuilder.Instance.UseYandex().SetUrl(_web.Url + "table2").BuildAsync();
-        Environment.SetEnvironmentVariable("FEATURE_Feat39956_BrowserBindSync", null);
+        CoreBrowser yandex;
+        try
+        {
+            yandex = (CoreBrowser)await CoreBrowserBuilder.Instance.UseYandex().SetUrl(_web.Url + "table2").BuildAsync();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("FEATURE_Feat39956_BrowserBindSync", null);
+        }
 
         Assert.True(_web.Browser.IsBrowserReady);
         Assert.Equal(_web.Url + "second", chrome.URL);

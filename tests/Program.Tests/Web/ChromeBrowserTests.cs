@@ -19,6 +19,7 @@ public class ChromeBrowserTests
     [Fact]
     public async Task TheOlderChromeBrowserLaunchesAttachesAndWorksThroughTheDefaultPipe()
     {
+        _web.Browser.Navigate(_web.Url, 10000);
         var launched = new ChromeBrowser(_web.Url + "second", default);
         var navigated = new ChromeBrowser(_web.Url, 10000, default);
 

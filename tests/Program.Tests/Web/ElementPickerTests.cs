@@ -27,7 +27,10 @@ public class ElementPickerTests
         browser.Navigate(_web.Url, 10000);
         using var selector = new CoreBrowserElementSelector();
         selector.Start(false, BrowserType.Chrome);
-        await Task.Delay(1500);
+        for (var tries = 0; tries < 100 && browser.ExecuteJSCode("return String(window.__webHostCatcher === true)", 5000) != "true"; tries++)
+        {
+            await Task.Delay(100);
+        }
 
         browser.FindElement("name", ElementSearchBy.Id, 1000, () => { }).SendKeys("Ann");
         var typed = await NextAsync(selector, EventType.TypeInto);
