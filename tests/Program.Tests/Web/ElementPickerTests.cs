@@ -41,7 +41,10 @@ public class ElementPickerTests
         Assert.Equal(("Ann", "name", "user", "field"), (typed.Keys, typed.ElementId, typed.ElementName, typed.ElementClass));
         Assert.Equal((_web.Url, "//*[@id='next']", "/html[1]/body[1]/a[1]"), (clicked.URL, clicked.XPathToElement, clicked.AbsoluteXPathToElement));
         Assert.Contains("<title>Index</title>", clicked.FullHTML);
-        await selector.Events.Completion.WaitAsync(TimeSpan.FromSeconds(5));
+        while (await selector.Events.WaitToReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(5)))
+        {
+            selector.Events.TryRead(out _);
+        }
         var settings = WebElementXPathSettingsBuilder.Build(new WebElementData
         {
             FullHTML = clicked.FullHTML, XPath = clicked.AbsoluteXPathToElement, RelativeXPath = clicked.XPathToElement, ScreenShotBase64 = "AA==",
