@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel.DataAnnotations;
 using System.IO;
 using System.Threading.Tasks;
+using Agent.Logging;
 using McMaster.Extensions.CommandLineUtils;
 using NLog;
 
@@ -38,7 +39,15 @@ namespace Agent.Core
                 stoppedByUser.TrySetResult();
             };
 
-            await agent.Connection.ConnectAsync();
+            try
+            {
+                await agent.Connection.ConnectAsync();
+            }
+            catch (Exception ex)
+            {
+                AgentLogger.Error($"Cannot connect to Master: {ex.Message}");
+                return 1;
+            }
 
             await Task.WhenAny(agent.Disconnected, stoppedByUser.Task);
 

@@ -336,7 +336,7 @@ namespace Activities.Office.InteropExcel.Helpers
                 {
                     var cellValue = ((Excel.Range)headerRange.Cells[1, i + 1]).Text.ToString();
                     dataTable.Columns.Add(string.IsNullOrWhiteSpace(cellValue)
-                                                ? GetColumnName(i + headerRange.Columns.Count) : cellValue);
+                                                ? GetColumnName(i + headerRange.Columns.Column) : cellValue);
                 }
 
             }

@@ -106,6 +106,9 @@ public class ExcelHelperTests : IDisposable
         var body = ExcelHelper.ReadRange(excel, "Data", new ExcelRange(new ExcelPoint(1, 2), used.EndExcelPoint),
             new ExcelRange(used.StartExcelPoint, new ExcelPoint(3, 1)));
         Assert.Equal(Rows(withHeaders), Rows(body));
+        var blankHeader = ExcelHelper.ReadRange(excel, "Data", new ExcelRange(new ExcelPoint(1, 2), new ExcelPoint(4, 4)),
+            new ExcelRange(new ExcelPoint(1, 1), new ExcelPoint(4, 1)));
+        Assert.Equal(["Name", "City", "Amount", "D"], blankHeader.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
 #pragma warning disable CS0612
         Assert.Equal(Rows(withHeaders), Rows(ExcelHelper.OldReadRange(excel.Application, "A1:C4", true, "Data")));
 #pragma warning restore CS0612

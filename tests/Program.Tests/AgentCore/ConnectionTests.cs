@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -43,6 +45,24 @@ public class ConnectionTests
         Assert.Equal(HttpStatusCode.Unauthorized, error.StatusCode);
         Assert.False(master.Store.Agents.ContainsKey("unknown"));
         Assert.DoesNotContain("unknown", master.Store.Tokens.Issued.Keys);
+    }
+
+    [Fact]
+    public async Task TheAgentsStart_WithAnUnknownMachineKey_LogsTheReasonAndEndsWithOne()
+    {
+        await using var master = await MasterStandIn.StartAsync();
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var argument in new[] { Path.Combine(AppContext.BaseDirectory, "Agent.dll"), "--master", master.Address, "--key", "unknown" })
+            start.ArgumentList.Add(argument);
+
+        using var agent = Process.Start(start)!;
+        var error = agent.StandardError.ReadToEndAsync();
+        var output = await agent.StandardOutput.ReadToEndAsync();
+        await agent.WaitForExitAsync();
+
+        Assert.Equal(1, agent.ExitCode);
+        Assert.Contains("|ERROR|Agent|Cannot connect to Master: Response status code does not indicate success: 401 (Unauthorized).", output);
+        Assert.DoesNotContain("Unhandled exception", output + await error);
     }
 
     [Fact]
