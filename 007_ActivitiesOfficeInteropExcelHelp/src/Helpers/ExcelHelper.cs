@@ -162,9 +162,9 @@ namespace Activities.Office.InteropExcel.Helpers
             }
 
             // The letter part is turned into a 1-based column index from ASCII codes, with 'A' =
-            // 65 - 64 = 1. A single letter maps directly, for example "C" -> 3. With two letters
-            // the first counts 26 each and the last adds its own value, for example "AB" -> 1*26 +
-            // 2 = 28.
+            // 65 - 64 = 1. A single letter maps directly, for example "C" -> 3. With more letters
+            // each one before the last is added and the sum multiplied by 26, and the last adds its
+            // own value, for example "AB" -> 1*26 + 2 = 28 and "ABC" -> (1*26 + 2)*26 + 3 = 731.
             var temp = Encoding.ASCII.GetBytes(string_);
             int num = 0;
             if (temp.Count() == 1)
@@ -183,7 +183,7 @@ namespace Activities.Office.InteropExcel.Helpers
                     }
                     else
                     {
-                        num += (temp[i] - 64) * 26;
+                        num = (num + (temp[i] - 64)) * 26;
                     }
 
                 }
@@ -375,7 +375,7 @@ namespace Activities.Office.InteropExcel.Helpers
                 }
 
             }
-            else if (headerRange == null)
+            else
             {
                 dataTable.Rows.Add(new[] { bodyValue });
             }
@@ -777,6 +777,11 @@ namespace Activities.Office.InteropExcel.Helpers
                         }
                     }
 
+                    if (xlRange == null)
+                    {
+                        return new DataTable();
+                    }
+
                     // The trims can move the top-left corner away from the requested start cell.
                     // When they do, the range is rebuilt from firstRange so the caller's anchor is
                     // always kept.
@@ -831,7 +836,7 @@ namespace Activities.Office.InteropExcel.Helpers
                 }
                 else
                 {
-                    xlRange = sheet.get_Range(range + 1, range + xlRange.Rows.Count);
+                    xlRange = sheet.get_Range(range + 1, range + (xlRange.Row + xlRange.Rows.Count - 1));
 
                     xlRange = RemoveEmptyRows(sheet, xlRange);
                 }
@@ -932,7 +937,7 @@ namespace Activities.Office.InteropExcel.Helpers
                 {
                     // Headers are written one cell at a time, then startRow moves down one row so
                     // the data begins below them.
-                    worksheet1.Cells[startRow, i + startCol] = dt.Columns[i];
+                    worksheet1.Cells[startRow, i + startCol] = dt.Columns[i].ColumnName;
                 }
 
                 startRow++;
@@ -982,17 +987,18 @@ namespace Activities.Office.InteropExcel.Helpers
             var worksheet1 = GetSheet(excel.Application.ActiveWorkbook, listName, true);
             var afTemp = CheckExistAutoFilterAndShowData(worksheet1);
             // The append starts on the row right after the last non-empty row of the used range,
-            // aligned with its first column. An empty sheet makes userRange null.
+            // aligned with its first column. An empty sheet makes userRange null, and the append
+            // starts at A1.
             var userRange = GetUsedRangeWithOutEmptyRow(worksheet1);
 
-            var startCol = userRange.Column;
-            var startRow = userRange.Rows.Count + userRange.Row;
+            var startCol = userRange?.Column ?? 1;
+            var startRow = userRange == null ? 1 : userRange.Rows.Count + userRange.Row;
 
             if (addHeaders)
             {
                 for (int i = 0; i < dt.Columns.Count; i++)
                 {
-                    worksheet1.Cells[startRow, i + startCol] = dt.Columns[i];
+                    worksheet1.Cells[startRow, i + startCol] = dt.Columns[i].ColumnName;
                 }
 
                 startRow++;
@@ -1927,9 +1933,9 @@ namespace Activities.Office.InteropExcel.Helpers
                         range.NumberFormat = "General";
                         break;
                     case NumberFormat.Number:
-                        // These format strings use a space as the group separator and a comma as
-                        // the decimal mark. The date pattern follows the current culture.
-                        range.NumberFormat = "# ##0,00";
+                        // NumberFormat takes English format codes: a comma groups thousands and a
+                        // point is the decimal mark. The date pattern follows the current culture.
+                        range.NumberFormat = "#,##0.00";
                         break;
                     case NumberFormat.DateTime:
                         range.NumberFormat = CultureInfo.CurrentCulture.DateTimeFormat.ShortDatePattern;
@@ -1938,7 +1944,7 @@ namespace Activities.Office.InteropExcel.Helpers
                         range.NumberFormat = "hh:mm:ss";
                         break;
                     case NumberFormat.Percentage:
-                        range.NumberFormat = "0,00%";
+                        range.NumberFormat = "0.00%";
                         break;
                     case NumberFormat.Fraction:
                         range.NumberFormat = "# ?/?";
@@ -2356,7 +2362,16 @@ namespace Activities.Office.InteropExcel.Helpers
             excel.Application.DisplayAlerts = false;
             if (File.Exists(_fileInfo.FullName))
             {
-                excel.Application.Workbooks.Open(_fileInfo.FullName, Type.Missing, readOnly, Type.Missing, password, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
+                try
+                {
+                    excel.Application.Workbooks.Open(_fileInfo.FullName, Type.Missing, readOnly, Type.Missing, password, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
+                }
+                catch
+                {
+                    // The instance started above is ended, so no hidden Excel stays running.
+                    excel.Application.Quit();
+                    throw;
+                }
             }
             else
             {

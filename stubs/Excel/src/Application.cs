@@ -16,4 +16,6 @@ public interface Application
     bool DisplayAlerts { get; set; }
 
     object Run(object Macro, params object[] Args);
+
+    void Quit();
 }

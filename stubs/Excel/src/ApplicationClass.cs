@@ -32,4 +32,9 @@ public class ApplicationClass : Application
         }
         throw new COMException($"Cannot run the macro '{name}': macros are disabled, as no engine that runs them is present.");
     }
+
+    /// <summary>
+    /// Ends the instance: its workbooks are closed without being saved.
+    /// </summary>
+    public void Quit() => Workbooks.CloseAll();
 }

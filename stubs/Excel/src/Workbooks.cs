@@ -54,4 +54,9 @@ public class Workbooks
     {
         _open.Remove(workbook);
     }
+
+    internal void CloseAll()
+    {
+        _open.Clear();
+    }
 }

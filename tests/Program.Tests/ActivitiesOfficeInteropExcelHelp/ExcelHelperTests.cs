@@ -135,6 +135,23 @@ public class ExcelHelperTests : IDisposable
     }
 
     [Fact]
+    public void HeadersAreWrittenByNameAnEmptySheetIsAppendedFromA1AndAColumnIsReadToItsLastRow()
+    {
+        var excel = Open();
+        var table = new DataTable();
+        table.Columns.Add("Price", typeof(int));
+        table.Columns.Add("Total", typeof(int), "Price * 2");
+        table.Rows.Add(5);
+
+        ExcelHelper.AppendRange(excel, table, true, "Fresh");
+        ExcelHelper.WriteRange(excel, table, true, "B3", "Lower");
+        ExcelHelper.AppendRange(excel, table, true, "Lower");
+
+        Assert.Equal(["Price", "Total", "5", "10"], new[] { "A1", "B1", "A2", "B2" }.Select(a => ExcelHelper.ReadCell(excel, a, "Fresh", false)));
+        Assert.Equal([[""], [""], ["Total"], ["10"], ["Total"], ["10"]], Rows(ExcelHelper.ReadRange(excel, "C", false, "Lower")));
+    }
+
+    [Fact]
     public void ColumnsAndRowsAreInsertedDeletedAndDeduplicated()
     {
         var excel = Open();
@@ -260,6 +277,9 @@ public class ExcelHelperTests : IDisposable
             (style.CellBorders.LeftBorder.BorderStyle, style.CellBorders.LeftBorder.BorderWeight, style.CellBorders.LeftBorder.BorderColor!.Value.ToArgb()));
         Assert.Equal(BorderStyle.None, style.CellBorders.RightBorder.BorderStyle);
         Assert.Equal("20.00", ExcelHelper.ReadCell(excel, "C3", "Data", false));
+        ExcelHelper.SetRangeStyle(excel, "Data", "C2", new CellProperties { NumberFormatEnum = NumberFormat.Number });
+        ExcelHelper.SetRangeStyle(excel, "Data", "C4", new CellProperties { NumberFormatEnum = NumberFormat.Percentage });
+        Assert.Equal(["10.00", "3000.00%"], new[] { "C2", "C4" }.Select(a => ExcelHelper.ReadCell(excel, a, "Data", false)));
 
         var styles = ExcelHelper.GetCellsRangeStyle(excel, "Data", "B2:C3");
         Assert.Equal(["B2", "C2", "B3", "C3"], styles.Keys);
