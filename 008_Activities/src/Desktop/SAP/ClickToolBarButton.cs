@@ -80,13 +80,22 @@ namespace Activities.Desktop.SAP
 
             if (element is IToolbar toolBarElement)
             {
-                if (Index == -1)
+                try
                 {
-                    toolBarElement.PressToolbarButtonByTooltip(Text);
+                    if (Index == -1)
+                    {
+                        toolBarElement.PressToolbarButtonByTooltip(Text);
+                    }
+                    else
+                    {
+                        toolBarElement.PressToolbarButtonByIndex((int)Index);
+                    }
                 }
-                else
+                catch
                 {
-                    toolBarElement.PressToolbarButtonByIndex((int)Index);
+                    // A button that the toolbar rejects releases the element before the error goes on.
+                    DisposeElementThatWasFound(optionID, element);
+                    throw;
                 }
             }
             else

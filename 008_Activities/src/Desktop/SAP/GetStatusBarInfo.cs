@@ -111,6 +111,12 @@ namespace Activities.Desktop.SAP
             {
                 throw new Exception(Properties.Resources.GetStatusBarInfo_Error_NotSapGuiStatusBarElement);
             }
+
+            // An element found by XPath belongs to this step and is released.
+            if (optionID == 0)
+            {
+                element.Dispose();
+            }
         }
 
         /// <summary>

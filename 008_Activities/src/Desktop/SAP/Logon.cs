@@ -100,9 +100,8 @@ public class Logon : BR.Core.Activity
                     : throw new ArgumentException(nameof(password));
         }
 
-        // Only fails when neither executable exists, so option 0 can still go ahead with a missing
-        // sapshcut path if saplogon is present.
-        if (!File.Exists(PathToSapshcut) && !File.Exists(PathToLogon))
+        // Option 0 needs sapshcut; the other options start saplogon.
+        if (optionID == 0 ? !File.Exists(PathToSapshcut) : !File.Exists(PathToLogon))
         {
             throw optionID == 0
                 ? new FileNotFoundException(nameof(PathToSapshcut))
@@ -325,6 +324,10 @@ public class Logon : BR.Core.Activity
 
                             return;
                         }
+
+                        // The obsolete-version info and a system message box come up once the
+                        // logon is through, so they end the wait.
+                        return;
                     }
                     else
                     {

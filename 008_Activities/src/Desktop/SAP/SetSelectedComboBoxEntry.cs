@@ -64,18 +64,29 @@ namespace Activities.Desktop.Sap
             switch (element)
             {
                 case SapGuiComboBoxElement comboBox:
-                    comboBox.SelectEntry(EntryKey);
+                    try
+                    {
+                        comboBox.SelectEntry(EntryKey);
+                    }
+                    catch
+                    {
+                        if (optionID == 0)
+                            element.Dispose();
+                        throw;
+                    }
                     break;
                 // A null element means the lookup timed out, or no element was passed in for
                 // option 1.
                 case null:
                     throw new Exception(global::Desktop.Core.Properties.Resources.Message_ElementNotFound);
                 default:
+                    if (optionID == 0)
+                        element.Dispose();
                     throw new InvalidOperationException(Resources.Exception_ElementIsNotComboBox);
             }
 
-            // Not reached if the entry can't be selected or the element is not a combo box, so the
-            // element found stays undisposed on those paths.
+            // An entry that can't be selected and an element that is not a combo box release the
+            // element found before they throw.
             if (optionID == 0)
                 element.Dispose();
         }
