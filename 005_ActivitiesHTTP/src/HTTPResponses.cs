@@ -136,7 +136,7 @@ namespace Activities.HTTP
             HeadersResult = new Dictionary<string, string>();
             foreach (var h in headers)
             {
-                HeadersResult.Add(h.Key, string.Join("", h.Value));
+                HeadersResult.Add(h.Key, string.Join(", ", h.Value));
             }
         }
     }
