@@ -20,7 +20,8 @@ namespace Master;
 /// <summary>
 /// Settings (section "Master"): Version, the API version it reports (1.42.0); MachineKeys, the
 /// keys it gives tokens to, separated by commas (agent-1); TokenMinutes, how long a token lasts
-/// (60); WebSockets, false to serve the hubs without WebSockets.
+/// (60); WebSockets, false to serve the hubs without WebSockets; ProjectHub, false to serve no
+/// project hub.
 /// </summary>
 public static class MasterServer
 {
@@ -52,7 +53,8 @@ public static class MasterServer
         });
 
         app.MapHub<AgentHub>("/agentHub", options => options.Transports = transports);
-        app.MapHub<ProjectHub>("/projectHub", options => options.Transports = transports);
+        if (settings.GetValue("ProjectHub", true))
+            app.MapHub<ProjectHub>("/projectHub", options => options.Transports = transports);
 
         app.MapPost("/projects", async (HttpRequest request, MasterStore store) =>
         {
