@@ -155,7 +155,8 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
 
             // The project hub is opened only when the Master reports a version at or above
             // ProjectHub and the feature flag is on. Otherwise _projectHubConnection stays null,
-            // and GetPathProjectAsync uses the HTTP download path.
+            // and GetPathProjectAsync uses the HTTP download path, as it does when the hub
+            // cannot start on either transport.
             if (MasterVersion >= ApiVersions.ProjectHub
                 && _featureManager.IsEnabled(ProjectHubAgentController)
                 )
@@ -178,7 +179,14 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
 
                     await PrepareProjectHubConnection(isWebSocketConnection);
 
-                    await _projectHubConnection.StartAsync(cancellationToken);
+                    try
+                    {
+                        await _projectHubConnection.StartAsync(cancellationToken);
+                    }
+                    catch (Exception e)
+                    {
+                        AgentLogger.Warning($"Cannot connect projectHub, projects are downloaded over HTTP: {e}");
+                    }
                 }
             }
 

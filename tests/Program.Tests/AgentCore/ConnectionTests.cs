@@ -18,9 +18,10 @@ public class ConnectionTests
     [InlineData("1.41.0", "\"processorCount\"", false)]
     [InlineData("1.20.0", "\"Computer name\"", false)]
     [InlineData("1.10.0", null, false)]
-    public async Task Connect_SendsTheAgentInfoAndOpensTheProjectHubAsTheVersionAllows(string version, string? info, bool projectHub)
+    [InlineData("1.42.0", "\"processorCount\"", false, "--Master:ProjectHub=false")]
+    public async Task Connect_SendsTheAgentInfoAndOpensTheProjectHubAsTheMasterAllows(string version, string? info, bool projectHub, params string[] settings)
     {
-        await using var master = await MasterStandIn.StartAsync(version);
+        await using var master = await MasterStandIn.StartAsync(version, settings: settings);
 
         var agent = await master.ConnectAgentAsync();
 
