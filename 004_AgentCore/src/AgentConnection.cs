@@ -612,8 +612,8 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
         {
             AgentLogger.Trace(@"Connection: Get start robot request: " + entryPoint + @" || " + parameters);
 
-            // IsRobotRunning is set here and never cleared in this class. GetState relies on the
-            // owner resetting it.
+            // IsRobotRunning is set here and cleared in this class only when the request cannot
+            // be read. Otherwise GetState relies on the owner resetting it.
             IsRobotRunning = true;
 
             var httpClient = Locator.Current.GetService<IHttpClientService>();
@@ -632,8 +632,18 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
             // null, and _taskId becomes null.
             if (this.IsCompatibleWith(ApiVersions.NewRobotParams))
             {
-                paramsForSend = JsonConvert.DeserializeObject<ParamsForSend>(parameters);
-                parameters = this.PrepareParametersForRobot(paramsForSend);
+                try
+                {
+                    paramsForSend = JsonConvert.DeserializeObject<ParamsForSend>(parameters);
+                    parameters = this.PrepareParametersForRobot(paramsForSend);
+                }
+                catch (Exception ex)
+                {
+                    AgentLogger.Error("Connection: unable to start the robot (" + ex.Message + ").");
+                    IsRobotRunning = false;
+                    SendOnRobotException();
+                    return;
+                }
             }
             
             var arg = new StartRobotEventArgs
@@ -662,9 +672,9 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
                 httpClient.SetBaseUrl(ConnectionAddress);
             }
 
-            // The download runs in the background so the hub handler returns at once. Exceptions
-            // inside, such as from a failed download or missing arguments, are unobserved, and no
-            // start event is raised.
+            // The download runs in the background so the hub handler returns at once. A failure
+            // inside, such as a failed download or missing arguments, raises no start event and is
+            // reported to the Master as a robot exception.
             _ = Task.Run(async () =>
             {
                 var inputParams = JsonConvert.DeserializeObject<ParamsForSend>(parameters);
@@ -684,6 +694,14 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
                 };
                 
                 OnStartRobotRequest?.Invoke(this, arg);
+            }).ContinueWith(t =>
+            {
+                if (t.IsFaulted)
+                {
+                    AgentLogger.Error("Connection: unable to start the robot (" + t.Exception.Message + ").");
+                    IsRobotRunning = false;
+                    SendOnRobotException();
+                }
             });
         }
 

@@ -84,6 +84,21 @@ public class StartRequestTests
     }
 
     [Theory]
+    [InlineData("RunRobotWithoutProjectBinary", "unknown", "hash", "flows/main.pix", TaskParams)]
+    [InlineData("RunRobot", "/scripts/main.pix", "main.pix", "{\"TaskId\":7}")]
+    public async Task StartRequest_ThatCannotBeStarted_IsReportedAndLeavesTheAgentIdle(string call, params string[] arguments)
+    {
+        await using var master = await MasterStandIn.StartAsync("1.41.0");
+        var agent = await master.ConnectAgentAsync();
+
+        await master.CallAgentAsync(call, arguments);
+
+        await MasterStandIn.WaitForAsync(() => master.Agent.Reports.Contains("OnRobotException"));
+        Assert.False(agent.Connection.IsRobotRunning);
+        Assert.Equal("{\"state\":0,\"taskId\":null}", await master.CallAgentAsync("GetState"));
+    }
+
+    [Theory]
     [InlineData("\"Ann\"", "OnRobotFinished {\"ScriptParameters\":[{\"Name\":\"name\",\"Value\":\"Ann\",\"DataType\":\"System.String\"}]}")]
     [InlineData("null.Length", "OnRobotException")]
     public async Task RunRobot_BehindTheLicence_RunsTheRobotAndReportsItsEnd(string value, string report)
