@@ -278,9 +278,16 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
 
                 // Entries are copied to an array because the loop removes from
                 // UnsendedMessagesCache. Removing from a list while enumerating it would throw.
-                var oldCach = new (string methodName, string arg1, string arg2, string arg3)[UnsendedMessagesCache.Count];
+                // The list is locked for each change and the copy, since failed reports are added
+                // from pool threads.
+                (string methodName, string arg1, string arg2, string arg3)[] oldCach;
 
-                UnsendedMessagesCache.CopyTo(oldCach);
+                lock (UnsendedMessagesCache)
+                {
+                    oldCach = new (string methodName, string arg1, string arg2, string arg3)[UnsendedMessagesCache.Count];
+
+                    UnsendedMessagesCache.CopyTo(oldCach);
+                }
 
                 foreach (var unsendedMessage in oldCach)
                 {
@@ -316,7 +323,7 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
 
                         // Each entry is removed only after its invoke succeeds. Entries left after
                         // a failure stay queued for the next drain, still in their original order.
-                        UnsendedMessagesCache.Remove(unsendedMessage);
+                        lock (UnsendedMessagesCache) UnsendedMessagesCache.Remove(unsendedMessage);
                     }
                     catch (Exception)
                     {
@@ -1028,20 +1035,20 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
                         if (t.IsFaulted)
                         {
                             AgentLogger.Error("Connection: unable to send Finished (" + t.Exception.Message + ").");
-                            UnsendedMessagesCache.Add(("OnRobotFinished", scriptParams, null, null));
+                            lock (UnsendedMessagesCache) UnsendedMessagesCache.Add(("OnRobotFinished", scriptParams, null, null));
                         }
                     });
                 }
                 catch (Exception ex)
                 {
                     AgentLogger.Error("Connection: unable to send ROBOT_FINISH (" + ex.ToString() + ")");
-                    UnsendedMessagesCache.Add(("OnRobotFinished", scriptParams, null, null));
+                    lock (UnsendedMessagesCache) UnsendedMessagesCache.Add(("OnRobotFinished", scriptParams, null, null));
                 }
             }
             else
             {
                 AgentLogger.Error("Connection: unable to send Finished.");
-                UnsendedMessagesCache.Add(("OnRobotFinished", scriptParams, null, null));
+                lock (UnsendedMessagesCache) UnsendedMessagesCache.Add(("OnRobotFinished", scriptParams, null, null));
             }
 
             // The task id is cleared whether the report was sent or queued, so heartbeats go back
@@ -1070,14 +1077,14 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
                     if (t.IsFaulted)
                     {
                         AgentLogger.Error("Connection: unable to send STOP (" + t.Exception.Message + ").");
-                        UnsendedMessagesCache.Add(("OnRobotStoped", "", null, null));
+                        lock (UnsendedMessagesCache) UnsendedMessagesCache.Add(("OnRobotStoped", "", null, null));
                     }
                 });
             }
             else
             {
                 AgentLogger.Error("Connection: unable to send STOP.");
-                UnsendedMessagesCache.Add(("OnRobotStoped", "", null, null));
+                lock (UnsendedMessagesCache) UnsendedMessagesCache.Add(("OnRobotStoped", "", null, null));
             }
 
             _taskId = null;
@@ -1104,20 +1111,20 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
                        if (t.IsFaulted)
                        {
                            AgentLogger.Error("Connection: unable to send Exception (" + t.Exception.Message + ").");
-                           UnsendedMessagesCache.Add(("OnRobotException", "", null, null));
+                           lock (UnsendedMessagesCache) UnsendedMessagesCache.Add(("OnRobotException", "", null, null));
                        }
                    });
                 }
                 catch (Exception ex)
                 {
                     AgentLogger.Error("Connection: unable to send EXCEPTION (" + ex.ToString() + ").");
-                    UnsendedMessagesCache.Add(("OnRobotException", "", null, null));
+                    lock (UnsendedMessagesCache) UnsendedMessagesCache.Add(("OnRobotException", "", null, null));
                 }
             }
             else
             {
                 AgentLogger.Error("Connection: unable to send EXCEPTION.");
-                UnsendedMessagesCache.Add(("OnRobotException", "", null, null));
+                lock (UnsendedMessagesCache) UnsendedMessagesCache.Add(("OnRobotException", "", null, null));
             }
 
             _taskId = null;
@@ -1189,14 +1196,14 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
                     if (t.IsFaulted)
                     {
                         AgentLogger.Error("Connection: unable to send NO_VACANT_LICENSE (" + t.Exception.Message + ").");
-                        UnsendedMessagesCache.Add(("OnRobotNoVacantLicense", "No vacant license", null, null));
+                        lock (UnsendedMessagesCache) UnsendedMessagesCache.Add(("OnRobotNoVacantLicense", "No vacant license", null, null));
                     }
                 });
             }
             else
             {
                 AgentLogger.Error("Connection: unable to send NO_VACANT_LICENSE.");
-                UnsendedMessagesCache.Add(("OnRobotNoVacantLicense", "No vacant license", null, null));
+                lock (UnsendedMessagesCache) UnsendedMessagesCache.Add(("OnRobotNoVacantLicense", "No vacant license", null, null));
             }
         }
 
@@ -1220,13 +1227,13 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
                     catch (Exception ex)
                     {
                         AgentLogger.Error("Connection: unable to send AGENT_ON_DISCONNECT_BY_USER (" + ex.ToString() + ")");
-                        UnsendedMessagesCache.Add(("OnAgentDisconnectByUser", null, null, null));
+                        lock (UnsendedMessagesCache) UnsendedMessagesCache.Add(("OnAgentDisconnectByUser", null, null, null));
                     }
                 }
                 else
                 {
                     AgentLogger.Error("Connection: unable to send AGENT_ON_DISCONNECT_BY_USER");
-                    UnsendedMessagesCache.Add(("OnAgentDisconnectByUser", null, null, null));
+                    lock (UnsendedMessagesCache) UnsendedMessagesCache.Add(("OnAgentDisconnectByUser", null, null, null));
                 }
             }
         }
