@@ -517,7 +517,7 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
 
             // When _token is non-empty it is sent as a bearer header, so the server can renew
             // against the current token.
-            var client = new HttpClient { BaseAddress = new Uri(ConnectionAddress) };
+            using var client = new HttpClient { BaseAddress = new Uri(ConnectionAddress) };
 
             var content = new StringContent(rqstData, Encoding.UTF8, @"application/x-www-form-urlencoded");
 
@@ -526,14 +526,15 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
                 client.DefaultRequestHeaders.Add(@"Authorization", $@"Bearer {_token}");
             }
 
-            var response = await client.PostAsync(_tokenConnectionAdress, content, cancellationToken);
+            using var response = await client.PostAsync(_tokenConnectionAdress, content, cancellationToken);
 
             if (response.StatusCode == HttpStatusCode.OK)
             {
                 AgentLogger.Debug("Connection: Token request OK");
 
-                var jobj = JObject.Parse(
-                    await new StreamReader(await response.Content.ReadAsStreamAsync()).ReadToEndAsync());
+                using var reader = new StreamReader(await response.Content.ReadAsStreamAsync());
+
+                var jobj = JObject.Parse(await reader.ReadToEndAsync());
 
                 _token = jobj[@"access_token"].ToString();
 
@@ -758,13 +759,13 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
 
         private async Task<ProjectVersionFile> GetProjectVersionFileAsync(ProjectVersionFileInfo projectVersionInfo)
         {
-            var client = new HttpClient
+            using var client = new HttpClient
             {
                 BaseAddress = new Uri(ConnectionAddress),
                 DefaultRequestHeaders = { { "Authorization", $"Bearer {_token}" } }
             };
 
-            var response = await client.GetAsync(string.Format(DownloadProjectEndpoint, projectVersionInfo.FileId));
+            using var response = await client.GetAsync(string.Format(DownloadProjectEndpoint, projectVersionInfo.FileId));
 
             if (response.StatusCode == HttpStatusCode.OK)
             {
