@@ -1659,13 +1659,13 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
             
             try
             {
-                // The catch only covers synchronous throws. A faulted task is returned as is, so
-                // callers still see remote errors.
+                // The catch only covers synchronous throws, and returns them as a faulted task, so
+                // callers see them as they see remote errors.
                 return _connection.InvokeAsync<string>(@"GetValueByKey", key, cancellationToken);
             }
-            catch
+            catch (Exception ex)
             {
-                return null;
+                return Task.FromException<string>(ex);
             }
         }
 
