@@ -1242,9 +1242,9 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
         /// <inheritdoc/>
         public async Task<bool> CheckSoftStopFlag(CancellationToken cancellationToken = default)
         {
-            // With MasterVersion null after a disconnect, the lifted comparison is false and the
-            // call goes ahead on a null connection.
-            if (MasterVersion < ApiVersions.TaskSoftStop)
+            // With MasterVersion null after a disconnect, the flag reads as not set, as it does on
+            // older Masters.
+            if (!this.IsCompatibleWith(ApiVersions.TaskSoftStop))
                 return false;
 
             return await _connection.InvokeAsync<bool>(@"CheckSoftStopFlag", cancellationToken).ConfigureAwait(false);
