@@ -63,7 +63,7 @@ namespace Agent.Core
         internal event EventHandler OnDisconnectRequest;
 
         private const string CacheFolderProject = @"EVVIVIOProjectCache";
-        private const string DownloadProjectEndpoint = @"/api/Projects/DownloadProjectVersion?fileId={0}";
+        private const string DownloadProjectEndpoint = @"api/Projects/DownloadProjectVersion?fileId={0}";
         private const int DefaultProcessCount = 10;
         private const int DefaultLogCount = 10;
         private const int LicenceRequestRetries = 5;
@@ -565,7 +565,7 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
         private string ConstructMethodPath(string methodPath)
         {
             UriBuilder uriBuilder = new UriBuilder(new Uri(ConnectionAddress));
-            uriBuilder.Path = methodPath;
+            uriBuilder.Path = uriBuilder.Path.TrimEnd('/') + methodPath;
 
             return uriBuilder.Uri.ToString();
         }
@@ -761,7 +761,7 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
         {
             using var client = new HttpClient
             {
-                BaseAddress = new Uri(ConnectionAddress),
+                BaseAddress = new Uri(ConnectionAddress.TrimEnd('/') + "/"),
                 DefaultRequestHeaders = { { "Authorization", $"Bearer {_token}" } }
             };
 
