@@ -63,7 +63,7 @@ namespace Agent.Core
         internal event EventHandler OnDisconnectRequest;
 
         private const string CacheFolderProject = @"EVVIVIOProjectCache";
-        private const string DownloadProjectEndpoint = @"/api/Projects/DownloadProjectVersion?fileId={0}";
+        private const string DownloadProjectEndpoint = @"api/Projects/DownloadProjectVersion?fileId={0}";
         private const int DefaultProcessCount = 10;
         private const int DefaultLogCount = 10;
         private const int LicenceRequestRetries = 5;
@@ -155,7 +155,8 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
 
             // The project hub is opened only when the Master reports a version at or above
             // ProjectHub and the feature flag is on. Otherwise _projectHubConnection stays null,
-            // and GetPathProjectAsync uses the HTTP download path.
+            // and GetPathProjectAsync uses the HTTP download path, as it does when the hub
+            // cannot start on either transport.
             if (MasterVersion >= ApiVersions.ProjectHub
                 && _featureManager.IsEnabled(ProjectHubAgentController)
                 )
@@ -178,7 +179,14 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
 
                     await PrepareProjectHubConnection(isWebSocketConnection);
 
-                    await _projectHubConnection.StartAsync(cancellationToken);
+                    try
+                    {
+                        await _projectHubConnection.StartAsync(cancellationToken);
+                    }
+                    catch (Exception e)
+                    {
+                        AgentLogger.Warning($"Cannot connect projectHub, projects are downloaded over HTTP: {e}");
+                    }
                 }
             }
 
@@ -270,9 +278,16 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
 
                 // Entries are copied to an array because the loop removes from
                 // UnsendedMessagesCache. Removing from a list while enumerating it would throw.
-                var oldCach = new (string methodName, string arg1, string arg2, string arg3)[UnsendedMessagesCache.Count];
+                // The list is locked for each change and the copy, since failed reports are added
+                // from pool threads.
+                (string methodName, string arg1, string arg2, string arg3)[] oldCach;
 
-                UnsendedMessagesCache.CopyTo(oldCach);
+                lock (UnsendedMessagesCache)
+                {
+                    oldCach = new (string methodName, string arg1, string arg2, string arg3)[UnsendedMessagesCache.Count];
+
+                    UnsendedMessagesCache.CopyTo(oldCach);
+                }
 
                 foreach (var unsendedMessage in oldCach)
                 {
@@ -308,7 +323,7 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
 
                         // Each entry is removed only after its invoke succeeds. Entries left after
                         // a failure stay queued for the next drain, still in their original order.
-                        UnsendedMessagesCache.Remove(unsendedMessage);
+                        lock (UnsendedMessagesCache) UnsendedMessagesCache.Remove(unsendedMessage);
                     }
                     catch (Exception)
                     {
@@ -502,7 +517,7 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
 
             // When _token is non-empty it is sent as a bearer header, so the server can renew
             // against the current token.
-            var client = new HttpClient { BaseAddress = new Uri(ConnectionAddress) };
+            using var client = new HttpClient { BaseAddress = new Uri(ConnectionAddress) };
 
             var content = new StringContent(rqstData, Encoding.UTF8, @"application/x-www-form-urlencoded");
 
@@ -511,14 +526,15 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
                 client.DefaultRequestHeaders.Add(@"Authorization", $@"Bearer {_token}");
             }
 
-            var response = await client.PostAsync(_tokenConnectionAdress, content, cancellationToken);
+            using var response = await client.PostAsync(_tokenConnectionAdress, content, cancellationToken);
 
             if (response.StatusCode == HttpStatusCode.OK)
             {
                 AgentLogger.Debug("Connection: Token request OK");
 
-                var jobj = JObject.Parse(
-                    await new StreamReader(await response.Content.ReadAsStreamAsync()).ReadToEndAsync());
+                using var reader = new StreamReader(await response.Content.ReadAsStreamAsync());
+
+                var jobj = JObject.Parse(await reader.ReadToEndAsync());
 
                 _token = jobj[@"access_token"].ToString();
 
@@ -549,7 +565,7 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
         private string ConstructMethodPath(string methodPath)
         {
             UriBuilder uriBuilder = new UriBuilder(new Uri(ConnectionAddress));
-            uriBuilder.Path = methodPath;
+            uriBuilder.Path = uriBuilder.Path.TrimEnd('/') + methodPath;
 
             return uriBuilder.Uri.ToString();
         }
@@ -604,8 +620,8 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
         {
             AgentLogger.Trace(@"Connection: Get start robot request: " + entryPoint + @" || " + parameters);
 
-            // IsRobotRunning is set here and never cleared in this class. GetState relies on the
-            // owner resetting it.
+            // IsRobotRunning is set here and cleared in this class only when the request cannot
+            // be read. Otherwise GetState relies on the owner resetting it.
             IsRobotRunning = true;
 
             var httpClient = Locator.Current.GetService<IHttpClientService>();
@@ -624,8 +640,18 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
             // null, and _taskId becomes null.
             if (this.IsCompatibleWith(ApiVersions.NewRobotParams))
             {
-                paramsForSend = JsonConvert.DeserializeObject<ParamsForSend>(parameters);
-                parameters = this.PrepareParametersForRobot(paramsForSend);
+                try
+                {
+                    paramsForSend = JsonConvert.DeserializeObject<ParamsForSend>(parameters);
+                    parameters = this.PrepareParametersForRobot(paramsForSend);
+                }
+                catch (Exception ex)
+                {
+                    AgentLogger.Error("Connection: unable to start the robot (" + ex.Message + ").");
+                    IsRobotRunning = false;
+                    SendOnRobotException();
+                    return;
+                }
             }
             
             var arg = new StartRobotEventArgs
@@ -654,9 +680,9 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
                 httpClient.SetBaseUrl(ConnectionAddress);
             }
 
-            // The download runs in the background so the hub handler returns at once. Exceptions
-            // inside, such as from a failed download or missing arguments, are unobserved, and no
-            // start event is raised.
+            // The download runs in the background so the hub handler returns at once. A failure
+            // inside, such as a failed download or missing arguments, raises no start event and is
+            // reported to the Master as a robot exception.
             _ = Task.Run(async () =>
             {
                 var inputParams = JsonConvert.DeserializeObject<ParamsForSend>(parameters);
@@ -676,6 +702,14 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
                 };
                 
                 OnStartRobotRequest?.Invoke(this, arg);
+            }).ContinueWith(t =>
+            {
+                if (t.IsFaulted)
+                {
+                    AgentLogger.Error("Connection: unable to start the robot (" + t.Exception.Message + ").");
+                    IsRobotRunning = false;
+                    SendOnRobotException();
+                }
             });
         }
 
@@ -725,13 +759,13 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
 
         private async Task<ProjectVersionFile> GetProjectVersionFileAsync(ProjectVersionFileInfo projectVersionInfo)
         {
-            var client = new HttpClient
+            using var client = new HttpClient
             {
-                BaseAddress = new Uri(ConnectionAddress),
+                BaseAddress = new Uri(ConnectionAddress.TrimEnd('/') + "/"),
                 DefaultRequestHeaders = { { "Authorization", $"Bearer {_token}" } }
             };
 
-            var response = await client.GetAsync(string.Format(DownloadProjectEndpoint, projectVersionInfo.FileId));
+            using var response = await client.GetAsync(string.Format(DownloadProjectEndpoint, projectVersionInfo.FileId));
 
             if (response.StatusCode == HttpStatusCode.OK)
             {
@@ -1002,20 +1036,20 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
                         if (t.IsFaulted)
                         {
                             AgentLogger.Error("Connection: unable to send Finished (" + t.Exception.Message + ").");
-                            UnsendedMessagesCache.Add(("OnRobotFinished", scriptParams, null, null));
+                            lock (UnsendedMessagesCache) UnsendedMessagesCache.Add(("OnRobotFinished", scriptParams, null, null));
                         }
                     });
                 }
                 catch (Exception ex)
                 {
                     AgentLogger.Error("Connection: unable to send ROBOT_FINISH (" + ex.ToString() + ")");
-                    UnsendedMessagesCache.Add(("OnRobotFinished", scriptParams, null, null));
+                    lock (UnsendedMessagesCache) UnsendedMessagesCache.Add(("OnRobotFinished", scriptParams, null, null));
                 }
             }
             else
             {
                 AgentLogger.Error("Connection: unable to send Finished.");
-                UnsendedMessagesCache.Add(("OnRobotFinished", scriptParams, null, null));
+                lock (UnsendedMessagesCache) UnsendedMessagesCache.Add(("OnRobotFinished", scriptParams, null, null));
             }
 
             // The task id is cleared whether the report was sent or queued, so heartbeats go back
@@ -1044,14 +1078,14 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
                     if (t.IsFaulted)
                     {
                         AgentLogger.Error("Connection: unable to send STOP (" + t.Exception.Message + ").");
-                        UnsendedMessagesCache.Add(("OnRobotStoped", "", null, null));
+                        lock (UnsendedMessagesCache) UnsendedMessagesCache.Add(("OnRobotStoped", "", null, null));
                     }
                 });
             }
             else
             {
                 AgentLogger.Error("Connection: unable to send STOP.");
-                UnsendedMessagesCache.Add(("OnRobotStoped", "", null, null));
+                lock (UnsendedMessagesCache) UnsendedMessagesCache.Add(("OnRobotStoped", "", null, null));
             }
 
             _taskId = null;
@@ -1078,20 +1112,20 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
                        if (t.IsFaulted)
                        {
                            AgentLogger.Error("Connection: unable to send Exception (" + t.Exception.Message + ").");
-                           UnsendedMessagesCache.Add(("OnRobotException", "", null, null));
+                           lock (UnsendedMessagesCache) UnsendedMessagesCache.Add(("OnRobotException", "", null, null));
                        }
                    });
                 }
                 catch (Exception ex)
                 {
                     AgentLogger.Error("Connection: unable to send EXCEPTION (" + ex.ToString() + ").");
-                    UnsendedMessagesCache.Add(("OnRobotException", "", null, null));
+                    lock (UnsendedMessagesCache) UnsendedMessagesCache.Add(("OnRobotException", "", null, null));
                 }
             }
             else
             {
                 AgentLogger.Error("Connection: unable to send EXCEPTION.");
-                UnsendedMessagesCache.Add(("OnRobotException", "", null, null));
+                lock (UnsendedMessagesCache) UnsendedMessagesCache.Add(("OnRobotException", "", null, null));
             }
 
             _taskId = null;
@@ -1163,14 +1197,14 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
                     if (t.IsFaulted)
                     {
                         AgentLogger.Error("Connection: unable to send NO_VACANT_LICENSE (" + t.Exception.Message + ").");
-                        UnsendedMessagesCache.Add(("OnRobotNoVacantLicense", "No vacant license", null, null));
+                        lock (UnsendedMessagesCache) UnsendedMessagesCache.Add(("OnRobotNoVacantLicense", "No vacant license", null, null));
                     }
                 });
             }
             else
             {
                 AgentLogger.Error("Connection: unable to send NO_VACANT_LICENSE.");
-                UnsendedMessagesCache.Add(("OnRobotNoVacantLicense", "No vacant license", null, null));
+                lock (UnsendedMessagesCache) UnsendedMessagesCache.Add(("OnRobotNoVacantLicense", "No vacant license", null, null));
             }
         }
 
@@ -1194,13 +1228,13 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
                     catch (Exception ex)
                     {
                         AgentLogger.Error("Connection: unable to send AGENT_ON_DISCONNECT_BY_USER (" + ex.ToString() + ")");
-                        UnsendedMessagesCache.Add(("OnAgentDisconnectByUser", null, null, null));
+                        lock (UnsendedMessagesCache) UnsendedMessagesCache.Add(("OnAgentDisconnectByUser", null, null, null));
                     }
                 }
                 else
                 {
                     AgentLogger.Error("Connection: unable to send AGENT_ON_DISCONNECT_BY_USER");
-                    UnsendedMessagesCache.Add(("OnAgentDisconnectByUser", null, null, null));
+                    lock (UnsendedMessagesCache) UnsendedMessagesCache.Add(("OnAgentDisconnectByUser", null, null, null));
                 }
             }
         }
@@ -1208,9 +1242,9 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
         /// <inheritdoc/>
         public async Task<bool> CheckSoftStopFlag(CancellationToken cancellationToken = default)
         {
-            // With MasterVersion null after a disconnect, the lifted comparison is false and the
-            // call goes ahead on a null connection.
-            if (MasterVersion < ApiVersions.TaskSoftStop)
+            // With MasterVersion null after a disconnect, the flag reads as not set, as it does on
+            // older Masters.
+            if (!this.IsCompatibleWith(ApiVersions.TaskSoftStop))
                 return false;
 
             return await _connection.InvokeAsync<bool>(@"CheckSoftStopFlag", cancellationToken).ConfigureAwait(false);
@@ -1625,13 +1659,13 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
             
             try
             {
-                // The catch only covers synchronous throws. A faulted task is returned as is, so
-                // callers still see remote errors.
+                // The catch only covers synchronous throws, and returns them as a faulted task, so
+                // callers see them as they see remote errors.
                 return _connection.InvokeAsync<string>(@"GetValueByKey", key, cancellationToken);
             }
-            catch
+            catch (Exception ex)
             {
-                return null;
+                return Task.FromException<string>(ex);
             }
         }
 
