@@ -60,6 +60,8 @@ public class ElementPickerTests
         "/html[1]/body[1]/table[1]/tbody[1]/tr/td[1] /html[1]/body[1]/table[1]/tbody[1]/tr/td[2]")]
     [InlineData("<div><div><span id='a'>a</span><span>b</span></div><div><span>c</span><span>d</span></div></div>",
         "/html[1]/body[1]/div[1]/div/span[1] /html[1]/body[1]/div[1]/div/span[2]")]
+    [InlineData("<div><div><div><span id='a'>a</span><span>b</span></div></div><div><div><span>c</span><span>d</span></div></div></div>",
+        "/html[1]/body[1]/div[1]/div/div[1]/span[1] /html[1]/body[1]/div[1]/div/div[1]/span[2]")]
     [InlineData("<div><dl><dt>k</dt><dd id='a'>a</dd></dl><dl><dt>l</dt><dd>b</dd></dl></div>",
         "/html[1]/body[1]/div[1]/dl/dt[1] /html[1]/body[1]/div[1]/dl/dd[1]")]
     public void TheColumnsAroundAnElementAreFoundInTablesDivsAndDescriptionLists(string body, string columns)

@@ -117,7 +117,7 @@ namespace Web.Core.Helpers {
 
             // The depth gap between container and row decides how many first-child steps the loop
             // below takes to reach the column level.
-            var levellDiff = firstXpathSettings.Nodes.Count - secondXpathSettings.Nodes.Count;
+            var levellDiff = secondXpathSettings.Nodes.Count - firstXpathSettings.Nodes.Count;
             var firstDataRow = secondDivWithChildren.ChildNodes[0];
             HtmlNode secondDataRow = null;
             // Keeps the last non-empty sibling after the first child, not the first one found.
@@ -131,8 +131,9 @@ namespace Web.Core.Helpers {
             if (secondDataRow != null) {
                 // dive into structure
                 if (levellDiff > 1) {
-                    // Starts at 2, so a gap of 2 or less takes no step; a gap of 4 takes two.
-                    for (var levelIndex = 2; levelIndex < levellDiff; levelIndex++) {
+                    // One step less than the gap leads from the container's first child down to
+                    // the row level; a gap of 3 takes two.
+                    for (var levelIndex = 1; levelIndex < levellDiff; levelIndex++) {
                         firstDataRow = firstDataRow.ChildNodes[0];
                         secondDataRow = secondDataRow.ChildNodes[0];
                     }
@@ -144,7 +145,7 @@ namespace Web.Core.Helpers {
             else {
                 // dive into structure
                 if (levellDiff > 1) {
-                    for (var levelIndex = 2; levelIndex < levellDiff; levelIndex++) {
+                    for (var levelIndex = 1; levelIndex < levellDiff; levelIndex++) {
                         firstDataRow = firstDataRow.ChildNodes[0];
                     }
                 }
