@@ -39,6 +39,15 @@ public class ChromeBrowserTests
         Assert.Equal(_web.Url, navigated.URL);
         navigated.GoForward(10000);
         navigated.RefreshPage(10000);
+        navigated.Navigate(_web.Url + "table", 10000);
+        var checks = 0;
+        Assert.Throws<OperationCanceledException>(() => navigated.ScrapeDataFromPage("//table[@id='t']", 5000, "//a[@id='more']", 1000, default, () =>
+        {
+            if (++checks == 4)
+            {
+                throw new OperationCanceledException();
+            }
+        }));
         navigated.Navigate(_web.Url, 10000);
         WebElement Find(string id) => navigated.FindElement(id, ElementSearchBy.Id, 1000, () => { });
         Find("blue").SelectOption();

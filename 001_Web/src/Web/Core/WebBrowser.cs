@@ -623,7 +623,7 @@ namespace Web.Core
                 {
                     nextbttn = FindElement(xpathToNextPage, ElementSearchBy.XPath, nextPageSearchingTimeout, CheckPauseCancel, ct);
                 }
-                catch
+                catch (TimeoutException)
                 {
                     //no more pages left
                 }
