@@ -103,9 +103,9 @@ namespace Activities.Web
                 );
             }
 
-            // The first row supplies the column names and is then removed. If the result has no
-            // rows, indexing row 0 throws.
-            if (this.FirstRowIsHeaders)
+            // The first row supplies the column names and is then removed. A result with no rows
+            // is left as it is.
+            if (this.FirstRowIsHeaders && Result.Rows.Count > 0)
             {
                 var firstRow = Result.Rows[0].ItemArray;
                 // Each name is checked against columns that have already been renamed, so repeated
@@ -123,13 +123,13 @@ namespace Activities.Web
 
 
         /// <summary>
-        /// Returns a column name that is not yet in the collection. A null cell becomes "Column". A
+        /// Returns a column name that is not yet in the collection. An empty cell becomes "Column". A
         /// taken name gets the first free suffix counting up from 1, so "Name" becomes "Name1",
         /// then "Name2".
         /// </summary>
         private string CreateColumnName(DataColumnCollection columns, object dataTableValue)
         {
-            var columnName = dataTableValue?.ToString() ?? "Column";
+            var columnName = string.IsNullOrEmpty(dataTableValue?.ToString()) ? "Column" : dataTableValue.ToString();
             if (!columns.Contains(columnName))
             {
                 return columnName;

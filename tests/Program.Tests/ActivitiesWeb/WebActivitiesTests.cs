@@ -40,6 +40,7 @@ public class WebActivitiesTests
             <title>Rows 2</title>
             <table id="t"><tr><td>Name</td><td>Name</td><td>Age</td></tr><tr><td>Cid</td><td>C</td><td>50</td></tr><tr><td>Dan</td><td>D</td><td>60</td></tr></table>
             """;
+        WebHostFixture.Pages["/corner"] = "<title>Corner</title><table id=\"t\"><tr><td></td><td>Q1</td></tr><tr><td>North</td><td>10</td></tr></table>";
     }
 
     private static object Find(string activity, int option, string searchBy, string searchString, object? more = null) =>
@@ -141,12 +142,15 @@ public class WebActivitiesTests
         var limited = await RunOnPageAsync("rows1", "Rows", new[] { scrape("//table[@id='t']", 2) }, table);
         var limitedRows = ((DataTable)Value("table")!).Rows.Count;
         var notTable = await RunOnPageAsync("rows1", "Rows", new[] { scrape("//a[@id='next']", 0) }, table);
+        var corner = await RunOnPageAsync("corner", "Corner", new[] { scrape("//table[@id='t']", 0) }, table);
 
         Assert.Equal(0, all.ExitCode);
         Assert.Equal(new[] { "Name", "Name1", "Age" }, columns);
         Assert.Equal(new[] { "Ann,A,30", "Bob,B,40", "Name,Name,Age", "Cid,C,50", "Dan,D,60" }, rows);
         Assert.Equal((0, 1), (limited.ExitCode, limitedRows));
         Assert.Equal(6, notTable.ExitCode);
+        Assert.Equal(0, corner.ExitCode);
+        Assert.Equal(new[] { "Column", "Q1" }, ((DataTable)Value("table")!).Columns.Cast<DataColumn>().Select(column => column.ColumnName));
     }
 
     [Fact]
