@@ -61,6 +61,12 @@ namespace Activities.Web.Core.CoreBrowsers
             // tab id.
             getTabIdTask["message"].TryGetInt32(out var tabId);
 
+            // A negative tab id means no tab has the title.
+            if (tabId < 0)
+            {
+                throw new InvalidOperationException($"No tab has the title '{tabHeader}'.");
+            }
+
             if (typeof(T) == typeof(ChromeCoreBrowser))
             {
                 return (T)(object)await CoreBrowserBuilder.Instance

@@ -91,6 +91,7 @@ public class BrowserTests
         Assert.Equal(_web.Url, partial.URL);
         Assert.Equal("Index", active.FindElement("//title", ElementSearchBy.XPath, 1000, () => { }).GetText());
         await Assert.ThrowsAsync<AttachToTabUrlException>(() => ChromeCoreBrowser.AttachByTabUrlAsync<ChromeCoreBrowser>("127.0.0.1/none", true, TimeSpan.FromSeconds(10)));
+        Assert.Equal("No tab has the title 'Nowhere'.", (await Assert.ThrowsAsync<InvalidOperationException>(() => _web.TabAsync("Nowhere"))).Message);
     }
 
     [Fact]
