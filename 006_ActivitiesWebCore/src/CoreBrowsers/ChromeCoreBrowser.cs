@@ -192,9 +192,11 @@ namespace Activities.Web.Core.CoreBrowsers
             // the second answer is used.
             if (IsAttachedActiveTab)
             {
+                responseJson.Dispose();
                 responseJson = await GetAllFrameInfoAsync(defaultTimeoutToken, function, ct);
             }
 
+            using var responseDocument = responseJson;
             var jsonElement = responseJson.RootElement.GetProperty("message");
             // A non-array message is a status: "-1" or "complete" means nothing was found and
             // yields an empty list; any other text is treated as an error from the host.
@@ -252,6 +254,7 @@ namespace Activities.Web.Core.CoreBrowsers
                 await Task.Delay(FindElementsDelay, cancellationToken);
                 getElementAllFramesFunctionJson = await webHostMessageService
                     .SendMessageAndWaitSourceAsync(function.ToJsonString(), WebHostInstanceId, defaultTimeoutToken.Token);
+                responseJson.Dispose();
                 responseJson = JsonDocument.Parse(getElementAllFramesFunctionJson);
             }
 
@@ -259,6 +262,7 @@ namespace Activities.Web.Core.CoreBrowsers
             // result.
             if (cancellationToken.IsCancellationRequested && getElementAllFramesFunctionJson.Equals("{}"))
             {
+                responseJson.Dispose();
                 throw new TimeoutException();
             }
 
