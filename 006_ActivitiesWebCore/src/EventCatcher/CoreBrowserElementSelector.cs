@@ -100,8 +100,12 @@ namespace Activities.Web.Core.EventCatcher
                 return;
             }
 
-            // The token source is disposed without being cancelled, so Stop should come before
-            // Dispose for the loop to end.
+            // Cancelling ends the polling loop as Stop does, also when Stop was not called; a
+            // source that Stop or a failed Start already cancelled is left as it is.
+            if (_clientCancellationTokenSource?.IsCancellationRequested == false)
+            {
+                _clientCancellationTokenSource.Cancel();
+            }
             _clientCancellationTokenSource?.Dispose();
 
             _channel?.Writer.TryComplete();
@@ -173,6 +177,8 @@ namespace Activities.Web.Core.EventCatcher
 
                         await writer.WriteAsync(args, cancellationToken);
                     }
+
+                    document.Dispose();
                     // delay 250 ms
                     await Task.Delay(250, cancellationToken);
                 }

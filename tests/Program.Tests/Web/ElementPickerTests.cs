@@ -1,8 +1,14 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Activities.Web.Core.EventCatcher;
+using BR.Extensions;
+using CodeContractor.JsonServices;
+using EvvivioRpa.Helpers.Pipes.Services;
+using Splat;
 using Web.Core;
 using Web.Core.Helpers;
 using Web.Core.VisualProvider;
@@ -69,6 +75,45 @@ public class ElementPickerTests
         var data = new WebElementData { FullHTML = "<html><body>" + body + "</body></html>", RelativeXPath = "//*[@id='a']", XPath = "//*[@id='a']" };
 
         Assert.Equal(columns, string.Join(" ", WebElementXPathSettingsBuilder.GetXPathSettingsStructElement(data)));
+    }
+
+    [Fact]
+    public async Task APickerDisposedWithoutStopEndsItsPolling()
+    {
+        var recording = new Recording(Locator.Current.GetRequiredService<IWebHostMessageService>());
+        Locator.CurrentMutable.RegisterConstant<IWebHostMessageService>(recording);
+        var selector = new CoreBrowserElementSelector();
+        Locator.CurrentMutable.UnregisterCurrent(typeof(IWebHostMessageService));
+        selector.Start(false, BrowserType.Chrome);
+        await Task.Delay(1000);
+        selector.Dispose();
+        await Task.Delay(1000);
+        var sent = recording.Sent.Count;
+        await Task.Delay(1000);
+
+        Assert.Equal(sent, recording.Sent.Count);
+        Assert.Contains("stopEventCatcher", recording.Sent.Last());
+    }
+
+    private sealed class Recording(IWebHostMessageService service) : IWebHostMessageService
+    {
+        public ConcurrentQueue<string> Sent { get; } = new();
+
+        public string GetInstanceId() => service.GetInstanceId();
+
+        public void ManualReset() => service.ManualReset();
+
+        public Task<JsonObject> SendMessageAndWaitAsync(string message, CancellationToken cancellationToken)
+        {
+            Sent.Enqueue(message);
+            return service.SendMessageAndWaitAsync(message, cancellationToken);
+        }
+
+        public Task<string> SendMessageAndWaitSourceAsync(string message, CancellationToken cancellationToken)
+        {
+            Sent.Enqueue(message);
+            return service.SendMessageAndWaitSourceAsync(message, cancellationToken);
+        }
     }
 
     private static async Task<CatchEventArgs> NextAsync(CoreBrowserElementSelector selector, EventType type)
