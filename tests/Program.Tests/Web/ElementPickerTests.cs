@@ -1,8 +1,14 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Activities.Web.Core.EventCatcher;
+using BR.Extensions;
+using CodeContractor.JsonServices;
+using EvvivioRpa.Helpers.Pipes.Services;
+using Splat;
 using Web.Core;
 using Web.Core.Helpers;
 using Web.Core.VisualProvider;
@@ -60,6 +66,8 @@ public class ElementPickerTests
         "/html[1]/body[1]/table[1]/tbody[1]/tr/td[1] /html[1]/body[1]/table[1]/tbody[1]/tr/td[2]")]
     [InlineData("<div><div><span id='a'>a</span><span>b</span></div><div><span>c</span><span>d</span></div></div>",
         "/html[1]/body[1]/div[1]/div/span[1] /html[1]/body[1]/div[1]/div/span[2]")]
+    [InlineData("<div><div><div><span id='a'>a</span><span>b</span></div></div><div><div><span>c</span><span>d</span></div></div></div>",
+        "/html[1]/body[1]/div[1]/div/div[1]/span[1] /html[1]/body[1]/div[1]/div/div[1]/span[2]")]
     [InlineData("<div><dl><dt>k</dt><dd id='a'>a</dd></dl><dl><dt>l</dt><dd>b</dd></dl></div>",
         "/html[1]/body[1]/div[1]/dl/dt[1] /html[1]/body[1]/div[1]/dl/dd[1]")]
     public void TheColumnsAroundAnElementAreFoundInTablesDivsAndDescriptionLists(string body, string columns)
@@ -67,6 +75,45 @@ public class ElementPickerTests
         var data = new WebElementData { FullHTML = "<html><body>" + body + "</body></html>", RelativeXPath = "//*[@id='a']", XPath = "//*[@id='a']" };
 
         Assert.Equal(columns, string.Join(" ", WebElementXPathSettingsBuilder.GetXPathSettingsStructElement(data)));
+    }
+
+    [Fact]
+    public async Task APickerDisposedWithoutStopEndsItsPolling()
+    {
+        var recording = new Recording(Locator.Current.GetRequiredService<IWebHostMessageService>());
+        Locator.CurrentMutable.RegisterConstant<IWebHostMessageService>(recording);
+        var selector = new CoreBrowserElementSelector();
+        Locator.CurrentMutable.UnregisterCurrent(typeof(IWebHostMessageService));
+        selector.Start(false, BrowserType.Chrome);
+        await Task.Delay(1000);
+        selector.Dispose();
+        await Task.Delay(1000);
+        var sent = recording.Sent.Count;
+        await Task.Delay(1000);
+
+        Assert.Equal(sent, recording.Sent.Count);
+        Assert.Contains("stopEventCatcher", recording.Sent.Last());
+    }
+
+    private sealed class Recording(IWebHostMessageService service) : IWebHostMessageService
+    {
+        public ConcurrentQueue<string> Sent { get; } = new();
+
+        public string GetInstanceId() => service.GetInstanceId();
+
+        public void ManualReset() => service.ManualReset();
+
+        public Task<JsonObject> SendMessageAndWaitAsync(string message, CancellationToken cancellationToken)
+        {
+            Sent.Enqueue(message);
+            return service.SendMessageAndWaitAsync(message, cancellationToken);
+        }
+
+        public Task<string> SendMessageAndWaitSourceAsync(string message, CancellationToken cancellationToken)
+        {
+            Sent.Enqueue(message);
+            return service.SendMessageAndWaitSourceAsync(message, cancellationToken);
+        }
     }
 
     private static async Task<CatchEventArgs> NextAsync(CoreBrowserElementSelector selector, EventType type)
