@@ -12,7 +12,7 @@ internal static class LogHelper
     /// Sends every log level from every logger to both the console and the given file. The file
     /// name may hold NLog layout tokens such as ${shortdate}, which NLog expands when it writes.
     /// </summary>
-    internal static void ConfigurateLog(string filePath)
+    internal static void ConfigureLog(string filePath)
     {
         LoggingConfiguration config = new();
         var consoleTarget = new ConsoleTarget("Console")

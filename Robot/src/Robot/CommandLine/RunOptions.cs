@@ -56,7 +56,7 @@ internal sealed class RunOptions
 					Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
 					"PIX", "PIX Robot", logFileName)
 			: Path.Combine(LogFolderPath, logFileName);
-		LogHelper.ConfigurateLog(logFilePath);
+		LogHelper.ConfigureLog(logFilePath);
 		_logger = LogManager.GetLogger("RobotLogger");
 		// The platform has to be prepared before the script file is read.
 		ExecutionManagerHelper.PreparePlatformCore();
