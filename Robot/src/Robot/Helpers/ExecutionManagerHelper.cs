@@ -11,7 +11,6 @@ using BR.Logic;
 using CodeContractor.FeatureManagement;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using PIX.FeatureFlags;
 using PIX.FeatureFlags.Extensions;
 using Robot.SerializationTypes;
 
@@ -29,7 +28,7 @@ internal static class ExecutionManagerHelper
 
 		// Loading activities again with true happens only when the feature flag is on, and it runs
 		// after the loader has been allowed to resolve from this assembly's directory.
-		if (((IFeatureManager<Features>)RpaFeatureManager.Default).IsEnabled(Features.UseTypesFromProjectReferences))
+		if (RpaFeatureManager.Default.IsEnabled(Features.UseTypesFromProjectReferences))
 		{
 			ActivityManager.Reload(true);
 		}
