@@ -46,45 +46,43 @@ internal static class ExecutionManagerHelper
 		if (!parameters.Any())
 			return;
 
-		var schemas = script.Params;
-
-		foreach (var s in schemas)
+		foreach (var param in script.Params)
 		{
-			foreach (var p in parameters)
+			foreach (var value in parameters)
 			{
-				if (p.Path == s.Name)
+				if (value.Path == param.Name)
 				{
-					if (s.Type == typeof(System.Collections.Generic.List<object>))
+					if (param.Type == typeof(System.Collections.Generic.List<object>))
 					{
 						// List values are read as the property's array items. For List of int,
 						// every item must parse as an int, or int.Parse throws.
-						s.Value = p.Values().ToArray().Values().Select(c => (object)c).ToList();
+						param.Value = value.Values().ToArray().Values().Select(c => (object)c).ToList();
 						break;
 					}
-					if (s.Type == typeof(System.Collections.Generic.List<int>))
+					if (param.Type == typeof(System.Collections.Generic.List<int>))
 					{
-						s.Value = p.Values().ToArray().Values().Select(c => int.Parse(c.ToString())).ToList();
+						param.Value = value.Values().ToArray().Values().Select(c => int.Parse(c.ToString())).ToList();
 						break;
 					}
-					if (s.Type == typeof(System.Collections.Generic.List<string>))
+					if (param.Type == typeof(System.Collections.Generic.List<string>))
 					{
-						s.Value = p.Values().ToArray().Values().Select(c => c.ToString()).ToList();
+						param.Value = value.Values().ToArray().Values().Select(c => c.ToString()).ToList();
 						break;
 					}
-					else if (s.Type == typeof(int))
+					else if (param.Type == typeof(int))
 					{
-						s.Value = p.Value<int>(); break;
+						param.Value = value.Value<int>(); break;
 					}
-					else if (s.Type == typeof(string))
+					else if (param.Type == typeof(string))
 					{
-						s.Value = p.Value<string>(); break;
+						param.Value = value.Value<string>(); break;
 					}
-					else if (s.Type == typeof(bool))
+					else if (param.Type == typeof(bool))
 					{
-						s.Value = p.Value<bool>(); break;
+						param.Value = value.Value<bool>(); break;
 					}
 					// Any other parameter type gets the raw JSON text of the value.
-					s.Value = p.ToString(); break;
+					param.Value = value.ToString(); break;
 				}
 			}
 		}
