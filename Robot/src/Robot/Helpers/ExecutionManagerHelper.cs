@@ -95,9 +95,8 @@ internal static class ExecutionManagerHelper
 	internal static string CreateSentParameters(Context? managerContext)
 	{
 
-		FinishedScriptParameters ret = new FinishedScriptParameters();
-		var list = (from p in managerContext where p.Level == 0 select new ComplexTaskParameters() { Name = p?.Name, Value = p?.Value?.ToString() ?? "null", DataType = p?.Type?.ToString() ?? "object" }).ToList();
-		ret.ScriptParameters = list;
-		return JsonConvert.SerializeObject(ret);
+		FinishedScriptParameters parameters = new FinishedScriptParameters();
+		parameters.ScriptParameters = (from p in managerContext where p.Level == 0 select new ComplexTaskParameters() { Name = p?.Name, Value = p?.Value?.ToString() ?? "null", DataType = p?.Type?.ToString() ?? "object" }).ToList();
+		return JsonConvert.SerializeObject(parameters);
 	}
 }
