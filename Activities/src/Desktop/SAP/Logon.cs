@@ -116,7 +116,7 @@ public class Logon : BR.Core.Activity
                 StartSapGui(password);
                 break;
             default:
-                StartSapGuiWithOutAutorization();
+                StartSapGuiWithoutAuthorization();
                 break;
         }
     }
@@ -125,27 +125,27 @@ public class Logon : BR.Core.Activity
     {
         Process.Start(PathToLogon);
 
-        var keyanPush = new KeyboardSendHotkey
+        var pressEnter = new KeyboardSendHotkey
         {
             Key = EmulatedKeyCode.ENTER
         };
 
         // Blocks on the async search; it returns null once its 30 second window passes without a
         // match.
-        var sapWindow = FindUiElementBySidAsync().Result;
+        var systemEntry = FindUiElementBySidAsync().Result;
 
-        if (sapWindow == null)
+        if (systemEntry == null)
             throw new InvalidOperationException(Resources.SapLogon_SapWindow_NotFound);
 
         // Clicks inside the client area at 50,50 to select the saved system entry matching SID.
-        sapWindow.Click(MouseClickType.LeftClick, true, 50, 50, CoordinateType.ClientCoordinates);
+        systemEntry.Click(MouseClickType.LeftClick, true, 50, 50, CoordinateType.ClientCoordinates);
 
-        var wfe = new WaitForElement
+        var waitForClientField = new WaitForElement
         {
             XPath = "/SapGuiElement[@Id = '/app/con[0]/ses[0]/wnd[0]/usr/txtRSYST-MANDT']"
         };
         var enter = new EnterTextElement();
-        wfe.Execute(0);
+        waitForClientField.Execute(0);
         // The client field is waited for first because it is the first field of the logon screen;
         // the other fields are assumed ready once it shows.
         RunTypeTo(enter, "/SapGuiElement[@Id = '/app/con[0]/ses[0]/wnd[0]/usr/txtRSYST-MANDT']", Client);
@@ -155,20 +155,20 @@ public class Logon : BR.Core.Activity
 
         // Short pause after typing, before ENTER is sent to submit the logon screen.
         Task.Delay(300, CancellationToken).Wait(CancellationToken);
-        keyanPush.Execute(null);
+        pressEnter.Execute(null);
         WaitLogin();
     }
 
-    private void StartSapGuiWithOutAutorization()
+    private void StartSapGuiWithoutAuthorization()
     {
         Process.Start(PathToLogon);
 
-        var clickLoggedItem = FindUiElementBySidAsync().Result;
+        var systemEntry = FindUiElementBySidAsync().Result;
 
-        if (clickLoggedItem == null)
+        if (systemEntry == null)
             throw new InvalidOperationException(Resources.SapLogon_SapWindow_NotFound);
 
-        clickLoggedItem.Click(MouseClickType.LeftClick, true, 50, 50, CoordinateType.ClientCoordinates);
+        systemEntry.Click(MouseClickType.LeftClick, true, 50, 50, CoordinateType.ClientCoordinates);
 
         WaitLogin();
     }
@@ -190,7 +190,7 @@ public class Logon : BR.Core.Activity
         // Taken once so every search task shares the same deadline.
         var endTime = EndTime;
         var tasks = new List<Task<DesktopUIElementUIA3>>();
-        foreach (var xpathToProj in paths)
+        foreach (var path in paths)
         {
             var task = Task.Run(async () =>
             {
@@ -202,7 +202,7 @@ public class Logon : BR.Core.Activity
                     {
                         // Lookup errors are swallowed and treated as not found, so a search keeps
                         // polling until the deadline.
-                        uiElement = await desktopProvider.GetElementByXPathAsync(xpathToProj, CancellationToken)
+                        uiElement = await desktopProvider.GetElementByXPathAsync(path, CancellationToken)
                             .ConfigureAwait(false);
                     }
                     catch
@@ -263,29 +263,29 @@ public class Logon : BR.Core.Activity
     {
         //Waiting while activity <ElementExists or ElementExist/> become true or timeout will be reached
         //1. Sap administer layout
-        var doesElementToProjectExist = new ElementExists { XPath = XpathToSbar };
+        var doesStatusBarExist = new ElementExists { XPath = XpathToSbar };
         //2. MessageBox `Your version is obsolete!`
         var doesElementInfoExist = new ElementExists { XPath = XpathInfo };
         //3. MessageBox `Logon Error System ID`
         var doesErrorSIDExist = new ElementExist { XPath = XpathErrorSID };
-        var doesSytemMessageExist = new ElementExist { XPath = XpathSystemMessage };
-        var doesSytemMessageExistWithSapWindow = new ElementExist { XPath = XpathSystemMessageWithSapWindow };
-        var expressions = new BR.Core.Activity[] { doesElementToProjectExist, doesElementInfoExist, doesErrorSIDExist, doesSytemMessageExist, doesSytemMessageExistWithSapWindow };
+        var doesSystemMessageExist = new ElementExist { XPath = XpathSystemMessage };
+        var doesSystemMessageExistWithSapWindow = new ElementExist { XPath = XpathSystemMessageWithSapWindow };
+        var checks = new BR.Core.Activity[] { doesStatusBarExist, doesElementInfoExist, doesErrorSIDExist, doesSystemMessageExist, doesSystemMessageExistWithSapWindow };
 
         // Waits for at least 20 seconds; since EndTime is 30 seconds ahead, the 30 second deadline
         // is normally used.
-        var now = DateTime.UtcNow.AddSeconds(20);
-        var endTime = EndTime < now ? now : EndTime;
+        var earliestEndTime = DateTime.UtcNow.AddSeconds(20);
+        var endTime = EndTime < earliestEndTime ? earliestEndTime : EndTime;
 
         do
         {
-            foreach (var e in expressions)
+            foreach (var check in checks)
             {
-                if (TryExecuteActivity(e))
+                if (TryExecuteActivity(check))
                 {
-                    if (e is ElementExists or ElementExist)
+                    if (check is ElementExists or ElementExist)
                     {
-                        if (e == doesElementToProjectExist)
+                        if (check == doesStatusBarExist)
                         {
                             var message = "";
                             var messageType = "";
@@ -309,7 +309,7 @@ public class Logon : BR.Core.Activity
                             throw new InvalidOperationException(getMessageStatusBar.MessageText);
                         }
 
-                        if (e == doesErrorSIDExist)
+                        if (check == doesErrorSIDExist)
                         {
                             // The error text is read again from the element's name and raised; if
                             // the element is gone by then, the step returns as if the logon had
