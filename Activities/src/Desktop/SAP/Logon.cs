@@ -105,7 +105,7 @@ public class Logon : BR.Core.Activity
         {
             throw optionID == 0
                 ? new FileNotFoundException(nameof(PathToSapshcut))
-                : (Exception)new FileNotFoundException(nameof(PathToLogon));
+                : new FileNotFoundException(nameof(PathToLogon));
         }
         switch (optionID)
         {
@@ -287,14 +287,12 @@ public class Logon : BR.Core.Activity
                     {
                         if (check == doesStatusBarExist)
                         {
-                            var message = "";
-                            var messageType = "";
                             //throw error if exists
                             var getMessageStatusBar = new GetStatusBarInfo
                             {
                                 XPath = XpathToSbar,
-                                MessageType = messageType,
-                                MessageText = message
+                                MessageType = "",
+                                MessageText = ""
                             };
 
                             getMessageStatusBar.Execute(0);
@@ -314,8 +312,7 @@ public class Logon : BR.Core.Activity
                             // The error text is read again from the element's name and raised; if
                             // the element is gone by then, the step returns as if the logon had
                             // worked.
-                            UIElement element = null;
-                            var targets = new FindDesktopElements { XPath = XpathErrorSID, Element = element };
+                            var targets = new FindDesktopElements { XPath = XpathErrorSID, Element = null };
                             targets.Execute(0);
                             if (targets.Element != null)
                             {
