@@ -25,8 +25,8 @@ namespace Activities.Desktop.SAP
         public override void Execute(int? optionID)
         {
             // Unlike the other activities, the provider is built without a search timeout.
-            var prov = new Core.Sap.SapGuiProvider();
-            prov.StartTransaction(Transaction);
+            var provider = new Core.Sap.SapGuiProvider();
+            provider.StartTransaction(Transaction);
         }
     }
 }
