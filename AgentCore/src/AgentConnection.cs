@@ -70,7 +70,7 @@ namespace Agent.Core
         private const int RetriesDelay = 6000;
         private const int MaxLogMessageCache = 50;
 
-        private static List<(string methodName, string arg1, string arg2, string arg3)> UnsendedMessagesCache {get;} = new List<(string, string, string, string)>();
+        private static List<(string methodName, string arg1, string arg2, string arg3)> UnsentMessagesCache {get;} = new List<(string, string, string, string)>();
 
         internal string ConnectionAddress { get; private set; }
 
@@ -78,9 +78,9 @@ namespace Agent.Core
 
         internal string ConnectionUserID { get; private set; }
 
-        private string _tokenConnectionAdress => ConstructMethodPath(@"/token");
+        private string _tokenConnectionAddress => ConstructMethodPath(@"/token");
 
-        private string _hubConnectionAdress => ConstructMethodPath(@"/agentHub");
+        private string _hubConnectionAddress => ConstructMethodPath(@"/agentHub");
 
         private string _projectHubConnectionAddress => ConstructMethodPath(@"/projectHub");
 
@@ -228,7 +228,7 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
 
                 // Reports that failed while offline, such as finished, stopped or exception, are
                 // replayed only after the status is Connected again.
-                await SendUnsendedMessages();
+                await SendUnsentMessages();
             };
 
             AgentLogger.Trace("Connection: Sending agent info to Master");
@@ -253,7 +253,7 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
 
             // The cache is drained on first connect as well as on reconnect. The list is static,
             // so entries queued by an earlier AgentConnection instance are also sent here.
-            await SendUnsendedMessages();
+            await SendUnsentMessages();
 
             return true;
         }
@@ -265,28 +265,28 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
                         { @"OS", MachineInfo.GetOS() },
                         { @"Computer name", MachineInfo.GetMachineName() },
                         { @"Using local license", MachineInfo.GetLocalLicense().ToString() },
-                        { @"Mac address", MachineInfo.GetMacAdress() },
+                        { @"Mac address", MachineInfo.GetMacAddress() },
                         { @"Date time", MachineInfo.GetDateTime().ToString() }
                     };
         }
 
-        private async Task SendUnsendedMessages()
+        private async Task SendUnsentMessages()
         {
-            if (UnsendedMessagesCache.Count > 0)
+            if (UnsentMessagesCache.Count > 0)
             {
-                AgentLogger.Info("Connection: Start resent cache. Count: " + UnsendedMessagesCache.Count.ToString());
+                AgentLogger.Info("Connection: Start resent cache. Count: " + UnsentMessagesCache.Count.ToString());
 
                 // Entries are copied to an array because the loop removes from
-                // UnsendedMessagesCache. Removing from a list while enumerating it would throw.
+                // UnsentMessagesCache. Removing from a list while enumerating it would throw.
                 // The list is locked for each change and the copy, since failed reports are added
                 // from pool threads.
                 (string methodName, string arg1, string arg2, string arg3)[] oldCach;
 
-                lock (UnsendedMessagesCache)
+                lock (UnsentMessagesCache)
                 {
-                    oldCach = new (string methodName, string arg1, string arg2, string arg3)[UnsendedMessagesCache.Count];
+                    oldCach = new (string methodName, string arg1, string arg2, string arg3)[UnsentMessagesCache.Count];
 
-                    UnsendedMessagesCache.CopyTo(oldCach);
+                    UnsentMessagesCache.CopyTo(oldCach);
                 }
 
                 foreach (var unsendedMessage in oldCach)
@@ -323,7 +323,7 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
 
                         // Each entry is removed only after its invoke succeeds. Entries left after
                         // a failure stay queued for the next drain, still in their original order.
-                        lock (UnsendedMessagesCache) UnsendedMessagesCache.Remove(unsendedMessage);
+                        lock (UnsentMessagesCache) UnsentMessagesCache.Remove(unsendedMessage);
                     }
                     catch (Exception)
                     {
@@ -356,7 +356,7 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
             }
 
             _connection = new HubConnectionBuilder()
-               .WithUrl(_hubConnectionAdress, options =>
+               .WithUrl(_hubConnectionAddress, options =>
                {
                    if (isWebSocket)
                    {
@@ -526,7 +526,7 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
                 client.DefaultRequestHeaders.Add(@"Authorization", $@"Bearer {_token}");
             }
 
-            using var response = await client.PostAsync(_tokenConnectionAdress, content, cancellationToken);
+            using var response = await client.PostAsync(_tokenConnectionAddress, content, cancellationToken);
 
             if (response.StatusCode == HttpStatusCode.OK)
             {
@@ -1036,20 +1036,20 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
                         if (t.IsFaulted)
                         {
                             AgentLogger.Error("Connection: unable to send Finished (" + t.Exception.Message + ").");
-                            lock (UnsendedMessagesCache) UnsendedMessagesCache.Add(("OnRobotFinished", scriptParams, null, null));
+                            lock (UnsentMessagesCache) UnsentMessagesCache.Add(("OnRobotFinished", scriptParams, null, null));
                         }
                     });
                 }
                 catch (Exception ex)
                 {
                     AgentLogger.Error("Connection: unable to send ROBOT_FINISH (" + ex.ToString() + ")");
-                    lock (UnsendedMessagesCache) UnsendedMessagesCache.Add(("OnRobotFinished", scriptParams, null, null));
+                    lock (UnsentMessagesCache) UnsentMessagesCache.Add(("OnRobotFinished", scriptParams, null, null));
                 }
             }
             else
             {
                 AgentLogger.Error("Connection: unable to send Finished.");
-                lock (UnsendedMessagesCache) UnsendedMessagesCache.Add(("OnRobotFinished", scriptParams, null, null));
+                lock (UnsentMessagesCache) UnsentMessagesCache.Add(("OnRobotFinished", scriptParams, null, null));
             }
 
             // The task id is cleared whether the report was sent or queued, so heartbeats go back
@@ -1078,14 +1078,14 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
                     if (t.IsFaulted)
                     {
                         AgentLogger.Error("Connection: unable to send STOP (" + t.Exception.Message + ").");
-                        lock (UnsendedMessagesCache) UnsendedMessagesCache.Add(("OnRobotStoped", "", null, null));
+                        lock (UnsentMessagesCache) UnsentMessagesCache.Add(("OnRobotStoped", "", null, null));
                     }
                 });
             }
             else
             {
                 AgentLogger.Error("Connection: unable to send STOP.");
-                lock (UnsendedMessagesCache) UnsendedMessagesCache.Add(("OnRobotStoped", "", null, null));
+                lock (UnsentMessagesCache) UnsentMessagesCache.Add(("OnRobotStoped", "", null, null));
             }
 
             _taskId = null;
@@ -1112,20 +1112,20 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
                        if (t.IsFaulted)
                        {
                            AgentLogger.Error("Connection: unable to send Exception (" + t.Exception.Message + ").");
-                           lock (UnsendedMessagesCache) UnsendedMessagesCache.Add(("OnRobotException", "", null, null));
+                           lock (UnsentMessagesCache) UnsentMessagesCache.Add(("OnRobotException", "", null, null));
                        }
                    });
                 }
                 catch (Exception ex)
                 {
                     AgentLogger.Error("Connection: unable to send EXCEPTION (" + ex.ToString() + ").");
-                    lock (UnsendedMessagesCache) UnsendedMessagesCache.Add(("OnRobotException", "", null, null));
+                    lock (UnsentMessagesCache) UnsentMessagesCache.Add(("OnRobotException", "", null, null));
                 }
             }
             else
             {
                 AgentLogger.Error("Connection: unable to send EXCEPTION.");
-                lock (UnsendedMessagesCache) UnsendedMessagesCache.Add(("OnRobotException", "", null, null));
+                lock (UnsentMessagesCache) UnsentMessagesCache.Add(("OnRobotException", "", null, null));
             }
 
             _taskId = null;
@@ -1197,14 +1197,14 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
                     if (t.IsFaulted)
                     {
                         AgentLogger.Error("Connection: unable to send NO_VACANT_LICENSE (" + t.Exception.Message + ").");
-                        lock (UnsendedMessagesCache) UnsendedMessagesCache.Add(("OnRobotNoVacantLicense", "No vacant license", null, null));
+                        lock (UnsentMessagesCache) UnsentMessagesCache.Add(("OnRobotNoVacantLicense", "No vacant license", null, null));
                     }
                 });
             }
             else
             {
                 AgentLogger.Error("Connection: unable to send NO_VACANT_LICENSE.");
-                lock (UnsendedMessagesCache) UnsendedMessagesCache.Add(("OnRobotNoVacantLicense", "No vacant license", null, null));
+                lock (UnsentMessagesCache) UnsentMessagesCache.Add(("OnRobotNoVacantLicense", "No vacant license", null, null));
             }
         }
 
@@ -1228,13 +1228,13 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
                     catch (Exception ex)
                     {
                         AgentLogger.Error("Connection: unable to send AGENT_ON_DISCONNECT_BY_USER (" + ex.ToString() + ")");
-                        lock (UnsendedMessagesCache) UnsendedMessagesCache.Add(("OnAgentDisconnectByUser", null, null, null));
+                        lock (UnsentMessagesCache) UnsentMessagesCache.Add(("OnAgentDisconnectByUser", null, null, null));
                     }
                 }
                 else
                 {
                     AgentLogger.Error("Connection: unable to send AGENT_ON_DISCONNECT_BY_USER");
-                    lock (UnsendedMessagesCache) UnsendedMessagesCache.Add(("OnAgentDisconnectByUser", null, null, null));
+                    lock (UnsentMessagesCache) UnsentMessagesCache.Add(("OnAgentDisconnectByUser", null, null, null));
                 }
             }
         }

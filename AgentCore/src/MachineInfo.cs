@@ -29,7 +29,7 @@ namespace Agent.Core
                 OS = GetOS(),
                 MachineName = GetMachineName(),
                 LocalLicense = GetLocalLicense(),
-                MacAddress = GetMacAdress(),
+                MacAddress = GetMacAddress(),
                 DateTime = GetDateTime(),
                 ProcessorCount = Environment.ProcessorCount
             };
@@ -44,7 +44,7 @@ namespace Agent.Core
         /// </summary>
         public static bool GetLocalLicense() => false;
 
-        public static string GetMacAdress()
+        public static string GetMacAddress()
         {
             return NetworkInterface.GetAllNetworkInterfaces()
                 .Where(network => network.NetworkInterfaceType != NetworkInterfaceType.Loopback)
