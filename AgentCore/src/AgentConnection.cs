@@ -280,50 +280,50 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
                 // UnsentMessagesCache. Removing from a list while enumerating it would throw.
                 // The list is locked for each change and the copy, since failed reports are added
                 // from pool threads.
-                (string methodName, string arg1, string arg2, string arg3)[] oldCach;
+                (string methodName, string arg1, string arg2, string arg3)[] cachedMessages;
 
                 lock (UnsentMessagesCache)
                 {
-                    oldCach = new (string methodName, string arg1, string arg2, string arg3)[UnsentMessagesCache.Count];
+                    cachedMessages = new (string methodName, string arg1, string arg2, string arg3)[UnsentMessagesCache.Count];
 
-                    UnsentMessagesCache.CopyTo(oldCach);
+                    UnsentMessagesCache.CopyTo(cachedMessages);
                 }
 
-                foreach (var unsendedMessage in oldCach)
+                foreach (var unsentMessage in cachedMessages)
                 {
                     try
                     {
                         // Null marks the end of the arguments, so the first null argument decides
                         // the arity. An empty string counts as a real argument; OnRobotStoped("")
                         // is sent with one argument.
-                        if (unsendedMessage.arg1 is null)
+                        if (unsentMessage.arg1 is null)
                         {
-                            await _connection.InvokeAsync(unsendedMessage.methodName);
+                            await _connection.InvokeAsync(unsentMessage.methodName);
                         }
-                        else if (unsendedMessage.arg2 is null)
+                        else if (unsentMessage.arg2 is null)
                         {
-                            await _connection.InvokeAsync(unsendedMessage.methodName,
-                                unsendedMessage.arg1);
+                            await _connection.InvokeAsync(unsentMessage.methodName,
+                                unsentMessage.arg1);
                         }
-                        else if (unsendedMessage.arg3 is null)
+                        else if (unsentMessage.arg3 is null)
                         {
-                            await _connection.InvokeAsync(unsendedMessage.methodName,
-                                unsendedMessage.arg1,
-                                unsendedMessage.arg2);
+                            await _connection.InvokeAsync(unsentMessage.methodName,
+                                unsentMessage.arg1,
+                                unsentMessage.arg2);
                         }
                         else
                         {
-                            await _connection.InvokeAsync(unsendedMessage.methodName,
-                                unsendedMessage.arg1,
-                                unsendedMessage.arg2,
-                                unsendedMessage.arg3);
+                            await _connection.InvokeAsync(unsentMessage.methodName,
+                                unsentMessage.arg1,
+                                unsentMessage.arg2,
+                                unsentMessage.arg3);
                         }
 
-                        AgentLogger.Info(unsendedMessage.methodName + " message sended after connection");
+                        AgentLogger.Info(unsentMessage.methodName + " message sended after connection");
 
                         // Each entry is removed only after its invoke succeeds. Entries left after
                         // a failure stay queued for the next drain, still in their original order.
-                        lock (UnsentMessagesCache) UnsentMessagesCache.Remove(unsendedMessage);
+                        lock (UnsentMessagesCache) UnsentMessagesCache.Remove(unsentMessage);
                     }
                     catch (Exception)
                     {
@@ -513,13 +513,13 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
         {
             AgentLogger.Debug($"Connection: Start token request. ConnectionAdress:{ConnectionAddress}");
 
-            var rqstData = $@"machinekey={ConnectionUserID}";
+            var requestData = $@"machinekey={ConnectionUserID}";
 
             // When _token is non-empty it is sent as a bearer header, so the server can renew
             // against the current token.
             using var client = new HttpClient { BaseAddress = new Uri(ConnectionAddress) };
 
-            var content = new StringContent(rqstData, Encoding.UTF8, @"application/x-www-form-urlencoded");
+            var content = new StringContent(requestData, Encoding.UTF8, @"application/x-www-form-urlencoded");
 
             if (!string.IsNullOrEmpty(_token))
             {
@@ -534,9 +534,9 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
 
                 using var reader = new StreamReader(await response.Content.ReadAsStreamAsync());
 
-                var jobj = JObject.Parse(await reader.ReadToEndAsync());
+                var tokenReply = JObject.Parse(await reader.ReadToEndAsync());
 
-                _token = jobj[@"access_token"].ToString();
+                _token = tokenReply[@"access_token"].ToString();
 
                 var jwtToken = new JwtSecurityTokenHandler().ReadJwtToken(_token);
 
@@ -1255,7 +1255,7 @@ _featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
         {
             this.VerifyVersion(ApiVersions.QueueCancelItem);
 
-            await _connection.InvokeAsync(@"CancelQueueItem", itemId, @comment)
+            await _connection.InvokeAsync(@"CancelQueueItem", itemId, comment)
                 .ConfigureAwait(false);
         }
 
