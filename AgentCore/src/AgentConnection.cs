@@ -99,20 +99,21 @@ namespace Agent.Core
 
         public ConnectionStatus Status { get; private set; }
         private readonly ConcurrentBag<LogMessage> _logCache = new ConcurrentBag<LogMessage>();
-private int? _taskId;
+        private int? _taskId;
 
-private readonly System.IO.Abstractions.IFileSystem _fileSystem;
+        private readonly IFileSystem _fileSystem;
 
-private readonly CodeContractor.FeatureManagement.IRpaFeatureManager _featureManager;
+        private readonly IRpaFeatureManager _featureManager;
 
-private readonly string _tempProjectBasePath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-internal AgentConnection(string connectAddress, string userID, IDiagnosticProvider diagnostic, IFileSystem fileSystem)
+        private readonly string _tempProjectBasePath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+
+        internal AgentConnection(string connectAddress, string userID, IDiagnosticProvider diagnostic, IFileSystem fileSystem)
         {
             ConnectionAddress = connectAddress;
             ConnectionUserID = userID;
             _diagnostic = diagnostic;
             _fileSystem = fileSystem;
-_featureManager = CodeContractor.FeatureManagement.RpaFeatureManager.Default;
+            _featureManager = RpaFeatureManager.Default;
         }
 
         /// <summary>
