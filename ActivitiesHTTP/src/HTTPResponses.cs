@@ -106,16 +106,16 @@ namespace Activities.HTTP
 
             if (!string.IsNullOrEmpty(PostData))
             {
-                Encoding code;
+                Encoding encoding;
                 if (string.IsNullOrWhiteSpace(DataEncode))
-                    code = Encoding.Default;
+                    encoding = Encoding.Default;
                 else
-                    code = Encoding.GetEncoding(DataEncode);
+                    encoding = Encoding.GetEncoding(DataEncode);
 
                 if (string.IsNullOrWhiteSpace(ContenDataType))
-                    message.Content = new StringContent(PostData, code);
+                    message.Content = new StringContent(PostData, encoding);
                 else
-                    message.Content = new StringContent(PostData, code, ContenDataType);
+                    message.Content = new StringContent(PostData, encoding, ContenDataType);
             }
 
             Task<HttpResponseMessage> response = null;

@@ -127,7 +127,7 @@ namespace Activities.HTTP
             AddAuthorizationFromUrlHeader(uri, client);
 
             AddHeaders(request);
-            GetRequestMethod(request);
+            SetRequestMethod(request);
 
             if (PostData != null)
             {
@@ -163,10 +163,10 @@ namespace Activities.HTTP
             }
             else
             {
-                var path = response.Result.Content?.ReadAsStreamAsync().Result;
+                var stream = response.Result.Content?.ReadAsStreamAsync().Result;
 
                 using var fileStream = new FileStream(PathToFile, FileMode.Create);
-                path.CopyTo(fileStream);
+                stream.CopyTo(fileStream);
             }
 
             var headers = response.Result.Headers;
@@ -235,7 +235,7 @@ namespace Activities.HTTP
             }
         }
 
-        private void GetRequestMethod(HttpRequestMessage request)
+        private void SetRequestMethod(HttpRequestMessage request)
         {
             request.Method = Method switch
             {
