@@ -40,7 +40,7 @@ namespace Activities.Office.InteropExcel.Helpers
                 () => new Regex("(?<=Sub|Function)\\s+[^\\s(]+\\s*(?=\\()", RegexOptions.Compiled | RegexOptions.IgnoreCase)
             );
 
-        private static readonly Lazy<Regex> _containsALFBRegex =
+        private static readonly Lazy<Regex> _containsLettersRegex =
             new
             (
                 () => new Regex("[a-z]+", RegexOptions.Compiled | RegexOptions.IgnoreCase)
@@ -134,27 +134,27 @@ namespace Activities.Office.InteropExcel.Helpers
         /// <summary>
         /// Returns (column, row), with both values 1-based.
         /// </summary>
-        private static (int, int) GetCell(string Cell)
+        private static (int, int) GetCell(string cell)
         {
-            var string_ = "";
-            var number = 0;
+            var letters = "";
+            var row = 0;
             // Only the first run of letters and the first run of digits are taken, so "$B$12"
             // yields column B, row 12. Input without letters or without digits throws
             // ArgumentException.
-            Match m = _containsALFBRegex.Value.Match(Cell);
-            if (m.Success)
+            Match match = _containsLettersRegex.Value.Match(cell);
+            if (match.Success)
             {
-                string_ = m.Value.ToUpper();
+                letters = match.Value.ToUpper();
             }
             else
             {
                 throw new ArgumentException(Resources.Exception_Cell_Value);
             }
 
-            m = _containsNumbersRegex.Value.Match(Cell);
-            if (m.Success)
+            match = _containsNumbersRegex.Value.Match(cell);
+            if (match.Success)
             {
-                number = Convert.ToInt32(m.Value);
+                row = Convert.ToInt32(match.Value);
             }
             else
             {
@@ -165,42 +165,42 @@ namespace Activities.Office.InteropExcel.Helpers
             // 65 - 64 = 1. A single letter maps directly, for example "C" -> 3. With more letters
             // each one before the last is added and the sum multiplied by 26, and the last adds its
             // own value, for example "AB" -> 1*26 + 2 = 28 and "ABC" -> (1*26 + 2)*26 + 3 = 731.
-            var temp = Encoding.ASCII.GetBytes(string_);
-            int num = 0;
-            if (temp.Count() == 1)
+            var letterCodes = Encoding.ASCII.GetBytes(letters);
+            int column = 0;
+            if (letterCodes.Count() == 1)
             {
                 {
-                    num = temp.Select(b => (b - 64)).Sum();
+                    column = letterCodes.Select(b => (b - 64)).Sum();
                 };
             }
             else
             {
-                for (int i = 0; i < temp.Count(); i++)
+                for (int i = 0; i < letterCodes.Count(); i++)
                 {
-                    if (i + 1 == temp.Count())
+                    if (i + 1 == letterCodes.Count())
                     {
-                        num += (temp[i] - 64);
+                        column += (letterCodes[i] - 64);
                     }
                     else
                     {
-                        num = (num + (temp[i] - 64)) * 26;
+                        column = (column + (letterCodes[i] - 64)) * 26;
                     }
 
                 }
             }
-            return (num, number);
+            return (column, row);
         }
 
         // Insert column
         public static void InsertColumnByValue(SerializableApplication excelApp, string listName, string columnValue, int columnsCount)
         {
-            var val = SearchCellAddressByValue(excelApp, listName, columnValue);
-            if (val == null)
+            var address = SearchCellAddressByValue(excelApp, listName, columnValue);
+            if (address == null)
             {
                 throw new InvalidOperationException(Resources.Exception_ValueNotFound);
             }
 
-            InsertColumn(excelApp, listName, val.Column, columnsCount);
+            InsertColumn(excelApp, listName, address.Column, columnsCount);
         }
 
         public static void InsertColumn(SerializableApplication excelApp, string listName, int column, int columnsCount)
@@ -218,7 +218,7 @@ namespace Activities.Office.InteropExcel.Helpers
             }
 
             var excelSheet = GetSheet(excelApp.Application.ActiveWorkbook, listName, true);
-            var afTemp = CheckExistAutoFilterAndShowData(excelSheet);
+            var autoFilterExists = CheckExistAutoFilterAndShowData(excelSheet);
 
             for (int i = 0; i < columnsCount; i++)
             {
@@ -229,7 +229,7 @@ namespace Activities.Office.InteropExcel.Helpers
                 );
             }
 
-            if (afTemp)
+            if (autoFilterExists)
             {
                 ApplyFilter(excelSheet);
             }
@@ -261,14 +261,14 @@ namespace Activities.Office.InteropExcel.Helpers
             }
 
             var excelSheet = GetSheet(excelApp.Application.ActiveWorkbook, listName, true);
-            var afTemp = CheckExistAutoFilterAndShowData(excelSheet);
+            var autoFilterExists = CheckExistAutoFilterAndShowData(excelSheet);
 
             for (int i = 0; i < columnsCount; i++)
             {
                 ((Excel.Range)excelSheet.get_Range(columnName + 1, columnName + excelSheet.UsedRange.Rows.Count)).EntireColumn.Delete(Type.Missing);
             }
 
-            if (afTemp)
+            if (autoFilterExists)
             {
                 ApplyFilter(excelSheet);
             }
@@ -277,29 +277,29 @@ namespace Activities.Office.InteropExcel.Helpers
         // Get name of the current column by number
         private static string GetColumnName(int columnNumber)
         {
-            var temp = new StringBuilder();
+            var columnName = new StringBuilder();
 
             // The conversion works in bijective base 26, where there is no zero digit. A remainder
-            // of 0 means 'Z' and borrows one from the next place. For example, 52 gives rem 0, so
-            // it writes 'Z' and continues with 52/26 - 1 = 1 -> 'A', giving "AZ". 28 gives rem 2
-            // -> 'B', then 1 -> 'A', giving "AB".
+            // of 0 means 'Z' and borrows one from the next place. For example, 52 gives remainder 0,
+            // so it writes 'Z' and continues with 52/26 - 1 = 1 -> 'A', giving "AZ". 28 gives
+            // remainder 2 -> 'B', then 1 -> 'A', giving "AB".
             while (columnNumber > 0)
             {
-                int rem = columnNumber % 26;
+                int remainder = columnNumber % 26;
 
-                if (rem == 0)
+                if (remainder == 0)
                 {
-                    temp.Insert(0, 'Z');
+                    columnName.Insert(0, 'Z');
                     columnNumber = (columnNumber / 26) - 1;
                 }
                 else
                 {
-                    temp.Insert(0, (char)((rem - 1) + 'A'));
+                    columnName.Insert(0, (char)((remainder - 1) + 'A'));
                     columnNumber = columnNumber / 26;
                 }
             }
 
-            return temp.ToString();
+            return columnName.ToString();
         }
 
         // Returns first cell that contains the value.
@@ -363,15 +363,15 @@ namespace Activities.Office.InteropExcel.Helpers
 
             if (bodyValue.GetType().IsArray)
             {
-                var value = (object[,])bodyValue;
-                var mass = new object[bodyRange.Columns.Count];
-                for (int q = 1; q < bodyRange.Rows.Count + 1; q++)
+                var values = (object[,])bodyValue;
+                var rowValues = new object[bodyRange.Columns.Count];
+                for (int row = 1; row < bodyRange.Rows.Count + 1; row++)
                 {
                     for (int i = 0; i < bodyRange.Columns.Count; i++)
                     {
-                        mass[i] = value[q, i + 1];
+                        rowValues[i] = values[row, i + 1];
                     }
-                    dataTable.Rows.Add(mass);
+                    dataTable.Rows.Add(rowValues);
                 }
 
             }
@@ -392,12 +392,12 @@ namespace Activities.Office.InteropExcel.Helpers
         {
             var dt = new DataTable();
             var startRow = 1;
-            var row = xlrange.Rows.Count;
-            var col = xlrange.Columns.Count;
+            var rowCount = xlrange.Rows.Count;
+            var columnCount = xlrange.Columns.Count;
             if (addHeaders)
             {
                 //add headers to datatable
-                for (int i = 1; i < col + 1; i++)
+                for (int i = 1; i < columnCount + 1; i++)
                 {
                     var cellValue = ((Excel.Range)xlrange.Cells[startRow, i]).Text.ToString();
                     dt.Columns.Add(string.IsNullOrWhiteSpace(cellValue) ? GetColumnName(i + xlrange.Columns.Column - 1) : cellValue);
@@ -407,7 +407,7 @@ namespace Activities.Office.InteropExcel.Helpers
             else
             {
                 //add columns 
-                for (int i = 0; i < col; i++)
+                for (int i = 0; i < columnCount; i++)
                 {
                     dt.Columns.Add(GetColumnName(i + xlrange.Columns.Column));
                 }
@@ -423,17 +423,17 @@ namespace Activities.Office.InteropExcel.Helpers
 
             if (value.GetType().IsArray)
             {
-                var arr = (object[,])value;
+                var values = (object[,])value;
                 // One buffer is reused for every row. DataRowCollection.Add(object[]) copies the
                 // values, so the rows stay independent.
-                var mass = new object[col];
-                for (; startRow < row + 1; startRow++)
+                var rowValues = new object[columnCount];
+                for (; startRow < rowCount + 1; startRow++)
                 {
-                    for (int i = 0; i < col; i++)
+                    for (int i = 0; i < columnCount; i++)
                     {
-                        mass[i] = arr[startRow, i + 1];
+                        rowValues[i] = values[startRow, i + 1];
                     }
-                    dt.Rows.Add(mass);
+                    dt.Rows.Add(rowValues);
                 }
             }
             //If cell range contains only one cell
@@ -472,20 +472,20 @@ namespace Activities.Office.InteropExcel.Helpers
             var workbook = excel.Application.ActiveWorkbook;
             var pivotData = ReadRangeAsExcelRange(excel, range, nameList);
             // The destination is a one-cell range, "X:X".
-            var sheetsResult = tableResultCell + ":" + tableResultCell;
+            var destinationAddress = tableResultCell + ":" + tableResultCell;
             Excel.Range pivotTableDestination;
-            Excel.Worksheet work;
+            Excel.Worksheet tableSheet;
             if (newPage)
             {
                 // With newPage, the destination sheet is named after the table and is created if
                 // missing.
-                pivotTableDestination = ReadRangeAsExcelRange(excel, sheetsResult, tableName);
-                work = GetSheet(workbook, tableName, false);
+                pivotTableDestination = ReadRangeAsExcelRange(excel, destinationAddress, tableName);
+                tableSheet = GetSheet(workbook, tableName, false);
             }
             else
             {
-                pivotTableDestination = ReadRangeAsExcelRange(excel, sheetsResult, nameList);
-                work = GetSheet(workbook, nameList, false);
+                pivotTableDestination = ReadRangeAsExcelRange(excel, destinationAddress, nameList);
+                tableSheet = GetSheet(workbook, nameList, false);
             }
 
             // The wizard runs first. The fields are then looked up on the sheet that holds the
@@ -510,87 +510,87 @@ namespace Activities.Office.InteropExcel.Helpers
                 );
 
             //Get the pivot table
-            var pivotTable = (Excel.PivotTable)work.PivotTables(tableName);
-            Excel.PivotField _pivotfield_rows = null;
-            Excel.PivotField _pivotfield_cols = null;
-            Excel.PivotField _pivotfield_data = null;
+            var pivotTable = (Excel.PivotTable)tableSheet.PivotTables(tableName);
+            Excel.PivotField rowField = null;
+            Excel.PivotField columnField = null;
+            Excel.PivotField dataField = null;
 
             //Get pivot table fields
             if (rowParameters.Contains(':'))
             {
                 var headerCells = ReadRangeAsExcelRange(excel, rowParameters, nameList);
-                _pivotfield_rows = (Excel.PivotField)pivotTable.PivotFields(headerCells);
+                rowField = (Excel.PivotField)pivotTable.PivotFields(headerCells);
             }
             else
             {
-                _pivotfield_rows = (Excel.PivotField)pivotTable.PivotFields(rowParameters);
+                rowField = (Excel.PivotField)pivotTable.PivotFields(rowParameters);
             }
 
             if (columnParameters.Contains(':'))
             {
                 var headerCells = ReadRangeAsExcelRange(excel, columnParameters, nameList);
-                _pivotfield_cols = (Excel.PivotField)pivotTable.PivotFields(headerCells);
+                columnField = (Excel.PivotField)pivotTable.PivotFields(headerCells);
             }
             else
             {
-                _pivotfield_cols = (Excel.PivotField)pivotTable.PivotFields(columnParameters);
+                columnField = (Excel.PivotField)pivotTable.PivotFields(columnParameters);
             }
 
             if (valueParameters.Contains(':'))
             {
                 var headerCells = ReadRangeAsExcelRange(excel, valueParameters, nameList);
-                _pivotfield_data = (Excel.PivotField)pivotTable.PivotFields(headerCells);
+                dataField = (Excel.PivotField)pivotTable.PivotFields(headerCells);
             }
             else
             {
-                _pivotfield_data = (Excel.PivotField)pivotTable.PivotFields(valueParameters);
+                dataField = (Excel.PivotField)pivotTable.PivotFields(valueParameters);
             }
 
             //*** BUILD YOUR PIVOT TABLE
 
             //Add a pivot field to row area
-            _pivotfield_rows.Orientation = Excel.XlPivotFieldOrientation.xlRowField;
+            rowField.Orientation = Excel.XlPivotFieldOrientation.xlRowField;
 
             //Add another pivot field to column area
-            _pivotfield_cols.Orientation = Excel.XlPivotFieldOrientation.xlColumnField;
+            columnField.Orientation = Excel.XlPivotFieldOrientation.xlColumnField;
 
             //Add another pivot field to "data" area
-            _pivotfield_data.Orientation = Excel.XlPivotFieldOrientation.xlDataField;
+            dataField.Orientation = Excel.XlPivotFieldOrientation.xlDataField;
             //change specific function type
             switch (function)
             {
                 case Enums.XlConsolidationFunctionType.Count:
-                    _pivotfield_data.Function = Excel.XlConsolidationFunction.xlCount;
+                    dataField.Function = Excel.XlConsolidationFunction.xlCount;
                     break;
                 case Enums.XlConsolidationFunctionType.CountNums:
-                    _pivotfield_data.Function = Excel.XlConsolidationFunction.xlCountNums;
+                    dataField.Function = Excel.XlConsolidationFunction.xlCountNums;
                     break;
                 case Enums.XlConsolidationFunctionType.Average:
-                    _pivotfield_data.Function = Excel.XlConsolidationFunction.xlAverage;
+                    dataField.Function = Excel.XlConsolidationFunction.xlAverage;
                     break;
                 case Enums.XlConsolidationFunctionType.Max:
-                    _pivotfield_data.Function = Excel.XlConsolidationFunction.xlMax;
+                    dataField.Function = Excel.XlConsolidationFunction.xlMax;
                     break;
                 case Enums.XlConsolidationFunctionType.Min:
-                    _pivotfield_data.Function = Excel.XlConsolidationFunction.xlMin;
+                    dataField.Function = Excel.XlConsolidationFunction.xlMin;
                     break;
                 case Enums.XlConsolidationFunctionType.Product:
-                    _pivotfield_data.Function = Excel.XlConsolidationFunction.xlProduct;
+                    dataField.Function = Excel.XlConsolidationFunction.xlProduct;
                     break;
                 case Enums.XlConsolidationFunctionType.StDev:
-                    _pivotfield_data.Function = Excel.XlConsolidationFunction.xlStDev;
+                    dataField.Function = Excel.XlConsolidationFunction.xlStDev;
                     break;
                 case Enums.XlConsolidationFunctionType.StDevP:
-                    _pivotfield_data.Function = Excel.XlConsolidationFunction.xlStDevP;
+                    dataField.Function = Excel.XlConsolidationFunction.xlStDevP;
                     break;
                 case Enums.XlConsolidationFunctionType.Sum:
-                    _pivotfield_data.Function = Excel.XlConsolidationFunction.xlSum;
+                    dataField.Function = Excel.XlConsolidationFunction.xlSum;
                     break;
                 case Enums.XlConsolidationFunctionType.Var:
-                    _pivotfield_data.Function = Excel.XlConsolidationFunction.xlVar;
+                    dataField.Function = Excel.XlConsolidationFunction.xlVar;
                     break;
                 case Enums.XlConsolidationFunctionType.VarP:
-                    _pivotfield_data.Function = Excel.XlConsolidationFunction.xlVarP;
+                    dataField.Function = Excel.XlConsolidationFunction.xlVarP;
                     break;
             }
         }
@@ -600,19 +600,19 @@ namespace Activities.Office.InteropExcel.Helpers
         /// the right. With an odd column count the last column is left as null or as the previous
         /// row's value, because the buffer is reused.
         /// </summary>
-        private static DataTable LargeFileDt(Excel.Range xlrange, DataTable dt, int i, int row, int col)
+        private static DataTable LargeFileDt(Excel.Range xlrange, DataTable dt, int i, int rowCount, int columnCount)
         {
-            var mass = new object[col];
-            for (; i < row + 1; i++)
+            var rowValues = new object[columnCount];
+            for (; i < rowCount + 1; i++)
             {
-                for (int k = 0, j = col / 2; k < col / 2 && j < col; k++, j++)
+                for (int k = 0, j = columnCount / 2; k < columnCount / 2 && j < columnCount; k++, j++)
                 {
                     var cell1 = xlrange[i, k + 1] as Excel.Range;
                     var cell2 = xlrange[i, j + 1] as Excel.Range;
-                    mass[k] = cell1.Value2;
-                    mass[j] = cell2.Value2;
+                    rowValues[k] = cell1.Value2;
+                    rowValues[j] = cell2.Value2;
                 }
-                dt.Rows.Add(mass);
+                dt.Rows.Add(rowValues);
             }
             return dt;
         }
@@ -620,55 +620,55 @@ namespace Activities.Office.InteropExcel.Helpers
         private static DataTable OldCreateDT(Excel.Range xlrange, bool addHeaders)
         {
             {
-                var withBlock = new DataTable();
+                var dataTable = new DataTable();
 
                 var startRow = 1;
-                var row = xlrange.Rows.Count;
-                var col = xlrange.Columns.Count;
+                var rowCount = xlrange.Rows.Count;
+                var columnCount = xlrange.Columns.Count;
                 if (addHeaders)
                 {
                     //add headers to datatable
-                    for (int i = 1; i < col + 1; i++)
+                    for (int i = 1; i < columnCount + 1; i++)
                     {
                         var cellValue = ((Excel.Range)xlrange.Cells[startRow, i]).Text.ToString();
-                        withBlock.Columns.Add(string.IsNullOrWhiteSpace(cellValue) ? GetColumnName(i + xlrange.Columns.Column - 1) : cellValue);
+                        dataTable.Columns.Add(string.IsNullOrWhiteSpace(cellValue) ? GetColumnName(i + xlrange.Columns.Column - 1) : cellValue);
                     }
                     startRow++;
                 }
                 else
                 {
                     //add columns 
-                    for (int i = 0; i < col; i++)
+                    for (int i = 0; i < columnCount; i++)
                     {
-                        withBlock.Columns.Add(GetColumnName(i + xlrange.Columns.Column));
+                        dataTable.Columns.Add(GetColumnName(i + xlrange.Columns.Column));
                     }
                 }
 
                 var value = xlrange.Cells.Value2;
                 if (value == null)
                 {
-                    return withBlock;
+                    return dataTable;
                 }
                 else if (value.GetType().IsArray)
                 {
-                    dynamic arr = value;
-                    var mass = new object[col];
-                    for (; startRow < row + 1; startRow++)
+                    dynamic values = value;
+                    var rowValues = new object[columnCount];
+                    for (; startRow < rowCount + 1; startRow++)
                     {
-                        for (int i = 0; i < col; i++)
+                        for (int i = 0; i < columnCount; i++)
                         {
-                            mass[i] = arr[startRow, i + 1];
+                            rowValues[i] = values[startRow, i + 1];
                         }
-                        withBlock.Rows.Add(mass);
+                        dataTable.Rows.Add(rowValues);
                     }
                 }
                 //If cell range contains only one cell
                 else if (!addHeaders)
                 {
-                    withBlock.Rows.Add(new[] { value });
+                    dataTable.Rows.Add(new[] { value });
                 }
 
-                return withBlock;
+                return dataTable;
             }
         }
 
@@ -724,12 +724,12 @@ namespace Activities.Office.InteropExcel.Helpers
             }
             else if (range.Contains(':'))
             {
-                var str = range.Split(':');
-                var firstRange = str[0];
-                var secondRange = str[1];
+                var bounds = range.Split(':');
+                var firstRange = bounds[0];
+                var secondRange = bounds[1];
                 // The "5:10" form selects whole rows. Columns come from the used range, not from
                 // column A, and are then trimmed of empty columns.
-                if (str.All(x => x.All(char.IsDigit)))
+                if (bounds.All(x => x.All(char.IsDigit)))
                 {
                     xlRange = GetUsedRangeWithOutEmptyRow(sheet);
                     if (xlRange == null)
@@ -785,11 +785,11 @@ namespace Activities.Office.InteropExcel.Helpers
                     // The trims can move the top-left corner away from the requested start cell.
                     // When they do, the range is rebuilt from firstRange so the caller's anchor is
                     // always kept.
-                    var value = GetCell(firstRange);
-                    var firstCol = value.Item1;
-                    var row2 = value.Item2;
-                    var lastCol = xlRange.Cells.Column;
-                    if (xlRange.Cells.Row != row2 || firstCol != lastCol)
+                    var anchor = GetCell(firstRange);
+                    var anchorColumn = anchor.Item1;
+                    var anchorRow = anchor.Item2;
+                    var rangeColumn = xlRange.Cells.Column;
+                    if (xlRange.Cells.Row != anchorRow || anchorColumn != rangeColumn)
                     {
                         xlRange = sheet.get_Range(firstRange, xlRange.Cells[xlRange.Rows.Count, xlRange.Columns.Count]);
                     }
@@ -872,24 +872,24 @@ namespace Activities.Office.InteropExcel.Helpers
             }
             else if (range.Contains(':'))
             {
-                var str = range.Split(':');
-                if (str.All(x => x.All(char.IsDigit)))
+                var bounds = range.Split(':');
+                if (bounds.All(x => x.All(char.IsDigit)))
                 {
                     xlRange = GetUsedRangeWithOutEmptyRow(sheet);
-                    var startRow = int.Parse(str[0]);
-                    var endRow = int.Parse(str[1]);
+                    var startRow = int.Parse(bounds[0]);
+                    var endRow = int.Parse(bounds[1]);
                     // Row spans always start at column 1 and end at the trimmed used width counted
                     // from column 1, not at the used range's last column.
                     xlRange = sheet.get_Range(sheet.Cells[startRow, 1], sheet.Cells[endRow, xlRange.Columns.Count]);
                 }
                 else if (_containsNumbersRegex.Value.IsMatch(range))
                 {
-                    xlRange = sheet.get_Range(str[0], str[1]);
+                    xlRange = sheet.get_Range(bounds[0], bounds[1]);
                 }
                 else
                 {
                     xlRange = GetUsedRangeWithOutEmptyRow(sheet);
-                    xlRange = sheet.get_Range(str[0] + 1, str[1] + xlRange.Rows.Count);
+                    xlRange = sheet.get_Range(bounds[0] + 1, bounds[1] + xlRange.Rows.Count);
 
                 }
             }
@@ -916,10 +916,10 @@ namespace Activities.Office.InteropExcel.Helpers
                 throw new InvalidOperationException(Resources.Exception_ReadOnlyModeEnabled);
             }
 
-            var worksheet1 = GetSheet(excel.Application.ActiveWorkbook, listName, true);
+            var worksheet = GetSheet(excel.Application.ActiveWorkbook, listName, true);
             // The filter is cleared so that writes also reach hidden rows, and its criteria are
             // re-applied afterwards when a filter was active.
-            var afTemp = CheckExistAutoFilterAndShowData(worksheet1);
+            var autoFilterExists = CheckExistAutoFilterAndShowData(worksheet);
             int startRow, startCol;
             if (string.IsNullOrWhiteSpace(startCell))
             {
@@ -937,7 +937,7 @@ namespace Activities.Office.InteropExcel.Helpers
                 {
                     // Headers are written one cell at a time, then startRow moves down one row so
                     // the data begins below them.
-                    worksheet1.Cells[startRow, i + startCol] = dt.Columns[i].ColumnName;
+                    worksheet.Cells[startRow, i + startCol] = dt.Columns[i].ColumnName;
                 }
 
                 startRow++;
@@ -946,23 +946,23 @@ namespace Activities.Office.InteropExcel.Helpers
             // Rows are copied into one 2-D array and written with a single Value assignment,
             // avoiding a COM round trip per cell. With zero rows, the end cell comes before the
             // start row.
-            var walues = new object[dt.Rows.Count, dt.Columns.Count];
+            var values = new object[dt.Rows.Count, dt.Columns.Count];
             for (int m = 0; m < dt.Rows.Count; m++)
             {
                 var dr = dt.Rows[m];
                 for (int j = 0; j < dt.Columns.Count; j++)
                 {
-                    walues[m, j] = dr[j];
+                    values[m, j] = dr[j];
                 }
             }
 
-            var firstC = (Excel.Range)worksheet1.Cells[startRow, startCol];
-            var secondC = (Excel.Range)worksheet1.Cells[startRow + dt.Rows.Count - 1, startCol + dt.Columns.Count - 1];
-            worksheet1.get_Range(firstC, secondC).Value = walues;
+            var firstCell = (Excel.Range)worksheet.Cells[startRow, startCol];
+            var lastCell = (Excel.Range)worksheet.Cells[startRow + dt.Rows.Count - 1, startCol + dt.Columns.Count - 1];
+            worksheet.get_Range(firstCell, lastCell).Value = values;
 
-            if (afTemp)
+            if (autoFilterExists)
             {
-                ApplyFilter(worksheet1);
+                ApplyFilter(worksheet);
             }
         }
 
@@ -984,43 +984,43 @@ namespace Activities.Office.InteropExcel.Helpers
                 throw new InvalidOperationException(Resources.Exception_ReadOnlyModeEnabled);
             }
 
-            var worksheet1 = GetSheet(excel.Application.ActiveWorkbook, listName, true);
-            var afTemp = CheckExistAutoFilterAndShowData(worksheet1);
+            var worksheet = GetSheet(excel.Application.ActiveWorkbook, listName, true);
+            var autoFilterExists = CheckExistAutoFilterAndShowData(worksheet);
             // The append starts on the row right after the last non-empty row of the used range,
-            // aligned with its first column. An empty sheet makes userRange null, and the append
+            // aligned with its first column. An empty sheet makes usedRange null, and the append
             // starts at A1.
-            var userRange = GetUsedRangeWithOutEmptyRow(worksheet1);
+            var usedRange = GetUsedRangeWithOutEmptyRow(worksheet);
 
-            var startCol = userRange?.Column ?? 1;
-            var startRow = userRange == null ? 1 : userRange.Rows.Count + userRange.Row;
+            var startCol = usedRange?.Column ?? 1;
+            var startRow = usedRange == null ? 1 : usedRange.Rows.Count + usedRange.Row;
 
             if (addHeaders)
             {
                 for (int i = 0; i < dt.Columns.Count; i++)
                 {
-                    worksheet1.Cells[startRow, i + startCol] = dt.Columns[i].ColumnName;
+                    worksheet.Cells[startRow, i + startCol] = dt.Columns[i].ColumnName;
                 }
 
                 startRow++;
             }
 
-            var walues = new object[dt.Rows.Count, dt.Columns.Count];
+            var values = new object[dt.Rows.Count, dt.Columns.Count];
             for (int m = 0; m < dt.Rows.Count; m++)
             {
                 var dr = dt.Rows[m];
                 for (int j = 0; j < dt.Columns.Count; j++)
                 {
-                    walues[m, j] = dr[j];
+                    values[m, j] = dr[j];
                 }
             }
 
-            var firstC = (Excel.Range)worksheet1.Cells[startRow, startCol];
-            var secondC = (Excel.Range)worksheet1.Cells[startRow + dt.Rows.Count - 1, startCol + dt.Columns.Count - 1];
-            worksheet1.get_Range(firstC, secondC).Value = walues;
+            var firstCell = (Excel.Range)worksheet.Cells[startRow, startCol];
+            var lastCell = (Excel.Range)worksheet.Cells[startRow + dt.Rows.Count - 1, startCol + dt.Columns.Count - 1];
+            worksheet.get_Range(firstCell, lastCell).Value = values;
 
-            if (afTemp)
+            if (autoFilterExists)
             {
-                ApplyFilter(worksheet1);
+                ApplyFilter(worksheet);
             }
         }
 
@@ -1035,22 +1035,22 @@ namespace Activities.Office.InteropExcel.Helpers
             }
             else if (range.Contains(':'))
             {
-                var str = range.Split(':');
-                if (str.All(x => x.All(char.IsDigit)))
+                var bounds = range.Split(':');
+                if (bounds.All(x => x.All(char.IsDigit)))
                 {
                     xlRange = GetUsedRangeWithOutEmptyRow(sheet);
-                    var startRow = int.Parse(str[0]);
-                    var endRow = int.Parse(str[1]);
+                    var startRow = int.Parse(bounds[0]);
+                    var endRow = int.Parse(bounds[1]);
                     xlRange = sheet.get_Range(sheet.Cells[startRow, 1], sheet.Cells[endRow, xlRange.Columns.Count]);
                 }
                 else if (_containsNumbersRegex.Value.IsMatch(range))
                 {
-                    xlRange = sheet.get_Range(str[0], str[1]);
+                    xlRange = sheet.get_Range(bounds[0], bounds[1]);
                 }
                 else
                 {
                     xlRange = GetUsedRangeWithOutEmptyRow(sheet);
-                    xlRange = sheet.get_Range(str[0] + 1, str[1] + xlRange.Rows.Count);
+                    xlRange = sheet.get_Range(bounds[0] + 1, bounds[1] + xlRange.Rows.Count);
 
                 }
             }
@@ -1075,8 +1075,8 @@ namespace Activities.Office.InteropExcel.Helpers
         public static void SelectRange(SerializableApplication excel, string range, string sheetName)
         {
             var sheet = GetSheet(excel.Application.ActiveWorkbook, sheetName, false);
-            var xlSheet = GetRange(range, sheet);
-            xlSheet.Select();
+            var xlRange = GetRange(range, sheet);
+            xlRange.Select();
         }
 
         public static void SetRangeName(SerializableApplication excel, string range, string sheetName, string rangeName, bool cellsSelected)
@@ -1134,20 +1134,20 @@ namespace Activities.Office.InteropExcel.Helpers
                 // (from row 7 down) and "B" (one column). Anything else passes through get_Range.
                 if (range.Contains(':') && range.Split(':').Length > 1)
                 {
-                    var str = range.Split(':');
-                    if (str.All(x => x.All(char.IsDigit)))
+                    var bounds = range.Split(':');
+                    if (bounds.All(x => x.All(char.IsDigit)))
                     {
-                        var startRow = int.Parse(str[0]);
-                        var endRow = int.Parse(str[1]);
+                        var startRow = int.Parse(bounds[0]);
+                        var endRow = int.Parse(bounds[1]);
                         xlsRange = sheet.get_Range(sheet.Cells[startRow, 1], sheet.Cells[endRow, xlsRange.Columns.Count]);
                     }
                     else if (_containsNumbersRegex.Value.IsMatch(range))
                     {
-                        xlsRange = sheet.get_Range(str[0], str[1]);
+                        xlsRange = sheet.get_Range(bounds[0], bounds[1]);
                     }
                     else
                     {
-                        xlsRange = sheet.get_Range(str[0] + 1, str[1] + xlsRange.Rows.Count);
+                        xlsRange = sheet.get_Range(bounds[0] + 1, bounds[1] + xlsRange.Rows.Count);
                     }
                 }
                 else if (range.All(char.IsDigit))
@@ -1177,18 +1177,18 @@ namespace Activities.Office.InteropExcel.Helpers
         private static Excel.Range RemoveEmptyRows(Excel.Worksheet sheet, Excel.Range xlRange)
         {
             var columns = xlRange.Columns.Count;
-            var nullId = xlRange.Cells.Find("*", Type.Missing, Type.Missing,
-                                            Type.Missing, Excel.XlSearchOrder.xlByRows,
-                                            Excel.XlSearchDirection.xlPrevious, false,
-                                            Type.Missing, Type.Missing)?.Row;
+            var lastRow = xlRange.Cells.Find("*", Type.Missing, Type.Missing,
+                                             Type.Missing, Excel.XlSearchOrder.xlByRows,
+                                             Excel.XlSearchDirection.xlPrevious, false,
+                                             Type.Missing, Type.Missing)?.Row;
 
-            if (nullId == null)
+            if (lastRow == null)
             {
                 return null;
             }
 
             var endColumn = xlRange.Column + columns - 1;
-            var xlNewRange = sheet.get_Range(sheet.Cells[xlRange.Row, xlRange.Column], sheet.Cells[nullId, endColumn]);
+            var xlNewRange = sheet.get_Range(sheet.Cells[xlRange.Row, xlRange.Column], sheet.Cells[lastRow, endColumn]);
             return xlNewRange;
         }
 
@@ -1216,21 +1216,21 @@ namespace Activities.Office.InteropExcel.Helpers
         /// <summary>
         /// This works like RemoveEmptyRows but searches by columns, so the range ends at its last
         /// non-empty column. The index is converted from a sheet column to a range-relative one:
-        /// nullId - range.Column + 1.
+        /// lastColumn - range.Column + 1.
         /// </summary>
         private static Excel.Range RemoveEmptyRightColumn(Excel.Worksheet sheet, Excel.Range range)
         {
-            var nullId = range.Cells.Find("*", Type.Missing, Type.Missing,
+            var lastColumn = range.Cells.Find("*", Type.Missing, Type.Missing,
                 Type.Missing,
                 Excel.XlSearchOrder.xlByColumns,
                 Excel.XlSearchDirection.xlPrevious, false,
                 Type.Missing, Type.Missing)?.Column;
-            if (nullId == null)
+            if (lastColumn == null)
             {
                 return null;
             }
 
-            var xlNewRange = sheet.get_Range(range.Cells[1, 1], range.Cells[range.Rows.Count, nullId - range.Column + 1]);
+            var xlNewRange = sheet.get_Range(range.Cells[1, 1], range.Cells[range.Rows.Count, lastColumn - range.Column + 1]);
             return xlNewRange;
         }
 
@@ -1337,7 +1337,7 @@ namespace Activities.Office.InteropExcel.Helpers
             }
 
             var worksheet = GetSheet(excel.Application.ActiveWorkbook, listName, true);
-            var afTemp = CheckExistAutoFilterAndShowData(worksheet);
+            var autoFilterExists = CheckExistAutoFilterAndShowData(worksheet);
 
             // The duplicate check spans the whole sheet grid, and the row 1 cells are compared as
             // data because xlNo is passed.
@@ -1345,28 +1345,28 @@ namespace Activities.Office.InteropExcel.Helpers
             range.Select();
             if (column.Contains(","))
             {
-                var ar = column.Split(",");
-                var arrInts = new object[ar.Length];
-                for (var i = 0; i < ar.Length; i++)
+                var columns = column.Split(",");
+                var columnIndexes = new object[columns.Length];
+                for (var i = 0; i < columns.Length; i++)
                 {
                     // Column letters are turned into 1-based indexes relative to column A. This
                     // matches the range, which starts at A1. For example, "A,C" -> {1, 3}.
-                    var (asciiCode, _) = GetCell(ar[i] + "1");
-                    arrInts[i] = asciiCode;
+                    var (columnIndex, _) = GetCell(columns[i] + "1");
+                    columnIndexes[i] = columnIndex;
                 }
 
-                RemoveDuplicatesInRange(range, arrInts);
+                RemoveDuplicatesInRange(range, columnIndexes);
             }
             else if (column.Contains(":"))
             {
-                var ar = column.Split(":");
-                var (firstAsciiCode, _) = GetCell(ar[0] + "1");
-                var (lastAsciiCode, _) = GetCell(ar[1] + "1");
+                var columns = column.Split(":");
+                var (firstColumn, _) = GetCell(columns[0] + "1");
+                var (lastColumn, _) = GetCell(columns[1] + "1");
                 // "B:D" becomes the inclusive index list {2, 3, 4}. If the first letter comes
                 // after the last, the array length goes negative and construction throws.
-                var arrayOfIndexes = new object[lastAsciiCode - firstAsciiCode + 1];
+                var arrayOfIndexes = new object[lastColumn - firstColumn + 1];
                 var count = 0;
-                for (var i = firstAsciiCode; i <= lastAsciiCode; i++)
+                for (var i = firstColumn; i <= lastColumn; i++)
                 {
                     arrayOfIndexes[count] =i;
                     count++;
@@ -1376,11 +1376,11 @@ namespace Activities.Office.InteropExcel.Helpers
             }
             else
             {
-                var swtf = GetCell(column + "1");
-                range.RemoveDuplicates(swtf.Item1, Excel.XlYesNoGuess.xlNo);
+                var cell = GetCell(column + "1");
+                range.RemoveDuplicates(cell.Item1, Excel.XlYesNoGuess.xlNo);
             }
 
-            if (afTemp)
+            if (autoFilterExists)
             {
                 ApplyFilter(worksheet);
             }
@@ -1455,7 +1455,7 @@ namespace Activities.Office.InteropExcel.Helpers
                 throw new ArgumentException(Resources.Exception_NullExcelApp);
             }
 
-            var sheet = excel.Application.ActiveWorkbook;
+            var workbook = excel.Application.ActiveWorkbook;
             if (!string.IsNullOrEmpty(sheetName))
             {
                 if (!CheckForSheetExists(excel, sheetName))
@@ -1464,7 +1464,7 @@ namespace Activities.Office.InteropExcel.Helpers
                 }
             }
 
-            var excelSheet = GetSheet(sheet, sheetName, false);
+            var excelSheet = GetSheet(workbook, sheetName, false);
             // Each flag argument is the inverse of its bit in e. A set option bit passes false for
             // that Protect parameter.
             excelSheet.Protect(
@@ -1505,8 +1505,8 @@ namespace Activities.Office.InteropExcel.Helpers
                 }
             }
 
-            var sheet = excel.Application.ActiveWorkbook;
-            var excelsheet = GetSheet(sheet, sheetName, false);
+            var workbook = excel.Application.ActiveWorkbook;
+            var excelsheet = GetSheet(workbook, sheetName, false);
             excelsheet.Unprotect(password);
         }
 
@@ -1567,12 +1567,12 @@ namespace Activities.Office.InteropExcel.Helpers
             // A copy placed after the source ends up at source index + 1. That is how the new
             // sheet is found and renamed.
             sheet.Copy(Missing.Value, sheet);
-            var newWrk = (Excel.Worksheet)excel.ActiveWorkbook.Worksheets.get_Item(sheet.Index + 1);
-            newWrk.Name = newSheetName;
+            var newSheet = (Excel.Worksheet)excel.ActiveWorkbook.Worksheets.get_Item(sheet.Index + 1);
+            newSheet.Name = newSheetName;
         }
         public static void CopySheetToOtherBook(Excel.Application excel, string destinationBookPath, string sheetName, string newSheetName)
         {
-            var sourceWrkbook = excel.ActiveWorkbook;
+            var sourceWorkbook = excel.ActiveWorkbook;
             if (String.IsNullOrEmpty(sheetName))
             {
                 throw new ArgumentException(Resources.Exception_SheetNameEmpty);
@@ -1581,7 +1581,7 @@ namespace Activities.Office.InteropExcel.Helpers
             {
                 throw new ArgumentException(Resources.Exception_NewSheetNameEmpty);
             }
-            if (sourceWrkbook.Worksheets.Count < 1)
+            if (sourceWorkbook.Worksheets.Count < 1)
             {
                 throw new ArgumentException(Resources.Exception_NoSheetsInWorkbook);
             }
@@ -1592,31 +1592,31 @@ namespace Activities.Office.InteropExcel.Helpers
 
             // The destination workbook is always closed without saving in the finally block. Save
             // runs only after a successful copy, so a failure leaves the file unchanged.
-            var historyData = excel.Workbooks.Open(Path.GetFullPath(destinationBookPath));
+            var destinationBook = excel.Workbooks.Open(Path.GetFullPath(destinationBookPath));
             try
             {
                 /*check if sheet with specified new name exists in destination book*/
-                var wrks = from e in historyData.Worksheets.OfType<Excel.Worksheet>()
-                           where e.Name == newSheetName
-                           select e;
-                if (wrks.Any())
+                var sameNamedSheets = from e in destinationBook.Worksheets.OfType<Excel.Worksheet>()
+                                      where e.Name == newSheetName
+                                      select e;
+                if (sameNamedSheets.Any())
                 {
                     throw new ArgumentException(Resources.Exception_SheetAlreadyExists);
                 }
 
-                var srcSheet = (Excel.Worksheet)sourceWrkbook.Worksheets.get_Item(sheetName);
-                int sheetsCnt = historyData.Worksheets.Count;
+                var srcSheet = (Excel.Worksheet)sourceWorkbook.Worksheets.get_Item(sheetName);
+                int sheetsCount = destinationBook.Worksheets.Count;
                 // The copy goes after the last sheet, so the new sheet is at index count + 1.
-                var destSheet = historyData.Worksheets[sheetsCnt];
+                var destSheet = destinationBook.Worksheets[sheetsCount];
                 srcSheet.Copy(Type.Missing, destSheet);
-                Excel.Worksheet newWrk = (Excel.Worksheet)historyData.Worksheets[sheetsCnt + 1];
-                newWrk.Name = newSheetName;
+                Excel.Worksheet newSheet = (Excel.Worksheet)destinationBook.Worksheets[sheetsCount + 1];
+                newSheet.Name = newSheetName;
 
-                historyData.Save();
+                destinationBook.Save();
             }
             finally
             {
-                historyData.Close(false);
+                destinationBook.Close(false);
             }
         }
         public static void RenameSheet(Excel.Application excel, string oldName, string newName)
@@ -1630,7 +1630,7 @@ namespace Activities.Office.InteropExcel.Helpers
                 throw new ArgumentException(Resources.Exception_SheetNameEmpty);
             }
 
-            var sheet = excel.Application.ActiveWorkbook;
+            var workbook = excel.Application.ActiveWorkbook;
             if (!CheckForSheetExists(excel, oldName))
             {
                 throw new ArgumentException(string.Format(Resources.Exception_SheetNotFound, oldName));
@@ -1640,7 +1640,7 @@ namespace Activities.Office.InteropExcel.Helpers
                 throw new ArgumentException(Resources.Exception_SheetAlreadyExists);
             }
 
-            var excelsheet = GetSheet(sheet, oldName, false);
+            var excelsheet = GetSheet(workbook, oldName, false);
             excelsheet.Name = newName;
         }
 
@@ -1651,7 +1651,7 @@ namespace Activities.Office.InteropExcel.Helpers
                 throw new ArgumentException(Resources.Exception_NullExcelApp);
             }
 
-            var sheet = excel.Application.ActiveWorkbook;
+            var workbook = excel.Application.ActiveWorkbook;
 
             if (!string.IsNullOrEmpty(sheetName))
             {
@@ -1661,7 +1661,7 @@ namespace Activities.Office.InteropExcel.Helpers
                 }
             }
 
-            var excelsheet = GetSheet(sheet, sheetName, false);
+            var excelsheet = GetSheet(workbook, sheetName, false);
             excelsheet.Delete();
         }
 
@@ -1686,10 +1686,10 @@ namespace Activities.Office.InteropExcel.Helpers
             {
                 // Names are compared by exact, case-sensitive equality. Creation adds the new
                 // sheet before the first sheet and activates it.
-                var workStrings = from e in book.Worksheets.OfType<Excel.Worksheet>()
-                                  where e.Name == sheetName
-                                  select e;
-                if (workStrings.Any())
+                var matchingSheets = from e in book.Worksheets.OfType<Excel.Worksheet>()
+                                     where e.Name == sheetName
+                                     select e;
+                if (matchingSheets.Any())
                 {
                     var xlSheet = (Excel.Worksheet)book.Worksheets[sheetName];
                     xlSheet.Activate();
@@ -1717,9 +1717,9 @@ namespace Activities.Office.InteropExcel.Helpers
             }
 
             var excelSheet = GetSheet(excel.Application.ActiveWorkbook, sheetName, false);
-            var (asciiCode, number) = GetCell(range);
-            var rng = (Excel.Range)excelSheet.Cells[number, asciiCode];
-            return ConvertToCellProperties(rng);
+            var (column, row) = GetCell(range);
+            var cell = (Excel.Range)excelSheet.Cells[row, column];
+            return ConvertToCellProperties(cell);
         }
 
         public static Dictionary<string, CellProperties> GetCellsRangeStyle(SerializableApplication excel,
@@ -1736,8 +1736,8 @@ namespace Activities.Office.InteropExcel.Helpers
             // goes through GetRange with trimmed rows.
             if (Regex.IsMatch(range, "^\\D+\\d+$")) // one cell get
             {
-                var (asciiCode, number) = GetCell(range);
-                xlRange = (Excel.Range)excelSheet.Cells[number, asciiCode];
+                var (column, row) = GetCell(range);
+                xlRange = (Excel.Range)excelSheet.Cells[row, column];
             }
             else
             {
@@ -1763,7 +1763,7 @@ namespace Activities.Office.InteropExcel.Helpers
             // The parallel fill leaves entries in no fixed order, so they are sorted by address
             // with the cell-address comparer. ToDictionary then keeps that order for enumeration.
             var orderedProperties = propertiesAddresses.OrderBy(x => x.Key, new CellAddressNameComparer());
-            return orderedProperties.ToDictionary(keySelector: obj => obj.Key, elementSelector: obj => obj.Value);
+            return orderedProperties.ToDictionary(keySelector: pair => pair.Key, elementSelector: pair => pair.Value);
         }
 
         public static void SetRangeStyle(SerializableApplication excel, string sheetName, string range, CellProperties cellProperties)
@@ -2468,13 +2468,13 @@ namespace Activities.Office.InteropExcel.Helpers
             if (isFile)
             {
                 moduleVBA.CodeModule.AddFromFile(Path.GetFullPath(macroInfo));
-                var str = moduleVBA.CodeModule.get_Lines(1, moduleVBA.CodeModule.CountOfLines);
-                if (_macroNameRegex.Value.IsMatch(str))
+                var moduleCode = moduleVBA.CodeModule.get_Lines(1, moduleVBA.CodeModule.CountOfLines);
+                if (_macroNameRegex.Value.IsMatch(moduleCode))
                 {
                     // The regex matches the identifier between Sub or Function and the opening
                     // parenthesis. Only the first declaration in the module is used as the entry
                     // point, so with several procedures the top one runs.
-                    macroName = _macroNameRegex.Value.Match(str).Value.Trim();
+                    macroName = _macroNameRegex.Value.Match(moduleCode).Value.Trim();
                 }
                 else // if not found - not macros
                 {
