@@ -93,12 +93,12 @@ namespace Activities.Office.InteropExcel.Helpers
             {
                 // Text returns the displayed, formatted string, while Formula returns the formula
                 // or the literal value.
-                return ((Excel.Range)sheet.get_Range(range, Type.Missing)).Text.ToString();
+                return sheet.get_Range(range, Type.Missing).Text.ToString();
             }
             else
             {
 
-                return ((Excel.Range)sheet.get_Range(range, Type.Missing)).Formula.ToString();
+                return sheet.get_Range(range, Type.Missing).Formula.ToString();
             }
         }
 
@@ -116,18 +116,18 @@ namespace Activities.Office.InteropExcel.Helpers
             {
                 if (!String.IsNullOrEmpty(data) && data.StartsWith('='))
                 {
-                    ((Excel.Range)sheet.get_Range(cell, Type.Missing)).FormulaLocal = data;
+                    sheet.get_Range(cell, Type.Missing).FormulaLocal = data;
                 }
                 else
                 {
-                    ((Excel.Range)sheet.get_Range(cell, Type.Missing)).Value2 = data;
+                    sheet.get_Range(cell, Type.Missing).Value2 = data;
                 }
             }
             if (!_featureManager.IsEnabled(Features.InteropExcelFormulaActivity))
             {
-                ((Excel.Range)sheet.get_Range(cell, Type.Missing)).Value2 = data;
+                sheet.get_Range(cell, Type.Missing).Value2 = data;
             }
-            ((Excel.Range)sheet.get_Range(cell, Type.Missing)).Font.Color = Color.Black;
+            sheet.get_Range(cell, Type.Missing).Font.Color = Color.Black;
 
         }
 
@@ -169,9 +169,7 @@ namespace Activities.Office.InteropExcel.Helpers
             int column = 0;
             if (letterCodes.Count() == 1)
             {
-                {
-                    column = letterCodes.Select(b => (b - 64)).Sum();
-                };
+                column = letterCodes.Select(b => (b - 64)).Sum();
             }
             else
             {
@@ -222,7 +220,7 @@ namespace Activities.Office.InteropExcel.Helpers
 
             for (int i = 0; i < columnsCount; i++)
             {
-                ((Excel.Range)excelSheet.get_Range(columnName + 1, columnName + (excelSheet.UsedRange.Cells.Row + excelSheet.UsedRange.Rows.Count - 1))).Insert
+                excelSheet.get_Range(columnName + 1, columnName + (excelSheet.UsedRange.Cells.Row + excelSheet.UsedRange.Rows.Count - 1)).Insert
                 (
                     Excel.XlInsertShiftDirection.xlShiftToRight,
                     Excel.XlInsertFormatOrigin.xlFormatFromRightOrBelow
@@ -265,7 +263,7 @@ namespace Activities.Office.InteropExcel.Helpers
 
             for (int i = 0; i < columnsCount; i++)
             {
-                ((Excel.Range)excelSheet.get_Range(columnName + 1, columnName + excelSheet.UsedRange.Rows.Count)).EntireColumn.Delete(Type.Missing);
+                excelSheet.get_Range(columnName + 1, columnName + excelSheet.UsedRange.Rows.Count).EntireColumn.Delete(Type.Missing);
             }
 
             if (autoFilterExists)
@@ -314,8 +312,7 @@ namespace Activities.Office.InteropExcel.Helpers
             var sheet = GetSheet(excelApp.Application.ActiveWorkbook, listName, true);
             // The search is a partial-match (xlPart) search over cell values, so "ab" also finds
             // "cab". The first hit in search order decides the column, and no hit gives null.
-            var range = (Excel.Range)sheet.Cells.Find(columnValue, Type.Missing, Excel.XlFindLookIn.xlValues, Excel.XlLookAt.xlPart, Type.Missing, Excel.XlSearchDirection.xlNext, Type.Missing, Type.Missing, Type.Missing);
-            return range;
+            return sheet.Cells.Find(columnValue, Type.Missing, Excel.XlFindLookIn.xlValues, Excel.XlLookAt.xlPart, Type.Missing, Excel.XlSearchDirection.xlNext, Type.Missing, Type.Missing, Type.Missing);
         }
 
         /// <summary>
@@ -545,8 +542,6 @@ namespace Activities.Office.InteropExcel.Helpers
             {
                 dataField = (Excel.PivotField)pivotTable.PivotFields(valueParameters);
             }
-
-            //*** BUILD YOUR PIVOT TABLE
 
             //Add a pivot field to row area
             rowField.Orientation = Excel.XlPivotFieldOrientation.xlRowField;
@@ -1188,8 +1183,7 @@ namespace Activities.Office.InteropExcel.Helpers
             }
 
             var endColumn = xlRange.Column + columns - 1;
-            var xlNewRange = sheet.get_Range(sheet.Cells[xlRange.Row, xlRange.Column], sheet.Cells[lastRow, endColumn]);
-            return xlNewRange;
+            return sheet.get_Range(sheet.Cells[xlRange.Row, xlRange.Column], sheet.Cells[lastRow, endColumn]);
         }
 
         /// <summary>
@@ -1230,8 +1224,7 @@ namespace Activities.Office.InteropExcel.Helpers
                 return null;
             }
 
-            var xlNewRange = sheet.get_Range(range.Cells[1, 1], range.Cells[range.Rows.Count, lastColumn - range.Column + 1]);
-            return xlNewRange;
+            return sheet.get_Range(range.Cells[1, 1], range.Cells[range.Rows.Count, lastColumn - range.Column + 1]);
         }
 
         /// <summary>
@@ -1240,8 +1233,6 @@ namespace Activities.Office.InteropExcel.Helpers
         /// </summary>
         private static Excel.Range RemoveEmptyLeftColumn(Excel.Worksheet sheet, Excel.Range range)
         {
-            _ = range.Row;
-
             var startColumn = 1;
             var endColumn = range.Columns.Count;
             for (; startColumn <= endColumn; startColumn++)
@@ -1257,9 +1248,8 @@ namespace Activities.Office.InteropExcel.Helpers
                 return null;
             }
 
-            var newRange = sheet.get_Range(range.Cells[1, startColumn],
-                                                range.Cells[range.Rows.Count, endColumn]);
-            return newRange;
+            return sheet.get_Range(range.Cells[1, startColumn],
+                                   range.Cells[range.Rows.Count, endColumn]);
         }
 
         /// <summary>
