@@ -1888,7 +1888,7 @@ namespace Activities.Office.InteropExcel.Helpers
 
             if (cellProperties.VerticalAlignment != VerticalAlignment.LeaveUnchange)
             {
-                xlRange.VerticalAlignment = ConvertFromVerticalAligment(cellProperties.VerticalAlignment);
+                xlRange.VerticalAlignment = ConvertFromVerticalAlignment(cellProperties.VerticalAlignment);
             }
 
             if (cellProperties.ForegroundColor != null)
@@ -2106,7 +2106,7 @@ namespace Activities.Office.InteropExcel.Helpers
             cellProperties.WrapText =
                 CellProperties.ConvertFromBool((bool)range.WrapText);
             cellProperties.VerticalAlignment =
-                ConvertToVerticalAligment((Excel.XlVAlign)range.VerticalAlignment);
+                ConvertToVerticalAlignment((Excel.XlVAlign)range.VerticalAlignment);
             cellProperties.Indention = Convert.ToInt16(range.IndentLevel);
             cellProperties.Rotation = Convert.ToInt16(range.Orientation);
             CreateBorders(range, cellProperties);
@@ -2133,7 +2133,7 @@ namespace Activities.Office.InteropExcel.Helpers
             return cellProperties;
         }
 
-        private static VerticalAlignment ConvertToVerticalAligment(Excel.XlVAlign verticalAligment)
+        private static VerticalAlignment ConvertToVerticalAlignment(Excel.XlVAlign verticalAligment)
         {
             switch (verticalAligment)
             {
@@ -2235,7 +2235,7 @@ namespace Activities.Office.InteropExcel.Helpers
             throw new ArgumentOutOfRangeException("borderStyle");
         }
 
-        private static Excel.XlVAlign ConvertFromVerticalAligment(VerticalAlignment verticalAligment)
+        private static Excel.XlVAlign ConvertFromVerticalAlignment(VerticalAlignment verticalAligment)
         {
             switch (verticalAligment)
             {
