@@ -8,11 +8,11 @@ namespace Web.Core.Helpers {
     internal static class WebElementXPathSettingsBuilder {
         /// <summary>
         /// Single quotes in attribute values are swapped for this marker so they can sit inside the
-        /// single-quoted XPath literal; TryParseXPathAndPrepear swaps them back after parsing.
+        /// single-quoted XPath literal; ParseXPathAndPrepare swaps them back after parsing.
         /// </summary>
         private const string _singleQuoteNameCode = "&apos";
 
-        private static string BuildAbsoluteXPathWithAllAtributes(WebElementData webElementData) {
+        private static string BuildAbsoluteXPathWithAllAttributes(WebElementData webElementData) {
             FindSelectedNode(webElementData, out HtmlNode documentNode, out HtmlNode currentNode);
             var result = string.Empty;
             while (documentNode != currentNode) {
@@ -44,7 +44,7 @@ namespace Web.Core.Helpers {
         internal static XPathSettings Build(WebElementData webElementData) {
             string xPath;
             try {
-                xPath = BuildAbsoluteXPathWithAllAtributes(webElementData);
+                xPath = BuildAbsoluteXPathWithAllAttributes(webElementData);
             } catch {
                 xPath = webElementData.XPath;
             }
@@ -53,7 +53,7 @@ namespace Web.Core.Helpers {
                 return null;
             }
 
-            var xPathSettingsInfo = TryParseXPathAndPrepear(xPath);
+            var xPathSettingsInfo = ParseXPathAndPrepare(xPath);
             // Only the first identifier is taken from the reported XPath, so the all-attribute
             // path keeps the rest of its predicates.
             xPathSettingsInfo.ReconfigureByXPath(webElementData.XPath, onlyFirstIdentifier: true);
@@ -91,9 +91,9 @@ namespace Web.Core.Helpers {
         }
 
         private static IEnumerable<XPathSettings> ExtractFromDiv(HtmlNode node) {
-            var literalNodes = node.Elements("dl");
-            if (literalNodes.Any()) {
-                return ExtractFromDescriptionList(literalNodes);
+            var descriptionLists = node.Elements("dl");
+            if (descriptionLists.Any()) {
+                return ExtractFromDescriptionList(descriptionLists);
             }
 
             return ExtractFromDivCollection(node);
@@ -102,22 +102,22 @@ namespace Web.Core.Helpers {
         private static IEnumerable<XPathSettings> ExtractFromDivCollection(HtmlNode node) {
             // The first div with more than one child is taken as a row, and the next such div
             // above it as the container of rows.
-            var firstDivWithChildren = FindDivWithChildrens(node);
+            var firstDivWithChildren = FindDivWithChildren(node);
             if (firstDivWithChildren == null) {
                 return null;
             }
 
-            var secondDivWithChildren = FindDivWithChildrens(firstDivWithChildren.ParentNode);
+            var secondDivWithChildren = FindDivWithChildren(firstDivWithChildren.ParentNode);
             if (secondDivWithChildren == null) {
                 return null;
             }
 
-            var firstXpathSettings = TryParseXPathAndPrepear(secondDivWithChildren.XPath);
-            var secondXpathSettings = TryParseXPathAndPrepear(firstDivWithChildren.XPath);
+            var firstXpathSettings = ParseXPathAndPrepare(secondDivWithChildren.XPath);
+            var secondXpathSettings = ParseXPathAndPrepare(firstDivWithChildren.XPath);
 
             // The depth gap between container and row decides how many first-child steps the loop
             // below takes to reach the column level.
-            var levellDiff = secondXpathSettings.Nodes.Count - firstXpathSettings.Nodes.Count;
+            var levelDiff = secondXpathSettings.Nodes.Count - firstXpathSettings.Nodes.Count;
             var firstDataRow = secondDivWithChildren.ChildNodes[0];
             HtmlNode secondDataRow = null;
             // Keeps the last non-empty sibling after the first child, not the first one found.
@@ -130,10 +130,10 @@ namespace Web.Core.Helpers {
             // if we has second data row than this is collection with columns
             if (secondDataRow != null) {
                 // dive into structure
-                if (levellDiff > 1) {
+                if (levelDiff > 1) {
                     // One step less than the gap leads from the container's first child down to
                     // the row level; a gap of 3 takes two.
-                    for (var levelIndex = 1; levelIndex < levellDiff; levelIndex++) {
+                    for (var levelIndex = 1; levelIndex < levelDiff; levelIndex++) {
                         firstDataRow = firstDataRow.ChildNodes[0];
                         secondDataRow = secondDataRow.ChildNodes[0];
                     }
@@ -144,8 +144,8 @@ namespace Web.Core.Helpers {
             // just one first level
             else {
                 // dive into structure
-                if (levellDiff > 1) {
-                    for (var levelIndex = 1; levelIndex < levellDiff; levelIndex++) {
+                if (levelDiff > 1) {
+                    for (var levelIndex = 1; levelIndex < levelDiff; levelIndex++) {
                         firstDataRow = firstDataRow.ChildNodes[0];
                     }
                 }
@@ -155,14 +155,14 @@ namespace Web.Core.Helpers {
         }
 
         private static IEnumerable<XPathSettings> ExtractFromDescriptionList(IEnumerable<HtmlNode> descriptionList) {
-            var literalNodesEnumerator = descriptionList.GetEnumerator();
+            var descriptionListEnumerator = descriptionList.GetEnumerator();
             // The caller only passes a non-empty sequence, so the first MoveNext always lands on
             // an element.
-            literalNodesEnumerator.MoveNext();
-            var firstDataRow = literalNodesEnumerator.Current;
+            descriptionListEnumerator.MoveNext();
+            var firstDataRow = descriptionListEnumerator.Current;
 
-            if (literalNodesEnumerator.MoveNext()) {
-                var secondDataRow = literalNodesEnumerator.Current;
+            if (descriptionListEnumerator.MoveNext()) {
+                var secondDataRow = descriptionListEnumerator.Current;
                 return GetXPathFromMultiLevelCollection(firstDataRow, secondDataRow);
             } else {
                 return GetXpathFromOneLevelCollection(firstDataRow.ChildNodes);
@@ -192,13 +192,13 @@ namespace Web.Core.Helpers {
             // tr !== td
             if (!enumerator.MoveNext()) {
                 foreach (var element in firstDataRow) {
-                    var xPathSettingsInfo = TryParseXPathAndPrepear(element.XPath);
+                    var xPathSettingsInfo = ParseXPathAndPrepare(element.XPath);
                     result.Add(xPathSettingsInfo);
                 }
             } else {
                 var secondDataRow = enumerator.Current.Elements("td");
                 for (var index = 0; index < firstDataRow.Count(); index++) {
-                    var xPathSettingsInfo = TryParseXPathAndPrepear(firstDataRow.ElementAt(index).XPath);
+                    var xPathSettingsInfo = ParseXPathAndPrepare(firstDataRow.ElementAt(index).XPath);
                     xPathSettingsInfo.ReconfigureByXPath(secondDataRow.ElementAt(index).XPath, onlyFirstIdentifier: false);
                     result.Add(xPathSettingsInfo);
                 }
@@ -214,7 +214,7 @@ namespace Web.Core.Helpers {
         private static IEnumerable<XPathSettings> GetXPathFromMultiLevelCollection(HtmlNode firstDataRow, HtmlNode secondDataRow) {
             var result = new List<XPathSettings>();
             for (var i = 0; i < firstDataRow.ChildNodes.Count; i++) {
-                var xPathSettingsInfo = TryParseXPathAndPrepear(firstDataRow.ChildNodes[i].XPath);
+                var xPathSettingsInfo = ParseXPathAndPrepare(firstDataRow.ChildNodes[i].XPath);
                 xPathSettingsInfo.ReconfigureByXPath(secondDataRow.ChildNodes[i].XPath, onlyFirstIdentifier: false);
                 result.Add(xPathSettingsInfo);
             }
@@ -225,7 +225,7 @@ namespace Web.Core.Helpers {
         private static IEnumerable<XPathSettings> GetXpathFromOneLevelCollection(HtmlNodeCollection nodes) {
             var result = new List<XPathSettings>();
             foreach (var childNode in nodes) {
-                var xPathSettingsInfo = TryParseXPathAndPrepear(childNode.XPath);
+                var xPathSettingsInfo = ParseXPathAndPrepare(childNode.XPath);
                 result.Add(xPathSettingsInfo);
             }
 
@@ -235,7 +235,7 @@ namespace Web.Core.Helpers {
         /// <summary>
         /// Any parse error becomes an exception, which callers other than Build let propagate.
         /// </summary>
-        private static XPathSettings TryParseXPathAndPrepear(string xPath) {
+        private static XPathSettings ParseXPathAndPrepare(string xPath) {
             var xPathSettingsInfo = XPathSettings.TryParse(xPath, out var error);
             if (error != null) {
                 throw new System.InvalidOperationException(error);
@@ -249,7 +249,7 @@ namespace Web.Core.Helpers {
             return xPathSettingsInfo;
         }
 
-        private static HtmlNode FindDivWithChildrens(HtmlNode node) {
+        private static HtmlNode FindDivWithChildren(HtmlNode node) {
             if (node == null) {
                 return null;
             }
@@ -260,13 +260,13 @@ namespace Web.Core.Helpers {
             }
 
             // Starts from the parent so the same node is never checked twice.
-            return FindDivWithChildrens(FindParentNodeByName(node.ParentNode, collectionNodeNameToSearch: new[] { "div" }));
+            return FindDivWithChildren(FindParentNodeByName(node.ParentNode, collectionNodeNameToSearch: new[] { "div" }));
         }
 
         private static IEnumerable<HtmlNode> FindFirstElementsWithChildren(IEnumerator<HtmlNode> enumerator, string nodeName) {
-            var currentElementChilds = enumerator.Current.Elements(nodeName);
-            if (currentElementChilds.Any()) {
-                return currentElementChilds;
+            var currentElementChildren = enumerator.Current.Elements(nodeName);
+            if (currentElementChildren.Any()) {
+                return currentElementChildren;
             }
 
             if (enumerator.MoveNext()) {
