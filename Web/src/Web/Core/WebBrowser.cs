@@ -433,26 +433,26 @@ namespace Web.Core
         }
 
         [Obsolete]
-        private DataTable ScrapeUnstructuredData(XDocument xmlString, HtmlDocument doc)
+        private DataTable ScrapeUnstructuredData(XDocument xdoc, HtmlDocument doc)
         {
             DataTable dt;
             DataTable result = new DataTable();
 
             List<DataTable> tables = new List<DataTable>();
-            var columns = xmlString.Element("pointpath").Element("columns").Elements("column");
+            var columns = xdoc.Element("pointpath").Element("columns").Elements("column");
             foreach (XElement element in columns)
             {
                 dt = new DataTable();
-                HtmlNodeCollection selectedNodesPlus = doc.DocumentNode.SelectNodes(element.Attribute("xpath").Value);
+                HtmlNodeCollection selectedNodes = doc.DocumentNode.SelectNodes(element.Attribute("xpath").Value);
                 List<string> list = null;
                 string attrName = element.Attribute("attrname").Value;
                 var attrNameEnum = GetAttributeName(attrName);
                 if (attrNameEnum == AttributeName.InnerText)
                 {
-                    list = selectedNodesPlus?.Select(c => c.InnerText).ToList();
+                    list = selectedNodes?.Select(c => c.InnerText).ToList();
                 }
                 else
-                    list = selectedNodesPlus?.Select(c => c.GetAttributeValue(attrName, null)).ToList();
+                    list = selectedNodes?.Select(c => c.GetAttributeValue(attrName, null)).ToList();
                 if (list == null)
                     list = new List<string>();
                 if (dt.Columns.Contains(element.Attribute("name").Value) == false)
