@@ -662,8 +662,7 @@ namespace Web.Core
                 // no separate element timeout.
                 WaitLoad(ct, nextPageSearchingTimeout);
                 CheckPauseCancel();
-                var docResult = ScrapeUnstructuredData(xdoc, ct, CheckPauseCancel);
-                result.Merge(docResult);
+                result.Merge(ScrapeUnstructuredData(xdoc, ct, CheckPauseCancel));
                 if (maxRows > 0 && result.Rows.Count >= maxRows)
                 {
                     result = result.Select().Take(maxRows).CopyToDataTable();
