@@ -112,8 +112,7 @@ namespace Activities.Web
                 // header text gets a numeric suffix.
                 for (var i = 0; i < Result.Columns.Count; i++)
                 {
-                    var columnName = CreateColumnName(Result.Columns, firstRow[i]);
-                    Result.Columns[i].ColumnName = columnName;
+                    Result.Columns[i].ColumnName = CreateColumnName(Result.Columns, firstRow[i]);
                 }
                 // Removing the row must come after the renaming loop, because the loop reads the
                 // names from this row.
