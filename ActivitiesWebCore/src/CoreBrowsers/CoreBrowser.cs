@@ -174,12 +174,12 @@ namespace Activities.Web.Core.CoreBrowsers
             try
             {
                 var task = new WaitLoadFunction(webHostInstanceId, TabId, timeoutMilliseconds) { FrameId = 0 };
-                var reponse = await webHostMessageService.SendMessageAndWaitAsync(task.ToJsonString(), webHostInstanceId, linkedCancel.Token);
+                var response = await webHostMessageService.SendMessageAndWaitAsync(task.ToJsonString(), webHostInstanceId, linkedCancel.Token);
                 // A version is read only when the reply carries a string response. Hosts that do
                 // not send one skip the frame check below.
-                if (reponse["message"]["response"].TryGetString(out _))
+                if (response["message"]["response"].TryGetString(out _))
                 {
-                    version = reponse["version"].GetString();
+                    version = response["version"].GetString();
                 }
             }
             catch

@@ -99,7 +99,7 @@ namespace Activities.Web.Core.CoreBrowsers
 
         public ICoreBrowserBuilder UseWebHostId(string webHostId)
         {
-            _options.WebHostInstnceId = webHostId;
+            _options.WebHostInstanceId = webHostId;
 
             return this;
         }
@@ -133,8 +133,8 @@ namespace Activities.Web.Core.CoreBrowsers
             }
 
             // An empty or null host id keeps the id the browser constructor generated.
-            if (!string.IsNullOrEmpty(_options.WebHostInstnceId))
-                webBrowser.WebHostInstanceId = _options.WebHostInstnceId;
+            if (!string.IsNullOrEmpty(_options.WebHostInstanceId))
+                webBrowser.WebHostInstanceId = _options.WebHostInstanceId;
 
             // Setting a tab id skips launching entirely, so the timeout, arguments, incognito flag
             // and url are then ignored.

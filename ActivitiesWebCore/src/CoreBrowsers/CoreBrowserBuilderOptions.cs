@@ -22,6 +22,6 @@ namespace Activities.Web.Core.CoreBrowsers
 
         public bool IsIncognito { get; set; }
         public CancellationToken CancellationToken { get; set; } = CancellationToken.None;
-        public string? WebHostInstnceId { get; set; }
+        public string? WebHostInstanceId { get; set; }
     }
 }

@@ -42,10 +42,10 @@ internal abstract class AbstractFunction
     /// A shallow copy: reference-typed properties such as Url or JsCode are shared with the source,
     /// and only PipeName is replaced.
     /// </summary>
-    public AbstractFunction Clone(string? newPipename)
+    public AbstractFunction Clone(string? newPipeName)
     {
         AbstractFunction result = (AbstractFunction)MemberwiseClone();
-        result.PipeName = newPipename;
+        result.PipeName = newPipeName;
         return result;
     }
 }
