@@ -48,18 +48,18 @@ namespace Activities.Web.Core.CoreBrowsers
 
             // A fresh host id is made for each attach, and the built browser is bound to that same
             // id.
-            var tabIdPair = GetWebHostId();
+            var webHostId = GetWebHostId();
             // Retry count is zero, and the timeout is converted to whole milliseconds; a span
             // above int.MaxValue ms makes Convert.ToInt32 throw.
-            var function = new GetTabIdByTabHeaderFunction(tabIdPair, 0, Convert.ToInt32(timeout.TotalMilliseconds))
+            var function = new GetTabIdByTabHeaderFunction(webHostId, 0, Convert.ToInt32(timeout.TotalMilliseconds))
             {
                 TabHeader = tabHeader
             };
-            var getTabIdTask = await webHostMessageService
-                .SendMessageAndWaitAsync(function.ToJsonString(), tabIdPair, cancellationToken);
+            var response = await webHostMessageService
+                .SendMessageAndWaitAsync(function.ToJsonString(), webHostId, cancellationToken);
             // If the message is not an integer, tabId stays zero and attaching continues with that
             // tab id.
-            getTabIdTask["message"].TryGetInt32(out var tabId);
+            response["message"].TryGetInt32(out var tabId);
 
             // A negative tab id means no tab has the title.
             if (tabId < 0)
@@ -72,7 +72,7 @@ namespace Activities.Web.Core.CoreBrowsers
                 return (T)(object)await CoreBrowserBuilder.Instance
                                                .UseChrome()!
                                                .SetTabId(tabId)
-                                               .UseWebHostId(tabIdPair)
+                                               .UseWebHostId(webHostId)
                                                .BuildAsync();
             }
 
@@ -81,7 +81,7 @@ namespace Activities.Web.Core.CoreBrowsers
                 return (T)(object)await CoreBrowserBuilder.Instance
                                                .UseFirefox()!
                                                .SetTabId(tabId)
-                                               .UseWebHostId(tabIdPair)
+                                               .UseWebHostId(webHostId)
                                                .BuildAsync();
             }
 
@@ -90,7 +90,7 @@ namespace Activities.Web.Core.CoreBrowsers
                 return (T)(object)await CoreBrowserBuilder.Instance
                                                .UseYandex()!
                                                .SetTabId(tabId)
-                                               .UseWebHostId(tabIdPair)
+                                               .UseWebHostId(webHostId)
                                                .BuildAsync();
             }
 
@@ -108,16 +108,16 @@ namespace Activities.Web.Core.CoreBrowsers
         {
             await Task.Delay(BrowserStartDelay, cancellationToken);
 
-            var tabIdPair = GetWebHostId();
-            var function = new GetTabIdByTabUrlFunction(tabIdPair, 0, Convert.ToInt32(timeout.TotalMilliseconds))
+            var webHostId = GetWebHostId();
+            var function = new GetTabIdByTabUrlFunction(webHostId, 0, Convert.ToInt32(timeout.TotalMilliseconds))
             {
                 TabUrl = tabUrl,
                 ExactMatch = exactMatch,
             };
-            var getTabIdTask = await webHostMessageService
-                .SendMessageAndWaitAsync(function.ToJsonString(), tabIdPair, cancellationToken);
+            var response = await webHostMessageService
+                .SendMessageAndWaitAsync(function.ToJsonString(), webHostId, cancellationToken);
 
-            getTabIdTask["message"].TryGetInt32(out var tabId);
+            response["message"].TryGetInt32(out var tabId);
 
             // A negative tab id means no tab matched the address.
             if (tabId < 0)
@@ -130,7 +130,7 @@ namespace Activities.Web.Core.CoreBrowsers
                 return (T)(object)await CoreBrowserBuilder.Instance
                                                .UseChrome()!
                                                .SetTabId(tabId)
-                                               .UseWebHostId(tabIdPair)
+                                               .UseWebHostId(webHostId)
                                                .BuildAsync();
             }
 
@@ -139,7 +139,7 @@ namespace Activities.Web.Core.CoreBrowsers
                 return (T)(object)await CoreBrowserBuilder.Instance
                                                .UseFirefox()!
                                                .SetTabId(tabId)
-                                               .UseWebHostId(tabIdPair)
+                                               .UseWebHostId(webHostId)
                                                .BuildAsync();
             }
 
@@ -148,7 +148,7 @@ namespace Activities.Web.Core.CoreBrowsers
                 return (T)(object)await CoreBrowserBuilder.Instance
                                                .UseYandex()!
                                                .SetTabId(tabId)
-                                               .UseWebHostId(tabIdPair)
+                                               .UseWebHostId(webHostId)
                                                .BuildAsync();
             }
 
@@ -347,13 +347,13 @@ namespace Activities.Web.Core.CoreBrowsers
             // a closing tab.
             webHostMessageService.CloseConnectionAsync(WebHostInstanceId).TaskRunSync();
 
-            var id = Process.GetCurrentProcess().SessionId;
+            var sessionId = Process.GetCurrentProcess().SessionId;
             // Only processes in the current user's session are matched, compared by name without
             // extension and ignoring case; CloseMainWindow asks each window to close and does not
             // kill the process.
-            foreach (Process x in Process.GetProcesses().Where(x => (string.Equals(x.ProcessName, Path.GetFileNameWithoutExtension(processName), StringComparison.InvariantCultureIgnoreCase) ) && x.SessionId == id))
+            foreach (Process process in Process.GetProcesses().Where(x => (string.Equals(x.ProcessName, Path.GetFileNameWithoutExtension(processName), StringComparison.InvariantCultureIgnoreCase) ) && x.SessionId == sessionId))
             {
-                x.CloseMainWindow();
+                process.CloseMainWindow();
             }
         }
 

@@ -93,19 +93,19 @@ namespace Activities.Web.Core.CoreBrowsers
                     DurationMs = duration_ms
                 };
 
-            var res = await _webHostMessageService.SendMessageAndWaitAsync(highlightMessage.ToJsonString(),
+            var result = await _webHostMessageService.SendMessageAndWaitAsync(highlightMessage.ToJsonString(),
                 _instanceId,
                 defaultCancel.Token);
 
             // A plain string "complete" in "message" means success, and the method returns before
             // the frame checks.
-            if (res["message"].TryGetString(out var message) && message == "complete") return;
+            if (result["message"].TryGetString(out var message) && message == "complete") return;
 
             string? response;
             // A reply with no "frameId", or with a "response" that is not a string, is taken as
             // success.
-            if (res["message"]["frameId"].HasValue &&
-                res["message"]["response"].TryGetString(out response))
+            if (result["message"]["frameId"].HasValue &&
+                result["message"]["response"].TryGetString(out response))
             {
                 if (response != "complete")
                     throw new CoreBrowserException($"Frame {_frameId}: {response}");
@@ -213,11 +213,11 @@ namespace Activities.Web.Core.CoreBrowsers
 
             // A reply without a string "response" counts as success. Only a string other than
             // "complete" raises an error.
-            string? title;
-            if (result["message"]["response"].TryGetString(out title))
+            string? response;
+            if (result["message"]["response"].TryGetString(out response))
             {
-                if (title != "complete")
-                    throw new CoreBrowserException($"Frame {_frameId}: {title}");
+                if (response != "complete")
+                    throw new CoreBrowserException($"Frame {_frameId}: {response}");
             }
         }
 
@@ -355,13 +355,13 @@ namespace Activities.Web.Core.CoreBrowsers
             // value other than -1 throws, and 0 cancels at once.
             using var defaultCancel = new CancellationTokenSource(timeoutMilliseconds);
 
-            var getScreenPositionF =
+            var getScreenPositionMessage =
                 new ElementGetScreenPosition(_instanceId, _tabId, 15000)
                 {
                     ElementId = _elementId,
                     FrameId = _frameId
                 };
-            var message = getScreenPositionF.ToJsonString();
+            var message = getScreenPositionMessage.ToJsonString();
 
             var result = await _webHostMessageService.SendMessageAndWaitAsync(message, _instanceId, defaultCancel.Token);
 
@@ -386,7 +386,7 @@ namespace Activities.Web.Core.CoreBrowsers
         private async Task<string> MemberCallAsync(string customFunction)
         {
             using var defaultCancel = CreateDefaultCancellationTokenSource();
-            var getScreenPositionF =
+            var customFunctionMessage =
                 new ElementCustomFunction(_instanceId, _tabId, 15000)
                 {
                     ElementId = _elementId,
@@ -394,7 +394,7 @@ namespace Activities.Web.Core.CoreBrowsers
                     ElementFunction = customFunction
                 };
 
-            var result = await _webHostMessageService.SendMessageAndWaitAsync(getScreenPositionF.ToJsonString(), 
+            var result = await _webHostMessageService.SendMessageAndWaitAsync(customFunctionMessage.ToJsonString(), 
                 _instanceId,
                 defaultCancel.Token);
             // A null result or a missing "message" gives an empty string, not an exception.
