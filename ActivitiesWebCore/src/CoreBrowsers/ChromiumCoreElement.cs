@@ -132,9 +132,7 @@ namespace Activities.Web.Core.CoreBrowsers
                 FrameId = _frameId,
                 PropertyName = propertyName
             };
-            var mess = getPropertyMessage.ToJsonString();
-
-            var result = await _webHostMessageService.SendMessageAndWaitAsync(mess, _instanceId, defaultCancel.Token);
+            var result = await _webHostMessageService.SendMessageAndWaitAsync(getPropertyMessage.ToJsonString(), _instanceId, defaultCancel.Token);
 
             // A reply without "frameId" or without a string "property" gives null, even though the
             // public getter returns string.
@@ -195,8 +193,7 @@ namespace Activities.Web.Core.CoreBrowsers
             {
                 FrameId = 0
             };
-            var mess = loadMessage.ToJsonString();
-            var result = await _webHostMessageService.SendMessageAndWaitAsync(mess, _instanceId, cts.Token);
+            var result = await _webHostMessageService.SendMessageAndWaitAsync(loadMessage.ToJsonString(), _instanceId, cts.Token);
 
             ElementSendKeysFunction sendMessage =
                 new ElementSendKeysFunction(_instanceId, _tabId, 15000)
@@ -361,21 +358,17 @@ namespace Activities.Web.Core.CoreBrowsers
                     ElementId = _elementId,
                     FrameId = _frameId
                 };
-            var message = getScreenPositionMessage.ToJsonString();
-
-            var result = await _webHostMessageService.SendMessageAndWaitAsync(message, _instanceId, defaultCancel.Token);
+            var result = await _webHostMessageService.SendMessageAndWaitAsync(getScreenPositionMessage.ToJsonString(), _instanceId, defaultCancel.Token);
 
             // Fractions are cut off toward zero by the cast. For example, left 10.7 and width 99.9
             // become 10 and 99. If a field is missing or is not a number, the conversion fails
             // here.
-            Rectangle rect = new Rectangle(
+            return new Rectangle(
                 (int)result["message"]["response"]["left"].GetDouble(),
                 (int)result["message"]["response"]["top"].GetDouble(),
                 (int)result["message"]["response"]["width"].GetDouble(),
                 (int)result["message"]["response"]["height"].GetDouble()
             );
-
-            return rect;
         }
 
         public override string MemberCall(string customFunction)
@@ -422,8 +415,7 @@ namespace Activities.Web.Core.CoreBrowsers
         /// </summary>
         private CancellationTokenSource CreateDefaultCancellationTokenSource()
         {
-            var defaultCancel = new CancellationTokenSource(15000);
-            return defaultCancel;
+            return new CancellationTokenSource(15000);
         }
     }
 }

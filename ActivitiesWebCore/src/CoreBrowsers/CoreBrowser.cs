@@ -310,8 +310,7 @@ namespace Activities.Web.Core.CoreBrowsers
             using var defaultCancel = CreateTimeoutTokenSource();
 
             var task = new CreateTabFunction(WebHostInstanceId, TabId, 15000);
-            var json = task.ToJsonString();
-            _ = await webHostMessageService.SendMessageAndWaitAsync(json, WebHostInstanceId, defaultCancel.Token);
+            _ = await webHostMessageService.SendMessageAndWaitAsync(task.ToJsonString(), WebHostInstanceId, defaultCancel.Token);
         }
 
         private async Task<string[]> GetFramesHtmlAsync()
@@ -489,8 +488,7 @@ namespace Activities.Web.Core.CoreBrowsers
             if (TabId == 0)
             {
                 var tabTask = new GetActiveInfoFunction(WebHostInstanceId, TabId, 15000);
-                var json = tabTask.ToJsonString();
-                var tabresponse = await webHostMessageService.SendMessageAndWaitAsync(json, WebHostInstanceId,
+                var tabresponse = await webHostMessageService.SendMessageAndWaitAsync(tabTask.ToJsonString(), WebHostInstanceId,
                     defaultCancel.Token);
 
                 if (tabresponse["tabId"].TryGetInt32(out var tabId))

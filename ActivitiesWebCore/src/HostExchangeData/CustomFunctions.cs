@@ -175,7 +175,7 @@ namespace Activities.Web.Core.HostExchangeData
         public override string Function => "getHTML";
 
         [JsonProperty("frameId")]
-        public System.Int64 FrameId { get; set; }
+        public long FrameId { get; set; }
 
         public GetHtmlFunction(string? pipeName, int tabId = 0, int timeoutMs = 0) : base(pipeName!, tabId, timeoutMs) { }
     }
