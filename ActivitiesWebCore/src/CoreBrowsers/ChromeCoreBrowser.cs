@@ -69,7 +69,7 @@ namespace Activities.Web.Core.CoreBrowsers
 
             if (typeof(T) == typeof(ChromeCoreBrowser))
             {
-                return (T)(object)await CoreBrowserBuilder.Instance
+                return (T)await CoreBrowserBuilder.Instance
                                                .UseChrome()!
                                                .SetTabId(tabId)
                                                .UseWebHostId(webHostId)
@@ -78,7 +78,7 @@ namespace Activities.Web.Core.CoreBrowsers
 
             if (typeof(T) == typeof(FirefoxCoreBrowser))
             {
-                return (T)(object)await CoreBrowserBuilder.Instance
+                return (T)await CoreBrowserBuilder.Instance
                                                .UseFirefox()!
                                                .SetTabId(tabId)
                                                .UseWebHostId(webHostId)
@@ -87,7 +87,7 @@ namespace Activities.Web.Core.CoreBrowsers
 
             if (typeof(T) == typeof(YandexCoreBrowser))
             {
-                return (T)(object)await CoreBrowserBuilder.Instance
+                return (T)await CoreBrowserBuilder.Instance
                                                .UseYandex()!
                                                .SetTabId(tabId)
                                                .UseWebHostId(webHostId)
@@ -127,7 +127,7 @@ namespace Activities.Web.Core.CoreBrowsers
 
             if (typeof(T) == typeof(ChromeCoreBrowser))
             {
-                return (T)(object)await CoreBrowserBuilder.Instance
+                return (T)await CoreBrowserBuilder.Instance
                                                .UseChrome()!
                                                .SetTabId(tabId)
                                                .UseWebHostId(webHostId)
@@ -136,7 +136,7 @@ namespace Activities.Web.Core.CoreBrowsers
 
             if (typeof(T) == typeof(FirefoxCoreBrowser))
             {
-                return (T)(object)await CoreBrowserBuilder.Instance
+                return (T)await CoreBrowserBuilder.Instance
                                                .UseFirefox()!
                                                .SetTabId(tabId)
                                                .UseWebHostId(webHostId)
@@ -145,7 +145,7 @@ namespace Activities.Web.Core.CoreBrowsers
 
             if (typeof(T) == typeof(YandexCoreBrowser))
             {
-                return (T)(object)await CoreBrowserBuilder.Instance
+                return (T)await CoreBrowserBuilder.Instance
                                                .UseYandex()!
                                                .SetTabId(tabId)
                                                .UseWebHostId(webHostId)
