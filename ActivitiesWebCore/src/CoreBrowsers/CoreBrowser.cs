@@ -488,10 +488,10 @@ namespace Activities.Web.Core.CoreBrowsers
             if (TabId == 0)
             {
                 var tabTask = new GetActiveInfoFunction(WebHostInstanceId, TabId, 15000);
-                var tabresponse = await webHostMessageService.SendMessageAndWaitAsync(tabTask.ToJsonString(), WebHostInstanceId,
+                var tabResponse = await webHostMessageService.SendMessageAndWaitAsync(tabTask.ToJsonString(), WebHostInstanceId,
                     defaultCancel.Token);
 
-                if (tabresponse["tabId"].TryGetInt32(out var tabId))
+                if (tabResponse["tabId"].TryGetInt32(out var tabId))
                 {
                     TabId = tabId;
                 }
