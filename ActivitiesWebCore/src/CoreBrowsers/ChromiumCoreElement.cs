@@ -93,19 +93,19 @@ namespace Activities.Web.Core.CoreBrowsers
                     DurationMs = duration_ms
                 };
 
-            var res = await _webHostMessageService.SendMessageAndWaitAsync(highlightMessage.ToJsonString(),
+            var result = await _webHostMessageService.SendMessageAndWaitAsync(highlightMessage.ToJsonString(),
                 _instanceId,
                 defaultCancel.Token);
 
             // A plain string "complete" in "message" means success, and the method returns before
             // the frame checks.
-            if (res["message"].TryGetString(out var message) && message == "complete") return;
+            if (result["message"].TryGetString(out var message) && message == "complete") return;
 
             string? response;
             // A reply with no "frameId", or with a "response" that is not a string, is taken as
             // success.
-            if (res["message"]["frameId"].HasValue &&
-                res["message"]["response"].TryGetString(out response))
+            if (result["message"]["frameId"].HasValue &&
+                result["message"]["response"].TryGetString(out response))
             {
                 if (response != "complete")
                     throw new CoreBrowserException($"Frame {_frameId}: {response}");
@@ -132,9 +132,7 @@ namespace Activities.Web.Core.CoreBrowsers
                 FrameId = _frameId,
                 PropertyName = propertyName
             };
-            var mess = getPropertyMessage.ToJsonString();
-
-            var result = await _webHostMessageService.SendMessageAndWaitAsync(mess, _instanceId, defaultCancel.Token);
+            var result = await _webHostMessageService.SendMessageAndWaitAsync(getPropertyMessage.ToJsonString(), _instanceId, defaultCancel.Token);
 
             // A reply without "frameId" or without a string "property" gives null, even though the
             // public getter returns string.
@@ -195,8 +193,7 @@ namespace Activities.Web.Core.CoreBrowsers
             {
                 FrameId = 0
             };
-            var mess = loadMessage.ToJsonString();
-            var result = await _webHostMessageService.SendMessageAndWaitAsync(mess, _instanceId, cts.Token);
+            var result = await _webHostMessageService.SendMessageAndWaitAsync(loadMessage.ToJsonString(), _instanceId, cts.Token);
 
             ElementSendKeysFunction sendMessage =
                 new ElementSendKeysFunction(_instanceId, _tabId, 15000)
@@ -213,11 +210,11 @@ namespace Activities.Web.Core.CoreBrowsers
 
             // A reply without a string "response" counts as success. Only a string other than
             // "complete" raises an error.
-            string? title;
-            if (result["message"]["response"].TryGetString(out title))
+            string? response;
+            if (result["message"]["response"].TryGetString(out response))
             {
-                if (title != "complete")
-                    throw new CoreBrowserException($"Frame {_frameId}: {title}");
+                if (response != "complete")
+                    throw new CoreBrowserException($"Frame {_frameId}: {response}");
             }
         }
 
@@ -355,27 +352,23 @@ namespace Activities.Web.Core.CoreBrowsers
             // value other than -1 throws, and 0 cancels at once.
             using var defaultCancel = new CancellationTokenSource(timeoutMilliseconds);
 
-            var getScreenPositionF =
+            var getScreenPositionMessage =
                 new ElementGetScreenPosition(_instanceId, _tabId, 15000)
                 {
                     ElementId = _elementId,
                     FrameId = _frameId
                 };
-            var message = getScreenPositionF.ToJsonString();
-
-            var result = await _webHostMessageService.SendMessageAndWaitAsync(message, _instanceId, defaultCancel.Token);
+            var result = await _webHostMessageService.SendMessageAndWaitAsync(getScreenPositionMessage.ToJsonString(), _instanceId, defaultCancel.Token);
 
             // Fractions are cut off toward zero by the cast. For example, left 10.7 and width 99.9
             // become 10 and 99. If a field is missing or is not a number, the conversion fails
             // here.
-            Rectangle rect = new Rectangle(
+            return new Rectangle(
                 (int)result["message"]["response"]["left"].GetDouble(),
                 (int)result["message"]["response"]["top"].GetDouble(),
                 (int)result["message"]["response"]["width"].GetDouble(),
                 (int)result["message"]["response"]["height"].GetDouble()
             );
-
-            return rect;
         }
 
         public override string MemberCall(string customFunction)
@@ -386,7 +379,7 @@ namespace Activities.Web.Core.CoreBrowsers
         private async Task<string> MemberCallAsync(string customFunction)
         {
             using var defaultCancel = CreateDefaultCancellationTokenSource();
-            var getScreenPositionF =
+            var customFunctionMessage =
                 new ElementCustomFunction(_instanceId, _tabId, 15000)
                 {
                     ElementId = _elementId,
@@ -394,7 +387,7 @@ namespace Activities.Web.Core.CoreBrowsers
                     ElementFunction = customFunction
                 };
 
-            var result = await _webHostMessageService.SendMessageAndWaitAsync(getScreenPositionF.ToJsonString(), 
+            var result = await _webHostMessageService.SendMessageAndWaitAsync(customFunctionMessage.ToJsonString(), 
                 _instanceId,
                 defaultCancel.Token);
             // A null result or a missing "message" gives an empty string, not an exception.
@@ -422,8 +415,7 @@ namespace Activities.Web.Core.CoreBrowsers
         /// </summary>
         private CancellationTokenSource CreateDefaultCancellationTokenSource()
         {
-            var defaultCancel = new CancellationTokenSource(15000);
-            return defaultCancel;
+            return new CancellationTokenSource(15000);
         }
     }
 }

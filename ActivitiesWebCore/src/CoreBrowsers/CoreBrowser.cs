@@ -174,12 +174,12 @@ namespace Activities.Web.Core.CoreBrowsers
             try
             {
                 var task = new WaitLoadFunction(webHostInstanceId, TabId, timeoutMilliseconds) { FrameId = 0 };
-                var reponse = await webHostMessageService.SendMessageAndWaitAsync(task.ToJsonString(), webHostInstanceId, linkedCancel.Token);
+                var response = await webHostMessageService.SendMessageAndWaitAsync(task.ToJsonString(), webHostInstanceId, linkedCancel.Token);
                 // A version is read only when the reply carries a string response. Hosts that do
                 // not send one skip the frame check below.
-                if (reponse["message"]["response"].TryGetString(out _))
+                if (response["message"]["response"].TryGetString(out _))
                 {
-                    version = reponse["version"].GetString();
+                    version = response["version"].GetString();
                 }
             }
             catch
@@ -310,8 +310,7 @@ namespace Activities.Web.Core.CoreBrowsers
             using var defaultCancel = CreateTimeoutTokenSource();
 
             var task = new CreateTabFunction(WebHostInstanceId, TabId, 15000);
-            var json = task.ToJsonString();
-            _ = await webHostMessageService.SendMessageAndWaitAsync(json, WebHostInstanceId, defaultCancel.Token);
+            _ = await webHostMessageService.SendMessageAndWaitAsync(task.ToJsonString(), WebHostInstanceId, defaultCancel.Token);
         }
 
         private async Task<string[]> GetFramesHtmlAsync()
@@ -489,11 +488,10 @@ namespace Activities.Web.Core.CoreBrowsers
             if (TabId == 0)
             {
                 var tabTask = new GetActiveInfoFunction(WebHostInstanceId, TabId, 15000);
-                var json = tabTask.ToJsonString();
-                var tabresponse = await webHostMessageService.SendMessageAndWaitAsync(json, WebHostInstanceId,
+                var tabResponse = await webHostMessageService.SendMessageAndWaitAsync(tabTask.ToJsonString(), WebHostInstanceId,
                     defaultCancel.Token);
 
-                if (tabresponse["tabId"].TryGetInt32(out var tabId))
+                if (tabResponse["tabId"].TryGetInt32(out var tabId))
                 {
                     TabId = tabId;
                 }
