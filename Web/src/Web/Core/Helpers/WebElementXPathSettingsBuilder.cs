@@ -112,12 +112,12 @@ namespace Web.Core.Helpers {
                 return null;
             }
 
-            var firstXpathSettings = ParseXPathAndPrepare(secondDivWithChildren.XPath);
-            var secondXpathSettings = ParseXPathAndPrepare(firstDivWithChildren.XPath);
+            var containerXPathSettings = ParseXPathAndPrepare(secondDivWithChildren.XPath);
+            var rowXPathSettings = ParseXPathAndPrepare(firstDivWithChildren.XPath);
 
             // The depth gap between container and row decides how many first-child steps the loop
             // below takes to reach the column level.
-            var levelDiff = secondXpathSettings.Nodes.Count - firstXpathSettings.Nodes.Count;
+            var levelDiff = rowXPathSettings.Nodes.Count - containerXPathSettings.Nodes.Count;
             var firstDataRow = secondDivWithChildren.ChildNodes[0];
             HtmlNode secondDataRow = null;
             // Keeps the last non-empty sibling after the first child, not the first one found.
