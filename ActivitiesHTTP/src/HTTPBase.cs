@@ -5,7 +5,7 @@ using Enums = BR.Enums;
 namespace Activities.HTTP
 {
     [LocalizablePath("HTTPBase_Path", typeof(Properties.Resources))]
-    [ImageAttribute(typeof(HTTPBase), "Activities.HTTP.Icons.Response.png")]
+    [Image(typeof(HTTPBase), "Activities.HTTP.Icons.Response.png")]
     public abstract class HTTPBase : Activity
     {
     }

@@ -8,7 +8,7 @@ using Desktop.Core.Properties;
 namespace Activities.Desktop.SAP;
 
 [LocalizablePath(nameof(Activities.SAP.Properties.Resources.SapActivity_Path), typeof(Activities.SAP.Properties.Resources))]
-[ImageAttribute(typeof(BaseSapActivity), "Activities.SAP.Icons.sap.png")]
+[Image(typeof(BaseSapActivity), "Activities.SAP.Icons.sap.png")]
 public abstract class BaseRemoteSapActivity : Activity, IRemoteActivity, ICitrixRuntimerActivity
 {
     [LocalizableScreenName(nameof(Resources.RuntimerKind_ScreenName), typeof(Resources))]

@@ -23,7 +23,7 @@ namespace Activities.Desktop.Sap;
 [LocalizableOptionList(typeof(Resources), nameof(Resources.Logon_Option0), nameof(Resources.Logon_Option1), nameof(Resources.Logon_Option2))]
 [LocalizableOptionsDescriptions(typeof(Resources), nameof(Resources.Logon_Option0_Description), nameof(Resources.Logon_Option1_Description), nameof(Resources.Logon_Option2_Description))]
 [LocalizablePath(nameof(Resources.SapActivity_Path), typeof(Resources))]
-[ImageAttribute(typeof(Logon), "Activities.SAP.Icons.sap.png")]
+[Image(typeof(Logon), "Activities.SAP.Icons.sap.png")]
 [PathIndex(270, 10)]
 public class Logon : BR.Core.Activity
 {
